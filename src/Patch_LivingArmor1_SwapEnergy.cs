@@ -1,0 +1,110 @@
+using System;
+using System.Reflection;
+using Characters.Gear.Weapons;
+using Characters.Gear.Weapons.Gauges;
+using Characters.Operations.Gauge;
+using HarmonyLib;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace ZalmeZo
+{
+	internal static class Patch_LivingArmor1_SwapEnergy
+	{
+		internal const float Gain = 50f;
+
+		private const float Origin = 30f;
+
+		private static AccessTools.FieldRef<AddGaugeValue, float> _amountRef;
+
+		private static AccessTools.FieldRef<AddGaugeValue, ValueGauge> _gaugeRef;
+
+		private static int _log;
+
+		private static int _err;
+
+		internal static void Prefix(AddGaugeValue __instance)
+		{
+			try
+			{
+				if ((Object)(object)__instance == (Object)null)
+				{
+					return;
+				}
+				if (_amountRef == null)
+				{
+					_amountRef = AccessTools.FieldRefAccess<AddGaugeValue, float>("_amount");
+				}
+				if (!(Mathf.Abs(_amountRef(__instance) - 30f) > 0.01f))
+				{
+					if (_gaugeRef == null)
+					{
+						_gaugeRef = AccessTools.FieldRefAccess<AddGaugeValue, ValueGauge>("_gaugeWithValue");
+					}
+					ValueGauge val = _gaugeRef(__instance);
+					if (!((Object)(object)val == (Object)null || (Object)(object)((Component)val).gameObject == (Object)null) && IsLivingArmor1(((Object)((Component)val).gameObject).name) && UnderSwitch(((Component)__instance).transform))
+					{
+						_amountRef(__instance) = 50f;
+						if (_log++ < 6)
+						{
+							D.Dbg("[LA1S] 替换回能 +30 → +" + 50f.ToString("0") + "（当前能量 " + val.currentValue.ToString("0") + " / " + val.maxValue.ToString("0") + "）");
+						}
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				if (_err++ < 3)
+				{
+					D.Err("[LA1S] 异常：" + ex.Message);
+				}
+			}
+		}
+
+		private static bool IsLivingArmor1(string n)
+		{
+			if (string.IsNullOrEmpty(n))
+			{
+				return false;
+			}
+			int num = n.IndexOf("(Clone)", StringComparison.Ordinal);
+			if (num >= 0)
+			{
+				n = n.Substring(0, num).Trim();
+			}
+			return n == "LivingArmor";
+		}
+
+		private static bool UnderSwitch(Transform t)
+		{
+			for (int i = 0; i < 12 && (Object)(object)t != (Object)null; i++, t = t.parent)
+			{
+				if (string.Equals(((Object)t).name, "Switch", StringComparison.Ordinal))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		internal static void Install(Harmony h)
+		{
+			try
+			{
+				MethodInfo methodInfo = AccessTools.Method(typeof(AddGaugeValue), "Run", Type.EmptyTypes, (Type[])null);
+				MethodInfo method = typeof(Patch_LivingArmor1_SwapEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
+				if (methodInfo == (MethodInfo)null || method == (MethodInfo)null)
+				{
+					D.Err("[LA1S] 缺件 —— 替换回能 +50 未安装（run=" + (methodInfo != (MethodInfo)null) + ", pre=" + (method != (MethodInfo)null) + "）");
+					return;
+				}
+				h.Patch((MethodBase)methodInfo, new HarmonyMethod(method), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				D.Line("[PATCHED] AddGaugeValue::Run —— 灵魂武装替换回能 +30 → +50");
+			}
+			catch (Exception ex)
+			{
+				D.Err("[LA1S] 安装失败：" + ex);
+			}
+		}
+	}
+}

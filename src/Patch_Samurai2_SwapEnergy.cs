@@ -1,0 +1,198 @@
+using System;
+using System.Reflection;
+using Characters;
+using Characters.Actions;
+using Characters.Gear.Weapons;
+using Characters.Gear.Weapons.Gauges;
+using Characters.Operations.Gauge;
+using HarmonyLib;
+using UnityEngine;
+using Motion = Characters.Actions.Motion;
+namespace ZalmeZo {
+	/// <summary>
+	/// A swap adds 200 to the gauge of weapons whose object name contains "Samurai". It also arms a
+	/// one-shot doubling of the next positive gain into that same gauge from an AddGaugeValue under
+	/// a "Skills" transform.
+	/// </summary>
+	internal static class Patch_Samurai2_SwapEnergy {
+		private const float Extra = 200f;
+
+		private static FieldInfo _fAmount;
+
+		private static FieldInfo _fGaugeWithValue;
+
+		private static ValueGauge _gauge;
+
+		private static bool _pending;
+
+		private static int _log;
+
+		private static int _err;
+
+		internal static void Install(Harmony h)
+		{
+			try
+			{
+				Type typeFromHandle = typeof(AddGaugeValue);
+				_fAmount = AccessTools.Field(typeFromHandle, "_amount");
+				_fGaugeWithValue = AccessTools.Field(typeFromHandle, "_gaugeWithValue");
+				if (_fAmount == null || _fGaugeWithValue == null)
+				{
+					D.Err("[S2EN] 取不到 AddGaugeValue._amount/_gaugeWithValue —— 未安装");
+					return;
+				}
+				MethodInfo methodInfo = AccessTools.Method(typeof(Characters.Actions.Action), "DoAction", new Type[1] { typeof(Motion) }, (Type[])null);
+				MethodInfo methodInfo2 = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "DoActionPrefix", (Type[])null, (Type[])null);
+				if (methodInfo == null || methodInfo2 == null)
+				{
+					D.Err("[S2EN] 找不到 Action::DoAction(Motion) —— 替换给能量未安装");
+					return;
+				}
+				h.Patch((MethodBase)methodInfo, new HarmonyMethod(methodInfo2), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				MethodInfo methodInfo3 = AccessTools.Method(typeFromHandle, "Run", new Type[0], (Type[])null);
+				MethodInfo methodInfo4 = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "AddGaugePostfix", (Type[])null, (Type[])null);
+				if (methodInfo3 == null || methodInfo4 == null)
+				{
+					D.Err("[S2EN] 找不到 AddGaugeValue::Run() —— 能量翻倍未安装");
+					return;
+				}
+				h.Patch((MethodBase)methodInfo3, (HarmonyMethod)null, new HarmonyMethod(methodInfo4), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				D.Line("[S2EN][PATCHED] Action::DoAction + AddGaugeValue::Run（真·武士替换 +" + 200f + " 能量 / 下次技能能量 ×2）");
+			}
+			catch (Exception ex)
+			{
+				D.Err("[S2EN] Install 异常: " + ex);
+			}
+		}
+
+		private static void DoActionPrefix(Characters.Actions.Action __instance)
+		{
+			try
+			{
+				if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || __instance.type != Characters.Actions.Action.Type.Swap)
+				{
+					return;
+				}
+				Weapon weapon = SamuraiWeaponOf(__instance);
+				if ((UnityEngine.Object)weapon == (UnityEngine.Object)null)
+				{
+					return;
+				}
+				ValueGauge valueGauge = weapon.gauge as ValueGauge;
+				if ((UnityEngine.Object)valueGauge == (UnityEngine.Object)null)
+				{
+					return;
+				}
+				float currentValue = valueGauge.currentValue;
+				valueGauge.Add(200f);
+				// The armed gauge is a single static slot. A second swap before any skill gain
+				// re-arms it, and the doublings never stack.
+				_gauge = valueGauge;
+				_pending = true;
+				if (_log++ < 8)
+				{
+					D.Dbg("[S2EN] 替换（" + ((UnityEngine.Object)((Component)__instance).gameObject).name + "）→ 能量 +" + 200f + "（" + (int)currentValue + " → " + (int)valueGauge.currentValue + " / " + (int)valueGauge.maxValue + "），下一次技能获得的能量 ×2");
+				}
+			}
+			catch (Exception ex)
+			{
+				if (_err++ < 3)
+				{
+					D.Err("[S2EN] Prefix 异常: " + ex.Message);
+				}
+			}
+		}
+
+		private static void AddGaugePostfix(AddGaugeValue __instance)
+		{
+			try
+			{
+				// Runs after Run, so the original already added _amount; adding num again doubles
+				// it. For example, a skill gain of 30 becomes 60.
+				if (!_pending || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+				{
+					return;
+				}
+				if ((UnityEngine.Object)_gauge == (UnityEngine.Object)null)
+				{
+					// The armed gauge was destroyed, so the pending doubling is dropped.
+					_pending = false;
+					return;
+				}
+				ValueGauge valueGauge = _fGaugeWithValue.GetValue(__instance) as ValueGauge;
+				// Gains into another gauge, zero or negative amounts, and sources outside "Skills"
+				// leave _pending set. The doubling then waits for the next matching gain.
+				if ((UnityEngine.Object)valueGauge == (UnityEngine.Object)null || (object)valueGauge != (object)_gauge)
+				{
+					return;
+				}
+				float num = (float)_fAmount.GetValue(__instance);
+				if (num <= 0f)
+				{
+					return;
+				}
+				if (!UnderSkills(((Component)__instance).transform))
+				{
+					return;
+				}
+				// Cleared before adding, so exactly one gain is doubled.
+				_pending = false;
+				valueGauge.Add(num);
+				if (_log++ < 8)
+				{
+					D.Dbg("[S2EN] 技能能量翻倍：+" + num.ToString("0.#") + " → +" + (num * 2f).ToString("0.#") + "（能量 " + (int)valueGauge.currentValue + " / " + (int)valueGauge.maxValue + "）");
+				}
+			}
+			catch (Exception ex)
+			{
+				if (_err++ < 3)
+				{
+					D.Err("[S2EN] Postfix 异常: " + ex.Message);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Prefers a Weapon among the component's parents, else the owner's current weapon. Returns
+		/// null when the name lacks "Samurai", compared case-insensitively.
+		/// </summary>
+		private static Weapon SamuraiWeaponOf(Component c)
+		{
+			Weapon weapon = c.GetComponentInParent<Weapon>();
+			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null)
+			{
+				Character componentInParent = c.GetComponentInParent<Character>();
+				if ((UnityEngine.Object)componentInParent != (UnityEngine.Object)null && componentInParent.playerComponents != null)
+				{
+					weapon = componentInParent.playerComponents.inventory.weapon.current;
+				}
+			}
+			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null || (UnityEngine.Object)((Component)weapon).gameObject == (UnityEngine.Object)null)
+			{
+				return null;
+			}
+			string name = ((UnityEngine.Object)((Component)weapon).gameObject).name;
+			if (string.IsNullOrEmpty(name) || name.IndexOf("Samurai", StringComparison.OrdinalIgnoreCase) < 0)
+			{
+				return null;
+			}
+			return weapon;
+		}
+
+		/// <summary>
+		/// Checks t and at most 11 ancestors for a transform named exactly "Skills"; anything
+		/// deeper counts as false.
+		/// </summary>
+		private static bool UnderSkills(Transform t)
+		{
+			for (int i = 0; i < 12 && (UnityEngine.Object)t != (UnityEngine.Object)null; i++, t = t.parent)
+			{
+				if (string.Equals(((UnityEngine.Object)t).name, "Skills", StringComparison.Ordinal))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+	}
+}
