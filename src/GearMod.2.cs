@@ -14,7 +14,7 @@ using Characters.Operations;
 using Characters.Player;
 using Characters.Gear;
 using Characters.Gear.Items;
-using Characters.Stat;
+using static Characters.Stat;
 
 namespace ZalmeZo
 {

@@ -375,6 +375,11 @@ namespace ZalmeZo {
         }
     }
 
+    // 小鬼精华的配置：火伤半径（cfg「装备 / ImpBurnRadius」，0 = 关）
+    internal static class ImpEssenceMod {
+        internal static BepInEx.Configuration.ConfigEntry<float> Radius;
+    }
+
     // 小鬼精华：使用时给玩家周围半径内（默认 2.5m）的敌人赋予火伤
     [HarmonyPatch(typeof(Quintessence), "Use")]
     static class Patch_ImpEssence_AoEBurn {

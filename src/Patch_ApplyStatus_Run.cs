@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Characters.Abilities;
-using Characters.AI.Behaviours;
-using Characters.AI.Behaviours.Attacks;
 using Characters.Gear.Quintessences;
 using Characters.Gear.Weapons;
 using Characters.Operations;

@@ -13,6 +13,8 @@ using Singletons;
 using UnityEngine;
 using Action = Characters.Actions.Action;
 using Object = UnityEngine.Object;
+using Time = UnityEngine.Time;
+using Gauge = Characters.Gear.Weapons.Gauges.Gauge;
 
 namespace ZalmeZo
 {

@@ -6,7 +6,7 @@ using Characters;
 using Characters.Actions;
 using Characters.Gear.Weapons;
 using Characters.Cooldowns;
-using Characters.Stat;
+using static Characters.Stat;
 using Action = Characters.Actions.Action;
 using Motion = Characters.Actions.Motion;
 using Time = Characters.Cooldowns.Time;

@@ -4,7 +4,7 @@ using Characters;
 using Characters.Abilities;
 using Characters.Abilities.CharacterStat;
 using Characters.Actions;
-using Characters.Stat;
+using static Characters.Stat;
 using HarmonyLib;
 using UnityEngine;
 

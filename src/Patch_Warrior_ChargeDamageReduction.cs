@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Characters;
 using Characters.Actions;
 using Characters.Gear.Weapons;
-using Characters.Stat;
+using static Characters.Stat;
 using HarmonyLib;
 using Level;
 using Services;

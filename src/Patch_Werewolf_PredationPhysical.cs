@@ -5,7 +5,7 @@ using Characters;
 using Characters.Gear.Weapons;
 using Characters.Operations;
 using Characters.Operations.Attack;
-using Characters.Damage;
+using static Characters.Damage;
 using HarmonyLib;
 using UnityEngine;
 using Attribute = Characters.Damage.Attribute;

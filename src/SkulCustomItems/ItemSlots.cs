@@ -5,7 +5,7 @@ using HarmonyLib;
 using Characters;
 using Characters.Gear.Items;
 using Characters.Player;
-using Data.GameData;
+using static Data.GameData;
 using Services;
 using Singletons;
 using UnityEngine;

@@ -7,7 +7,7 @@ using Characters.Gear.Synergy.Inscriptions;
 using Characters.Gear.Weapons;
 using Characters.Player;
 using Data;
-using Data.GameData;
+using static Data.GameData;
 using ZalmeZo;
 using GameResources;
 using HarmonyLib;

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using Characters;
+using UnityEngine;
+
+namespace ZalmeZo
+{
+    /// <summary>
+    /// 怪物血量倍率（cfg「难度 / MonsterHealthScale」，暂停菜单 → 设置 →「怪物血量」）：
+    /// 怪物的生命上限 ×1 / ×2 / ×3，当前血量按比例跟着变；玩家、召唤物、训练假人、陷阱不动。
+    /// 场上已有的怪物也立即改（调高调低都行），每只怪只按自己的原始上限换算一次。
+    /// </summary>
+    internal static class MonsterHealthMod
+    {
+        internal static ConfigEntry<int> Scale;
+
+        /// <summary>
+        /// Each monster's own maximum health when first seen, and the scale it carries now.
+        /// </summary>
+        private sealed class Entry
+        {
+            internal Character Monster;
+            internal double BaseMax;
+            internal int Applied;
+        }
+
+        private static readonly Dictionary<int, Entry> _seen = new Dictionary<int, Entry>();
+        private static float _nextScan;
+        private static int _log;
+
+        /// <summary>当前档位 0..2（= 倍率 - 1）。</summary>
+        internal static int GearIndex { get { return Current() - 1; } }
+
+        /// <summary>设置行回调：写入配置并保存，然后立刻换算场上的怪物。</summary>
+        internal static void SetGearIndex(int index)
+        {
+            try
+            {
+                if (Scale != null) { Scale.Value = Mathf.Clamp(index + 1, 1, 3); Scale.ConfigFile.Save(); }
+                D.Line("[HPX] 怪物血量 → " + (Current() == 1 ? "原版" : "×" + Current()) + "（立即生效）");
+                _nextScan = 0f;
+                FrameUpdate();
+            }
+            catch (Exception e) { if (_log++ < 3) D.Err("[HPX] 切换失败：" + e.Message); }
+        }
+
+        /// <summary>每帧调用；按真实时间每 0.5 秒扫一次场上的怪物。</summary>
+        internal static void FrameUpdate()
+        {
+            try
+            {
+                float now = Time.unscaledTime;
+                if (now < _nextScan) return;
+                _nextScan = now + 0.5f;
+                int scale = Current();
+                // With the scale at 1 and nothing scaled yet, there is nothing to do.
+                if (scale == 1 && _seen.Count == 0) return;
+                Character[] all = UnityEngine.Object.FindObjectsOfType<Character>();
+                for (int i = 0; i < all.Length; i++)
+                {
+                    Character ch = all[i];
+                    if (ch == null || !IsMonster(ch)) continue;
+                    CharacterHealth hp = ch.health;
+                    if (hp == null || hp.dead) continue;
+                    Entry e;
+                    if (!_seen.TryGetValue(ch.GetInstanceID(), out e))
+                    {
+                        e = new Entry { Monster = ch, BaseMax = hp.maximumHealth, Applied = 1 };
+                        _seen[ch.GetInstanceID()] = e;
+                    }
+                    if (e.Applied == scale) continue;
+                    double oldMax = hp.maximumHealth;
+                    double newMax = e.BaseMax * scale;
+                    // The current health keeps its share: 50 of 100 becomes 100 of 200.
+                    double cur = oldMax > 0 ? hp.currentHealth * newMax / oldMax : newMax;
+                    hp.SetMaximumHealth(newMax);
+                    hp.SetCurrentHealth(cur);
+                    e.Applied = scale;
+                }
+                if (_seen.Count > 256) Cleanup();
+            }
+            catch (Exception e) { if (_log++ < 3) D.Err("[HPX] 扫描异常：" + e.Message); }
+        }
+
+        private static int Current()
+        {
+            int v = Scale != null ? Scale.Value : 1;
+            return Mathf.Clamp(v, 1, 3);
+        }
+
+        // Same filter as the Imp essence: no player, player minions, traps or summons; also no
+        // training dummies.
+        private static bool IsMonster(Character ch)
+        {
+            Character.Type t = ch.type;
+            return t != Character.Type.Player && t != Character.Type.PlayerMinion && t != Character.Type.Trap
+                && t != Character.Type.Summoned && t != Character.Type.Dummy;
+        }
+
+        private static void Cleanup()
+        {
+            var dead = new List<int>();
+            foreach (KeyValuePair<int, Entry> kv in _seen)
+                if (kv.Value.Monster == null) dead.Add(kv.Key);
+            for (int i = 0; i < dead.Count; i++) _seen.Remove(dead[i]);
+        }
+    }
+}

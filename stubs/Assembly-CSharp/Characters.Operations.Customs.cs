@@ -1,0 +1,40 @@
+// Stand-in for the game (not the real game), written from the plug-in's callers.
+using Data;
+using Level;
+using UnityEngine;
+
+namespace Characters.Operations.Customs
+{
+    // Drops a manatech part where the operation stands.
+    public partial class DropManatechPart : CharacterOperation
+    {
+        [SerializeField] private DroppedManatechPart _manatechPart;
+
+        public override void Run(Character owner)
+        {
+            if (_manatechPart == null || _manatechPart.poolObject == null) return;
+            _manatechPart.poolObject.Spawn(transform.position, true);
+        }
+    }
+
+    // With a chance of _possibility out of 100, the target drops _count piles of _amount gold.
+    public partial class SpawnThiefGoldAtTarget : TargetedCharacterOperation
+    {
+        [SerializeField] private int _amount;
+
+        [SerializeField] private int _count;
+
+        [SerializeField] private int _possibility;
+
+        // Needs a target.
+        public override void Run(Character owner)
+        {
+        }
+
+        public override void Run(Character owner, Character target)
+        {
+            if (target == null || Random.Range(0, 100) >= _possibility) return;
+            GameData.Currency.gold.balance += _amount * _count;
+        }
+    }
+}
