@@ -11,11 +11,11 @@ namespace Characters.Gear.Upgrades
         public Sprite icon => _icon;
 
         // Attaches the abilities of the upgrade's components to the character.
-        public void Attach(Character character)
+        public void Attach(Character target)
         {
             foreach (AbilityComponent component in GetComponentsInChildren<AbilityComponent>(true))
             {
-                if (component.ability != null) character.ability.Add(component.ability);
+                if (component.ability != null) target.ability.Add(component.ability);
             }
         }
     }

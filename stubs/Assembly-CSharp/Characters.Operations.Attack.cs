@@ -8,13 +8,13 @@ using UnityEngine;
 namespace Characters.Operations.Attack
 {
     // Sweeps its range once and hits each target in it.
+    // Sweeps its collider once per Run: each character the detector finds is hit once, with the
+    // attack damage of the object above it scaled by _hitInfo, and onHit raised before the hit.
+    // The members before Awake and the first lambda in Awake give the local function onTargetHit
+    // the compiler name the plug-in patches: "<Awake>g__onTargetHit|31_1" (a Target is its 6th argument).
     public partial class SweepAttack : CharacterOperation
     {
         public delegate void OnHitDelegate(Target target, ref Damage damage);
-
-        private double _damage = 10;
-
-        private Character _owner;
 
         [SerializeField] private HitInfo _hitInfo = new HitInfo();
 
@@ -22,41 +22,46 @@ namespace Characters.Operations.Attack
 
         private IAttackDamage _attackDamage;
 
-        private readonly List<Character> _hits = new List<Character>();
-
         public event OnHitDelegate onHit;
 
         public Character owner { get; private set; }
 
         public HitInfo hitInfo => _hitInfo;
 
+        // Placeholders for the game's members that the plug-in never reaches: they only move Awake
+        // to member ordinal 31.
+        private byte _ordinal0, _ordinal1, _ordinal2, _ordinal3, _ordinal4, _ordinal5, _ordinal6, _ordinal7, _ordinal8, _ordinal9, _ordinal10, _ordinal11, _ordinal12, _ordinal13, _ordinal14, _ordinal15, _ordinal16, _ordinal17;
+
         private void Awake()
         {
-            Action<Target> hit = t => { };
+            _attackDamage = GetComponentInParent<IAttackDamage>();
+            _collisionDetector.onTerrainHit = (collider, origin, direction, distance, raycastHit) => { };
+            _collisionDetector.onHit = onTargetHit;
+
             void onTargetHit(Collider2D collider, Vector2 origin, Vector2 direction, float distance, RaycastHit2D raycastHit, Target target)
             {
-                if (_owner == null || target == null || target.character == null || target.character == _owner) return;
-                Damage damage = new Damage(_owner, _damage, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic, name);
-                _owner.TryAttackCharacter(target, ref damage);
+                Character victim = target != null ? target.character : null;
+                if (owner == null || victim == null) return;
+                float amount = _attackDamage != null ? _attackDamage.amount : 0f;
+                Damage damage = owner.stat.GetDamage(amount, target.transform.position, _hitInfo);
+                onHit?.Invoke(target, ref damage);
+                owner.TryAttackCharacter(target, ref damage);
             }
         }
 
-        // Hits every character the detector finds once, with the owner's damage.
         public override void Run(Character owner)
         {
             this.owner = owner;
-            _collisionDetector.Detect(owner, _hits);
-            float amount = _attackDamage != null ? _attackDamage.amount : 0f;
-            foreach (Character target in _hits)
-            {
-                Damage damage = owner.stat.GetDamage(amount, target.transform.position, _hitInfo);
-                owner.Attack(target, ref damage);
-            }
+            _collisionDetector.Detect(owner);
         }
 
         [Serializable]
         public partial class CollisionDetector
         {
+            public delegate void OnTerrainHitDelegate(Collider2D collider, Vector2 origin, Vector2 direction, float distance, RaycastHit2D raycastHit);
+
+            public delegate void OnHitDelegate(Collider2D collider, Vector2 origin, Vector2 direction, float distance, RaycastHit2D raycastHit, Target target);
+
             [SerializeField] private TargetLayer _layer = new TargetLayer();
 
             [SerializeField] private bool _selfTarget;
@@ -67,14 +72,28 @@ namespace Characters.Operations.Attack
 
             [SerializeField] private int _maxHits;
 
-            // Fills results with the characters on the filter's layers inside the collider, up to _maxHits.
-            internal void Detect(Character owner, List<Character> results)
+            private readonly List<Character> _hits = new List<Character>();
+
+            public OnTerrainHitDelegate onTerrainHit;
+
+            public OnHitDelegate onHit;
+
+            // Reports each character on the filter's layers inside the collider, up to _maxHits, to onHit.
+            internal void Detect(Character owner)
             {
-                results.Clear();
+                _hits.Clear();
                 if (_collider == null) return;
-                TargetFinder.FindCharacterInRange(_collider, _filter.layerMask, results);
-                if (!_selfTarget) results.Remove(owner);
-                if (_maxHits > 0 && results.Count > _maxHits) results.RemoveRange(_maxHits, results.Count - _maxHits);
+                TargetFinder.FindCharacterInRange(_collider, _filter.layerMask, _hits);
+                if (!_selfTarget) _hits.Remove(owner);
+                if (_maxHits > 0 && _hits.Count > _maxHits) _hits.RemoveRange(_maxHits, _hits.Count - _maxHits);
+                Vector2 origin = _collider.transform.position;
+                foreach (Character c in _hits)
+                {
+                    Target target = c.GetComponentInChildren<Target>();
+                    if (target == null) continue;
+                    Vector2 direction = (Vector2)c.transform.position - origin;
+                    onHit?.Invoke(_collider, origin, direction, direction.magnitude, default(RaycastHit2D), target);
+                }
             }
         }
     }

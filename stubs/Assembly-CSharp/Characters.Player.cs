@@ -30,6 +30,18 @@ namespace Characters.Player
 
         public Weapon polymorphOrCurrent => polymorphWeapon != null ? polymorphWeapon : current;
 
+        // The weapons below the inventory fill the slots; the first is held.
+        private void Awake()
+        {
+            Weapon[] found = GetComponentsInChildren<Weapon>(true);
+            for (int i = 0; i < found.Length && i < _weapons.Length; i++)
+            {
+                if (_weapons[i] == null) _weapons[i] = found[i];
+                _weapons[i].owner = GetComponentInParent<Character>();
+            }
+            if (current == null) current = _weapons[0];
+        }
+
         public void ChangeWeapon(int index)
         {
             if (index < 0 || index >= _weapons.Length || _weapons[index] == null) return;

@@ -1,0 +1,14 @@
+// SKELETON (to be written): members only, so the plug-in builds.
+using Characters;
+using Characters.Gear.Items;
+using HarmonyLib;
+
+namespace ZalmeZo
+{
+    internal static class ArchitectBreastplateMod
+    {
+        internal static void Init(Item item) { }
+        internal static void FrameUpdate(float dt) { }
+        internal static void ForceDetach() { }
+    }
+}

@@ -1,0 +1,12 @@
+// SKELETON (to be written): members only, so the plug-in builds.
+using Characters;
+using Characters.Gear.Items;
+using HarmonyLib;
+
+namespace ZalmeZo
+{
+    internal static class Patch_Mummy_UniformGunWeight
+    {
+        internal static void Install(Harmony h) { }
+    }
+}
