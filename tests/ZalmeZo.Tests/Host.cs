@@ -12,7 +12,8 @@ namespace ZalmeZo.Tests
     /// <summary>
     /// Starts the plug-in once for the whole run, through the loader's start as the example does:
     /// a fresh game folder, the config under BepInEx/config, the plug-in on a new GameObject.
-    /// Every log line is kept.
+    /// The folder also holds the custom items' settings file of an older version (LegacyConfig),
+    /// which the start migrates. Every log line is kept.
     /// </summary>
     public sealed class Host
     {
@@ -24,8 +25,14 @@ namespace ZalmeZo.Tests
 
         public static readonly string StartLog;
 
+        /// <summary>The old version's own settings file, beside the plug-in's config.</summary>
+        public const string LegacyConfig = "[全局]\nDiag = notabool\n\n[道具栏]\nPagePrevKey = Q,PageUp\nPageByWheel = true\n";
+
         static Host()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(ConfigPath), "com.skul.customitems.cfg"), LegacyConfig);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(GameRoot, true); } catch (IOException) { } };
             BepInEx.Logging.Logger.LineWritten += line => { lock (_log) _log.Add(line); };
             Chainloader.Start(GameRoot, typeof(Plugin).Assembly.Location);
             StartLog = string.Join("\n", Lines);
