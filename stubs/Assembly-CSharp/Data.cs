@@ -8,11 +8,13 @@ namespace Data
     {
         public partial class Currency
         {
-            public enum Type { Gold }
+            public enum Type { Gold, Bone }
+
+            public static readonly EnumArray<Type, Currency> currencies = new EnumArray<Type, Currency>();
 
             public static readonly Currency gold = currencies[Type.Gold] = new Currency();
 
-            public static readonly EnumArray<Type, Currency> currencies = new EnumArray<Type, Currency>();
+            public static readonly Currency bone = currencies[Type.Bone] = new Currency();
 
             public readonly Sum<double> multiplier = new Sum<double>();
 
@@ -24,6 +26,15 @@ namespace Data
             public bool Has(int amount)
             {
                 return balance >= amount;
+            }
+
+            // Spends the amount when the balance has it; what is spent adds to outcome.
+            public bool Consume(int amount)
+            {
+                if (balance < amount) return false;
+                balance -= amount;
+                outcome += amount;
+                return true;
             }
         }
 
