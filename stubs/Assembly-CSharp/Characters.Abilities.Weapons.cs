@@ -54,4 +54,39 @@ namespace Characters.Abilities.Weapons
     public partial class PrisonerChestPassiveComponent : AbilityComponent<PrisonerChestPassive>
     {
     }
+
+    // The Skeleton Sword's tetanus on an enemy: every _interval seconds its owner takes _damage.
+    public partial class Tetanus : Ability
+    {
+        [SerializeField] private float _interval = 1f;
+
+        [SerializeField] private int _damage;
+
+        public override IAbilityInstance CreateInstance(Character owner)
+        {
+            return new Instance(owner, this);
+        }
+
+        public partial class Instance : AbilityInstance<Tetanus>
+        {
+            private float _remainInterval;
+
+            public Instance(Character owner, Tetanus ability) : base(owner, ability) { }
+
+            protected override void OnAttach()
+            {
+                _remainInterval = ability._interval;
+            }
+
+            public override void UpdateTime(float deltaTime)
+            {
+                base.UpdateTime(deltaTime);
+                _remainInterval -= deltaTime;
+                if (_remainInterval > 0f) return;
+                _remainInterval += ability._interval;
+                Damage tick = new Damage(null, ability._damage, Damage.Attribute.Fixed, Damage.AttackType.Additional, Damage.MotionType.Status, "Tetanus");
+                owner.health.TakeDamage(ref tick);
+            }
+        }
+    }
 }

@@ -30,7 +30,7 @@ namespace Characters.Player
 
         public Weapon polymorphOrCurrent => polymorphWeapon != null ? polymorphWeapon : current;
 
-        // The weapons below the inventory fill the slots; the first is held.
+        // The weapons below the inventory fill the slots and are equipped; the first is held.
         private void Awake()
         {
             Weapon[] found = GetComponentsInChildren<Weapon>(true);
@@ -38,14 +38,23 @@ namespace Characters.Player
             {
                 if (_weapons[i] == null) _weapons[i] = found[i];
                 _weapons[i].owner = GetComponentInParent<Character>();
+                _weapons[i].state = Characters.Gear.Gear.State.Equipped;
             }
             if (current == null) current = _weapons[0];
         }
 
+        // Holds the weapon of the slot; the owner's abilities that end on a swap are removed.
         public void ChangeWeapon(int index)
         {
             if (index < 0 || index >= _weapons.Length || _weapons[index] == null) return;
             current = _weapons[index];
+            Character owner = GetComponentInParent<Character>();
+            CharacterAbilityManager abilities = owner != null ? owner.ability : null;
+            if (abilities == null) return;
+            for (int i = abilities.Count - 1; i >= 0; i--)
+            {
+                if (abilities[i].ability.removeOnSwapWeapon) abilities.Remove(abilities[i].ability);
+            }
         }
     }
 

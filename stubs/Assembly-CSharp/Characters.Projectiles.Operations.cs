@@ -10,12 +10,15 @@ namespace Characters.Projectiles.Operations
     {
     }
 
-    // Hits at once every character in _range (all when it has no range) and runs _operationInfo on each.
+    // Hits at once every character in _range (all when it has no range), with the motion and
+    // attribute types of _hitInfo, and runs _operationInfo on each.
     public partial class InstantAttack : MonoBehaviour
     {
         private Collider2D _range;
 
         private double _damage = 10;
+
+        [SerializeField] private HitInfo _hitInfo = new HitInfo();
 
         private TargetedOperationInfo.Subcomponents _operationInfo = new TargetedOperationInfo.Subcomponents();
 
@@ -27,7 +30,7 @@ namespace Characters.Projectiles.Operations
             {
                 Character victim = t.character;
                 if (victim == null || victim == owner || !InRange(t.transform.position)) continue;
-                Damage damage = new Damage(owner, _damage, Damage.Attribute.Physical, Damage.AttackType.Projectile, Damage.MotionType.Basic, name);
+                Damage damage = new Damage(owner, _damage, _hitInfo.attribute, Damage.AttackType.Projectile, _hitInfo.motionType, name);
                 owner.TryAttackCharacter(t, ref damage);
                 _operationInfo.Run(owner, victim);
             }
