@@ -19,9 +19,9 @@ using ProjectileInstantAttack = Characters.Projectiles.Operations.InstantAttack;
 namespace ZalmeZo.Tests
 {
     [Collection("plugin")]
-    public class SkullsTests
+    public class MissingSkullsBTests
     {
-        public SkullsTests() { Game.Clear(); }
+        public MissingSkullsBTests() { Game.Clear(); }
 
         private static void Set(object o, string field, object value) => AccessTools.Field(o.GetType(), field).SetValue(o, value);
 
