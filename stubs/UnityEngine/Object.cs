@@ -64,7 +64,7 @@ namespace UnityEngine
         {
             if (other == null) return IsNull(this);
             Object o = other as Object;
-            return o != null && this == o;
+            return (object)o != null && this == o;
         }
 
         public override int GetHashCode() { return m_instanceID; }
