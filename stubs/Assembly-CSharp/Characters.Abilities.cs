@@ -399,8 +399,12 @@ namespace Characters.Abilities
         }
     }
 
+    // Gives the owner a shield of _amount while attached; a refresh gives the full amount again.
+    // The shield is gone once hits have used it up.
     public partial class Shield : Ability
     {
+        [SerializeField] private float _amount;
+
         public override IAbilityInstance CreateInstance(Character owner)
         {
             return new Instance(owner, this);
@@ -409,6 +413,24 @@ namespace Characters.Abilities
         public partial class Instance : AbilityInstance<Shield>
         {
             public Instance(Character owner, Shield ability) : base(owner, ability) { }
+
+            public override bool expired => base.expired || owner.health.GetShield(this) <= 0;
+
+            protected override void OnAttach()
+            {
+                owner.health.SetShield(this, ability._amount);
+            }
+
+            protected override void OnDetach()
+            {
+                owner.health.SetShield(this, 0);
+            }
+
+            public override void Refresh()
+            {
+                base.Refresh();
+                owner.health.SetShield(this, ability._amount);
+            }
         }
     }
 

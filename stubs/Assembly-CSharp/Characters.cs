@@ -443,6 +443,33 @@ namespace Characters
 
         public bool dead { get; protected set; }
 
+        // The shield amounts on the owner, one per source; a hit uses them up before the health.
+        private readonly Dictionary<object, double> _shields = new Dictionary<object, double>();
+
+        public double shield
+        {
+            get
+            {
+                double sum = 0;
+                foreach (double v in _shields.Values) sum += v;
+                return sum;
+            }
+        }
+
+        public double GetShield(object key)
+        {
+            double v;
+            return key != null && _shields.TryGetValue(key, out v) ? v : 0;
+        }
+
+        // An amount of 0 or less takes the source's shield away.
+        public void SetShield(object key, double amount)
+        {
+            if (key == null) return;
+            if (amount > 0) _shields[key] = amount;
+            else _shields.Remove(key);
+        }
+
         protected virtual void Awake()
         {
             if (owner == null) owner = GetComponent<Character>();
@@ -466,12 +493,19 @@ namespace Characters
             return TakeDamage(ref damage, ref dealt);
         }
 
-        // Lowers the current health by the damage's amount and raises onTookDamage; at 0 the owner dies.
+        // Lowers the shields, then the current health, by the damage's amount and raises onTookDamage; at 0 the owner dies.
         public bool TakeDamage(ref Damage damage, ref double dealtDamage)
         {
             if (dead || damage.@null) return false;
             Damage original = damage;
-            dealtDamage = Math.Min(currentHealth, damage.amount);
+            double left = damage.amount;
+            foreach (object key in new List<object>(_shields.Keys))
+            {
+                double taken = Math.Min(_shields[key], left);
+                SetShield(key, _shields[key] - taken);
+                left -= taken;
+            }
+            dealtDamage = Math.Min(currentHealth, left);
             currentHealth -= dealtDamage;
             onTookDamage?.Invoke(in original, in damage, dealtDamage);
             if (currentHealth <= 0)
