@@ -98,7 +98,7 @@ namespace Characters.Operations.Attack
         }
     }
 
-    // Hits the targets in its range once.
+    // Hits the targets in its range once; the hit counts as its _hitInfo says.
     public partial class InstantAttack : CharacterOperation
     {
         private Collider2D _range;
@@ -117,7 +117,7 @@ namespace Characters.Operations.Attack
                 Character victim = t.character;
                 if (victim == null || victim == owner) continue;
                 if (_range != null && !_range.bounds.Contains(t.transform.position)) continue;
-                Damage damage = new Damage(owner, _damage, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic, name);
+                Damage damage = new Damage(owner, _damage, _hitInfo.attribute, _hitInfo.attackType, _hitInfo.motionType, name);
                 owner.TryAttackCharacter(t, ref damage);
             }
         }

@@ -37,4 +37,26 @@ namespace Characters.Operations.Customs
             GameData.Currency.gold.balance += _amount * _count;
         }
     }
+
+    // The golden mane rapier's golden slash: hits the target once for _damage times the hit's multiplier.
+    public partial class GoldenManeSlash : TargetedCharacterOperation
+    {
+        [SerializeField] private float _damage = 10f;
+
+        [SerializeField] private HitInfo _hitInfo = new HitInfo();
+
+        public HitInfo hitInfo => _hitInfo;
+
+        // Needs a target.
+        public override void Run(Character owner)
+        {
+        }
+
+        public override void Run(Character owner, Character target)
+        {
+            if (owner == null || target == null) return;
+            Damage damage = new Damage(owner, _damage * _hitInfo.damageMultiplier, _hitInfo.attribute, _hitInfo.attackType, _hitInfo.motionType, name);
+            owner.Attack(target, ref damage);
+        }
+    }
 }
