@@ -82,10 +82,11 @@ namespace ZalmeZo
                     GameObject w = new GameObject("RavenBigVortexWrap");
                     w.transform.position = tr.position;
                     w.transform.rotation = tr.rotation;
-                    // Only x and y grow. With sizeMul 2 and a base scale of 1, lossyScale becomes
-                    // 2 while the local scale stays 1.
-                    w.transform.localScale = new Vector3(sizeMul, sizeMul, 1f);
+                    // Parented before the wrapper is scaled, so the vortex grows with it. Only x
+                    // and y grow. With sizeMul 2 and a base scale of 1, lossyScale becomes 2
+                    // while the local scale stays 1.
                     tr.SetParent(w.transform, true);
+                    w.transform.localScale = new Vector3(sizeMul, sizeMul, 1f);
                     _wrap[id] = w;
                     D.Line("[RAVEN][DIAG] 已挂包装 ×" + sizeMul.ToString("0.##") + " lossy=" + tr.lossyScale.x.ToString("0.#"));
                 }

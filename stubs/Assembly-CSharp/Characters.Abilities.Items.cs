@@ -233,6 +233,22 @@ namespace Characters.Abilities.Items
     {
     }
 
+    // The bone's ability; _baseDamage is the base damage of its hit (the hit is not simulated).
+    public partial class BoneOfSpeed : Ability
+    {
+        [SerializeField] private double _baseDamage;
+
+        public override IAbilityInstance CreateInstance(Character owner)
+        {
+            return new Instance(owner, this);
+        }
+
+        public partial class Instance : AbilityInstance<BoneOfSpeed>
+        {
+            public Instance(Character owner, BoneOfSpeed ability) : base(owner, ability) { }
+        }
+    }
+
     public partial class ManeOfBeastKing
     {
         // The mark left on a bearer: it goes away when the bearer is hit.

@@ -24,9 +24,9 @@ namespace Characters.Gear.Items
 
         public RuntimeAnimatorController setItemAnimator;
 
-        public Inscription.Key keyword1 { get; set; }
+        public Inscription.Key keyword1;
 
-        public Inscription.Key keyword2 { get; set; }
+        public Inscription.Key keyword2;
 
         public override Type type => Type.Item;
 

@@ -16,15 +16,17 @@ namespace Characters.Gear.Synergy.Inscriptions
     // count = items carrying the key as keyword1/keyword2 + bonusCount (recomputed by Inventory.UpdateSynergy).
     public partial class Inscription
     {
+        // The plug-in's gear rules write keys as numbers (Duel 7, Execution 10, Treasure 32, and
+        // others in 1..36 it never names); the other named keys stay clear of those numbers.
         public enum Key
         {
             None,
-            Poisoning,
+            Poisoning = 40,
             AbsoluteZero,
             MagicTool,
             WeaponCore,
-            Treasure,
-            Passive,
+            Treasure = 32,
+            Passive = 44,
             Critical,
             Extract,
             Basis_Empower,
@@ -33,8 +35,8 @@ namespace Characters.Gear.Synergy.Inscriptions
             NPC_HyperionChair,
             Mythology_Rathalos_2,
             Arson,
-            Duel,
-            Execution,
+            Duel = 7,
+            Execution = 10,
         }
 
         public static readonly ReadOnlyCollection<Key> keys = Array.AsReadOnly((Key[])Enum.GetValues(typeof(Key)));

@@ -60,11 +60,11 @@ namespace UnityEngine
 
         public static implicit operator bool(Object exists) { return !IsNull(exists); }
 
+        // A destroyed object still equals itself (as a dictionary key it keeps its instance id).
         public override bool Equals(object other)
         {
             if (other == null) return IsNull(this);
-            Object o = other as Object;
-            return o != null && this == o;
+            return ReferenceEquals(this, other);
         }
 
         public override int GetHashCode() { return m_instanceID; }
