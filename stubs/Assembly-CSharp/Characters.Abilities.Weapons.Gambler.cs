@@ -11,6 +11,9 @@ namespace Characters.Abilities.Weapons.Gambler
     {
         private ValueGauge _stackGauge;
 
+        // The bonus of one chip; _stat is it times the chips held.
+        [SerializeField] private Stat.Values _statPerStack = new Stat.Values();
+
         public override IAbilityInstance CreateInstance(Character owner)
         {
             return new Instance(owner, this);
@@ -22,9 +25,12 @@ namespace Characters.Abilities.Weapons.Gambler
 
             private float _remainReduceInterval;
 
-            private readonly Stat.Values _stat = new Stat.Values();
+            private readonly Stat.Values _stat;
 
-            public Instance(Character owner, GamblerPassive ability) : base(owner, ability) { }
+            public Instance(Character owner, GamblerPassive ability) : base(owner, ability)
+            {
+                _stat = ability._statPerStack.Clone();
+            }
 
             protected override void OnAttach()
             {
@@ -51,6 +57,9 @@ namespace Characters.Abilities.Weapons.Gambler
 
             private void UpdateStat()
             {
+                float chips = ability._stackGauge != null ? ability._stackGauge.currentValue : 0f;
+                for (int i = 0; i < _stat.values.Length; i++)
+                    _stat.values[i].value = ability._statPerStack.values[i].value * chips;
                 owner.stat.SetNeedUpdate();
             }
         }

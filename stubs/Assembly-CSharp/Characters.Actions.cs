@@ -166,11 +166,13 @@ namespace Characters.Actions
         // How far the motion has played, 0 at its start and 1 at its length.
         public float normalizedTime => length > 0f ? _time / length : 0f;
 
+        // A motion that blocks movement holds its owner's movement.blocked (keyed by the owner) while it runs.
         public void StartBehaviour(float speedMultiplier = 1f)
         {
             running = true;
             _time = 0f;
             _speed = speedMultiplier;
+            if (_blockMovement && owner != null && owner.movement != null) owner.movement.blocked.Attach(owner);
             onStart?.Invoke();
         }
 
@@ -178,6 +180,7 @@ namespace Characters.Actions
         {
             if (!running) return;
             running = false;
+            Unblock();
             onEnd?.Invoke();
             if (owner != null) owner.EndMotion(this);
         }
@@ -186,7 +189,13 @@ namespace Characters.Actions
         {
             if (!running) return;
             running = false;
+            Unblock();
             onCancel?.Invoke();
+        }
+
+        private void Unblock()
+        {
+            if (_blockMovement && owner != null && owner.movement != null) owner.movement.blocked.Detach(owner);
         }
 
         // A running motion with a length plays at _runSpeed times its speed and ends at its length.

@@ -467,9 +467,10 @@ namespace Characters
         }
 
         // Lowers the current health by the damage's amount and raises onTookDamage; at 0 the owner dies.
+        // An invulnerable owner takes nothing.
         public bool TakeDamage(ref Damage damage, ref double dealtDamage)
         {
-            if (dead || damage.@null) return false;
+            if (dead || damage.@null || (owner != null && owner.invulnerable.value)) return false;
             Damage original = damage;
             dealtDamage = Math.Min(currentHealth, damage.amount);
             currentHealth -= dealtDamage;

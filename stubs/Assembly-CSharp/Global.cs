@@ -129,6 +129,9 @@ public partial class AttachList
 {
     private readonly HashSet<object> _keys = new HashSet<object>();
 
+    // True while any key is attached.
+    public bool value => _keys.Count > 0;
+
     public void Attach(object key)
     {
         _keys.Add(key);
