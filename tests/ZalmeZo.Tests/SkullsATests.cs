@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using Characters;
 using Characters.Abilities;
-using Characters.Abilities.CharacterStat;
 using Characters.Abilities.Customs;
 using Characters.Abilities.Weapons;
 using Characters.Abilities.Weapons.DavyJones;
@@ -30,7 +29,6 @@ using UnityEngine;
 using Xunit;
 using Action = Characters.Actions.Action;
 using ProjectileAttack = Characters.Projectiles.Operations.InstantAttack;
-using Time = UnityEngine.Time;
 
 namespace ZalmeZo.Tests
 {
@@ -564,6 +562,129 @@ namespace ZalmeZo.Tests
             Assert.True(climax.TryStart());
             Game.Run(0.1f);
             Assert.False(climax.TryStart());
+        }
+            // ---- the branches the jobs rest on ----
+
+        [Fact]
+        public void Tiers_HunterCritByWeaponNameAndGlacialFreezeByRarity()
+        {
+            Character p = Game.NewPlayer("Hunter_3", "Hunter");
+            LevelPlayer(p);
+            Game.Run(Frame);
+            Assert.Equal(1.5, p.stat.GetFinal(Stat.Kind.CriticalChance), 6);
+            // Sniper: each point of crit over 100% gives two of crit damage, up to +50%.
+            p.stat.AttachValues(new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.CriticalChance, 0.6)));
+            Game.Run(1.1f);
+            Assert.Equal(1.2, p.stat.GetFinal(Stat.Kind.CriticalDamage), 6);
+            p.stat.AttachValues(new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.CriticalChance, 0.4)));
+            Game.Run(1.1f);
+            Assert.Equal(1.5, p.stat.GetFinal(Stat.Kind.CriticalDamage), 6);
+            // Plain Hunter: neither.
+            p.playerComponents.inventory.weapon.ChangeWeapon(1);
+            Game.Run(Frame);
+            Assert.Equal(2.0, p.stat.GetFinal(Stat.Kind.CriticalChance), 6);
+            Assert.Equal(1.0, p.stat.GetFinal(Stat.Kind.CriticalDamage), 6);
+
+            foreach (var (rarity, chance) in new[] { (Rarity.Unique, 6), (Rarity.Rare, 3) })
+            {
+                Game.Clear();
+                Character g = Game.NewPlayer("GlacialSkull");
+                W(g).rarity = rarity;
+                var freeze = new ApplyStatusOnGaveDamage();
+                Set(freeze, "_chance", 3);
+                Set(freeze, "_status", new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Freeze));
+                g.ability.Add(freeze);
+                Hit(g, Game.NewMonster());
+                Assert.Equal(chance, Get<int>(freeze, "_chance"));
+            }
+        }
+
+        [Fact]
+        public void Windows_SlashTicketLasts03sOverdriveLapsesAfter20sClimaxEndsOnLanding()
+        {
+            Character p = Game.NewPlayer("GlacialSkull_3");
+            Weapon w = W(p);
+            Action skill = NewAction<Action>(w, "IceSpear", Action.Type.Skill, 1f);
+            Action slash = NewAction<Action>(w, "GlacierSlash", Action.Type.Skill, 2f);
+            Character[] m = { Game.NewMonster(), Game.NewMonster(), Game.NewMonster() };
+            skill.TryStart();
+            Game.Run(Frame);
+            slash.TryStart();
+            Hit(p, m[0]);
+            Game.Run(0.2f);
+            Hit(p, m[1]);
+            Game.Run(0.2f);
+            Hit(p, m[2]);
+            Assert.Equal(new[] { true, true, false }, m.Select(x => x.status.freezed));
+
+            Game.Clear();
+            Character hw = Game.NewPlayer("HighWarlock");
+            LevelPlayer(hw);
+            Action orb = NewAction<Action>(W(hw), "AbyssSpike", Action.Type.Normal, 1f);
+            orb.cooldown = TimeCooldown(10f);
+            Game.Run(1.1f);
+            orb.TryStart();
+            orb.motions[0].EndBehaviour();
+            Game.Run(20.1f);
+            orb.TryStart(); // a first cast again: its cooldown is cleared once more
+            Assert.True(orb.cooldown.canUse);
+
+            Game.Clear();
+            Character c = Game.NewPlayer("Clown");
+            c.movement = c.gameObject.AddComponent<Movement>();
+            SimpleAction climax = NewAction<SimpleAction>(W(c), "Highlight", Action.Type.Secondary, 1f);
+            climax.cooldown = TimeCooldown(20f);
+            Assert.True(climax.TryStart());
+            c.movement.isGrounded = true;
+            c.movement.isGrounded = false;
+            Game.Run(0.1f);
+            Assert.False(climax.TryStart());
+        }
+
+        [Fact]
+        public void Amounts_SpendingRemaindersAndCharges()
+        {
+            // Champion: spending is not doubled.
+            Character f = Game.NewPlayer("Fighter");
+            ValueGauge fg = GaugeOn(W(f), 100f, 50f);
+            W(f).gauge = fg;
+            Game.Run(1.1f);
+            fg.Add(-30f);
+            Assert.Equal(20f, fg.currentValue);
+
+            // Stone Monkey: less than one group's cost summons nothing and keeps the energy.
+            Game.Clear();
+            Character s = Game.NewPlayer("StoneMonkey_3");
+            ValueGauge sg = GaugeOn(W(s), 100f, 15f);
+            W(s).gauge = sg;
+            Action bunshin = NewAction<Action>(W(s), "Passive_Bunshin", Action.Type.Skill, 1f, "Motion",
+                (a, mo) => Add<SummonMinion>(mo, "Summon", "_minion", new GameObject("Bunshin")));
+            s.actions.Add(bunshin);
+            PressUpAttack(s);
+            Game.Run(Frame);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameObject>(), o => o.name == "Bunshin(Clone)");
+            Assert.Equal(15f, sg.currentValue);
+
+            // Grim Reaper: a skill with more charges is left alone; later souls refill nothing.
+            Action one = NewAction<Action>(s, "One", Action.Type.Skill, 1f);
+            Action three = NewAction<Action>(s, "Three", Action.Type.Skill, 1f);
+            one.cooldown = TimeCooldown(10f);
+            three.cooldown = TimeCooldown(10f);
+            Set(three.cooldown, "_maxStack", 3);
+            var grim = new GrimReaperPassive();
+            Set(grim, "_skills", new[] { one.gameObject.AddComponent<SkillInfo>(), three.gameObject.AddComponent<SkillInfo>() });
+            for (int i = 0; i < 100; i++) grim.AddStack();
+            one.TryStart();
+            grim.AddStack();
+            Assert.Equal(1, one.cooldown.time.stacks);
+            Assert.Equal(3, three.cooldown.time.maxStack);
+
+            // Davy Jones: only special shells (type 2 and up) pushed one at a time are doubled.
+            var davy = new DavyJonesPassive();
+            davy.Push((CannonBallType)1, 1);
+            davy.Push((CannonBallType)3, 1);
+            davy.Push((CannonBallType)3, 3);
+            Assert.Equal(6, Get<System.Collections.Generic.List<CannonBallType>>(davy, "_cannonBalls").Count);
         }
     }
 }
