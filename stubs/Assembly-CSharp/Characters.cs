@@ -494,9 +494,10 @@ namespace Characters
         }
 
         // Lowers the shields, then the current health, by the damage's amount and raises onTookDamage; at 0 the owner dies.
+        // An invulnerable owner takes nothing.
         public bool TakeDamage(ref Damage damage, ref double dealtDamage)
         {
-            if (dead || damage.@null) return false;
+            if (dead || damage.@null || (owner != null && owner.invulnerable.value)) return false;
             Damage original = damage;
             double left = damage.amount;
             foreach (object key in new List<object>(_shields.Keys))
