@@ -95,11 +95,12 @@ namespace ZalmeZo
             {
                 var p = Patch_ManeOfBeastKing._player;
                 if (p == null) return false;
-                // The callback can fire before the next Tick. The cached weapon name is reset here
-                // so Resolve recomputes for the current player.
-                if (_sub != p) // 玩家实例已变，退掉旧订阅
+                // The callback can fire before the next Tick. The handler moves to the current
+                // player here, and the cached weapon name is reset so Resolve recomputes for it.
+                if (_sub != p) // 玩家实例已变，退掉旧订阅并订阅新玩家
                 {
                     if (_sub != null) { try { _sub.onGiveDamage.Remove(OnGiveDamage); } catch { } }
+                    p.onGiveDamage.Add(0, OnGiveDamage);
                     _sub = p;
                     _name = null;
                 }

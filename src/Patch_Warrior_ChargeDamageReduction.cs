@@ -119,8 +119,8 @@ namespace ZalmeZo {
 
 		private static void Reset()
 		{
-			// Detach errors are swallowed and _attached is cleared regardless. Clearing _base
-			// makes the next charge read base speeds again.
+			// Detach errors are swallowed and _attached is cleared regardless. Each recorded base
+			// speed is put back before _base is cleared, so the next charge reads the base again.
 			if (_attached && (UnityEngine.Object)_owner != (UnityEngine.Object)null)
 			{
 				try
@@ -137,6 +137,7 @@ namespace ZalmeZo {
 				_attached = false;
 			}
 			_owner = null;
+			foreach (KeyValuePair<Motion, float> kv in _base) if ((UnityEngine.Object)kv.Key != (UnityEngine.Object)null) SetRunSpeed(kv.Key, kv.Value);
 			_base.Clear();
 		}
 

@@ -81,7 +81,7 @@ namespace Characters.Cooldowns
         {
             get
             {
-                if (_type == Type.Time) return time.canUse;
+                if (_type == Type.Time || _type == Type.Simple) return time.canUse;
                 if (_type == Type.Gauge) return _gauge == null || _gauge.canUse;
                 return true;
             }
@@ -91,7 +91,7 @@ namespace Characters.Cooldowns
 
         public void Consume()
         {
-            if (_type == Type.Time) time.Consume();
+            if (_type == Type.Time || _type == Type.Simple) time.Consume();
             else if (_type == Type.Gauge && _gauge != null) _gauge.Consume();
         }
     }

@@ -10,9 +10,9 @@ namespace Data
         {
             public enum Type { Gold }
 
-            public static readonly Currency gold = currencies[Type.Gold] = new Currency();
-
             public static readonly EnumArray<Type, Currency> currencies = new EnumArray<Type, Currency>();
+
+            public static readonly Currency gold = currencies[Type.Gold] = new Currency();
 
             public readonly Sum<double> multiplier = new Sum<double>();
 
