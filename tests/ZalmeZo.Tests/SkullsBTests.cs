@@ -35,10 +35,9 @@ namespace ZalmeZo.Tests
 {
     /// <summary>The skulls from Minotaurus to Berserker (J58-J74), through the plug-in's own start.</summary>
     [Collection("plugin")]
-    public class SkullsBTests : System.IDisposable
+    public class SkullsBTests
     {
         public SkullsBTests() { Game.Clear(); }
-        public void Dispose() { System.IO.File.WriteAllLines("/tmp/skb_log.txt", Host.Lines); }
 
         // ---------------- builders ----------------
 
@@ -575,6 +574,21 @@ namespace ZalmeZo.Tests
             Damage d = Hit(player, 10, Damage.MotionType.Skill, "ilseom");
             player.TryAttackCharacter(Game.TargetOf(monster), ref d);
             Assert.Equal(12f, ilseom.cooldown.time.remainTime, 3);
+        }
+
+        [Fact]
+        public void SoulLootingStacksAreKeptForTheRunWhenThePassiveStartsAgain()
+        {
+            int seed = GameData.Save.instance.randomSeed;
+            GameData.Save.instance.randomSeed = 58174;
+            var looting = new ArchlichSoulLootingPassive();
+            Game.NewPlayer("ArchLich").ability.Add(looting);
+            Set(looting, "_stacks", 12);
+            Game.Run(1.1f);
+            var again = new ArchlichSoulLootingPassive();
+            Game.NewPlayer("ArchLich").ability.Add(again);
+            GameData.Save.instance.randomSeed = seed;
+            Assert.Equal(12, again.iconStacks);
         }
 
         [Fact]
