@@ -14,8 +14,6 @@ namespace Characters.Gear.Items
 
         [SerializeField] private AbilityAttacher.Subcomponents _abilityAttacher;
 
-        private Stat.Values _stat;
-
         public BonusKeyword[] bonusKeyword = new BonusKeyword[0];
 
         public string[] setItemKeys;
