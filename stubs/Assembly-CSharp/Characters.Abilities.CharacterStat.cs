@@ -46,9 +46,20 @@ namespace Characters.Abilities.CharacterStat
                 owner.stat.AttachOrUpdateValues(_stat);
             }
 
+            protected override void OnAttach()
+            {
+                owner.onKilled += OnKilled;
+            }
+
             protected override void OnDetach()
             {
+                owner.onKilled -= OnKilled;
                 owner.stat.DetachValues(_stat);
+            }
+
+            private void OnKilled(ITarget target, ref Damage damage)
+            {
+                AddStack();
             }
         }
     }

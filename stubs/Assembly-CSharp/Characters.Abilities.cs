@@ -165,7 +165,8 @@ namespace Characters.Abilities
         }
     }
 
-    // Multiplies the owner's damage by _damagePercent while attached.
+    // Multiplies the owner's damage of the motion types in _attackTypes and the attack types in
+    // _damageTypes by _damagePercent while attached.
     public partial class ModifyDamage : Ability
     {
         private float _extraCriticalChance;
@@ -197,7 +198,8 @@ namespace Characters.Abilities
 
             private bool OnGiveDamage(ITarget target, ref Damage damage)
             {
-                damage.percentMultiplier *= ability._damagePercent;
+                if (ability._attackTypes[damage.motionType] && ability._damageTypes[damage.attackType])
+                    damage.percentMultiplier *= ability._damagePercent;
                 return false;
             }
         }

@@ -118,11 +118,12 @@ namespace Level
     {
         [SerializeField] private AbilityComponent _ability;
 
-        // The looting character gets the buff's ability and the pickup is used up.
+        // The looting character gets the buff's ability and the pickup is used up: taken out of the
+        // world (the looted object itself stays valid to the callers of Loot).
         public void Loot(Character character)
         {
             if (_ability != null) character.ability.Add(_ability.ability);
-            Destroy(gameObject);
+            gameObject.SetActive(false);
         }
     }
 
@@ -148,7 +149,8 @@ namespace Level
 
     public partial class EnemyWaveContainer : MonoBehaviour
     {
-        public enum State { Remain }
+        // Remain: enemies of the map are still there; Cleared: all are gone.
+        public enum State { Remain, Cleared }
 
         public State state;
 
