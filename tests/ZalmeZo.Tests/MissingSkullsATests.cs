@@ -120,7 +120,7 @@ namespace ZalmeZo.Tests
             Assert.True(seal.TryStart());
             Assert.Equal(CooldownSerializer.Type.Time, seal.cooldown.type);
             // A high cooldown speed runs the game's own cooldown out at once; the seal still waits.
-            seal.cooldown.time.Update(40f);
+            seal.cooldown.time.Update(100f);
             Assert.True(seal.canUse);
             Assert.False(seal.TryStart());
             Game.Run(1.1f);
