@@ -380,6 +380,7 @@ namespace Characters
             public override string ToString() => name;
         }
 
+        [Serializable]
         public partial class Value
         {
             public int categoryIndex;
@@ -398,6 +399,7 @@ namespace Characters
             public Value Clone() => new Value(Category.values[categoryIndex], Kind.values[kindIndex], value);
         }
 
+        [Serializable]
         public partial class Values
         {
             public Value[] values;
