@@ -10,7 +10,7 @@ namespace Characters.Cooldowns
     {
         public float cooldownTime;
 
-        public float remainTime { get; set; }
+        public float remainTime;
 
         public int stacks { get; set; }
 

@@ -11,11 +11,9 @@ namespace Characters.Operations.Fx
     {
         private FX.EffectInfo _info = new FX.EffectInfo();
 
-        private GameObject _effect;
-
         public override void Run(Character owner)
         {
-            if (_effect != null) Object.Instantiate(_effect, owner.transform.position, Quaternion.identity);
+            _info.Spawn(owner.transform.position, owner, 0f, 1f);
         }
     }
 }
