@@ -72,8 +72,6 @@ namespace Characters.Operations
 
         private TargetedCharacterOperation _operation;
 
-        public float timeToTrigger => _timeToTrigger;
-
         public TargetedCharacterOperation operation => _operation;
 
         public partial class Subcomponents

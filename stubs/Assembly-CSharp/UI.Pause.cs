@@ -15,8 +15,6 @@ namespace UI.Pause
 
         public event Action<int> onValueChanged;
 
-        public IList<string> texts => _texts;
-
         public int value
         {
             get { return _value; }
