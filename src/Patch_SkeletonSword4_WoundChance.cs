@@ -78,13 +78,7 @@ namespace ZalmeZo
         /// <summary>当前武器是 Skeleton_Sword_3（去掉 "(Clone)" 后整名相等）。</summary>
         private static bool IsSword3(Character c)
         {
-            Weapon w = Dominator.CurrentWeapon(c);
-            if (w == null) return false;
-            string n = w.name;
-            if (string.IsNullOrEmpty(n)) return false;
-            int clone = n.IndexOf("(Clone)", StringComparison.Ordinal);
-            if (clone >= 0) n = n.Substring(0, clone).Trim();
-            return n == Sword3;
+            return Sword4Helper.Holds(c, Sword3);
         }
     }
 }

@@ -15,13 +15,19 @@ namespace ZalmeZo
         /// </summary>
         internal static bool Is4(Character c)
         {
+            return Holds(c, Sword4);
+        }
+
+        /// <summary>当前武器去掉 "(Clone)" 后与 weaponName 整名相等（骷髅剑 3 世的创伤几率也用它）。</summary>
+        internal static bool Holds(Character c, string weaponName)
+        {
             Weapon w = Dominator.CurrentWeapon(c);
             if (w == null) return false;
             string n = w.name;
             if (string.IsNullOrEmpty(n)) return false;
             int clone = n.IndexOf("(Clone)", StringComparison.Ordinal);
             if (clone >= 0) n = n.Substring(0, clone).Trim();
-            return n == Sword4;
+            return n == weaponName;
         }
     }
 }

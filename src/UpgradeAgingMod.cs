@@ -44,6 +44,29 @@ namespace ZalmeZo
             catch (Exception e) { D.Err("[AGING] 安装失败：" + e); }
         }
 
+        /// <summary>
+        /// 把升级物件下各能力里名叫 _stat/_statValues 的 Stat.Values 换成空的（原效果作废），返回清了几个。
+        /// 骨盾也用它。
+        /// </summary>
+        internal static int ClearStats(UpgradeObject upgrade)
+        {
+            int cleared = 0;
+            foreach (AbilityComponent comp in upgrade.GetComponentsInChildren<AbilityComponent>(true))
+            {
+                if (comp == null) continue;
+                IAbility ab = comp.ability;
+                if (ab == null) continue;
+                foreach (FieldInfo f in ab.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (f.FieldType != typeof(Stat.Values)) continue;
+                    if (f.Name != "_stat" && f.Name != "_statValues") continue;
+                    f.SetValue(ab, new Stat.Values(new Stat.Value[0]));
+                    cleared++;
+                }
+            }
+            return cleared;
+        }
+
         /// <summary>Attach 前把衰老（名里含 Aging）身上的 Stat.Values 清空，原效果作废。</summary>
         private static void Prefix(UpgradeObject __instance)
         {
@@ -52,20 +75,7 @@ namespace ZalmeZo
                 if (__instance == null) return;
                 string n = __instance.name;
                 if (string.IsNullOrEmpty(n) || n.IndexOf("Aging", StringComparison.Ordinal) < 0) return;
-                int cleared = 0;
-                foreach (AbilityComponent comp in __instance.GetComponentsInChildren<AbilityComponent>(true))
-                {
-                    if (comp == null) continue;
-                    IAbility ab = comp.ability;
-                    if (ab == null) continue;
-                    foreach (FieldInfo f in ab.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    {
-                        if (f.FieldType != typeof(Stat.Values)) continue;
-                        if (f.Name != "_stat" && f.Name != "_statValues") continue;
-                        f.SetValue(ab, new Stat.Values(new Stat.Value[0]));
-                        cleared++;
-                    }
-                }
+                int cleared = ClearStats(__instance);
                 if (!_logged)
                 {
                     _logged = true;

@@ -53,20 +53,7 @@ namespace ZalmeZo
                 if (__instance == null) return;
                 string n = __instance.name;
                 if (string.IsNullOrEmpty(n) || n.IndexOf("BoneShield", StringComparison.Ordinal) < 0) return;
-                int cleared = 0;
-                foreach (AbilityComponent comp in __instance.GetComponentsInChildren<AbilityComponent>(true))
-                {
-                    if (comp == null) continue;
-                    IAbility ab = comp.ability;
-                    if (ab == null) continue;
-                    foreach (FieldInfo f in ab.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    {
-                        if (f.FieldType != typeof(Stat.Values)) continue;
-                        if (f.Name != "_stat" && f.Name != "_statValues") continue;
-                        f.SetValue(ab, new Stat.Values(new Stat.Value[0]));
-                        cleared++;
-                    }
-                }
+                int cleared = UpgradeAgingMod.ClearStats(__instance);
                 if (!_logged)
                 {
                     _logged = true;
