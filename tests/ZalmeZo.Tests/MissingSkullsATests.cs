@@ -86,7 +86,7 @@ namespace ZalmeZo.Tests
         }
 
         [Fact]
-        public void J72_LaserOfAnotherWeaponStillStopsAtOne()
+        public void LaserOfAnotherWeaponStillStopsAtOne()
         {
             Assert.Equal(1, LaserHits(Game.NewPlayer("Skul")));
         }

@@ -167,9 +167,11 @@ namespace ZalmeZo.Tests
             Assert.Equal(10f, boots.cooldown.time.remainTime);
             Assert.Equal(20f, polymorph.cooldown.time.cooldownTime);
 
-            int mark = Host.Mark;
-            NewChild<Move>(boots, "FlameBoots_Impact").Run(player);
-            Assert.Contains(Host.Since(mark), l => l.Contains("跳过周期性自动突进"));
+            // The impact's periodic dash no longer moves the player.
+            Move impact = NewChild<Move>(boots, "FlameBoots_Impact");
+            Set(impact, "_distance", 3f);
+            impact.Run(player);
+            Assert.Equal(0f, player.transform.position.x);
         }
     }
 }

@@ -449,17 +449,6 @@ namespace ZalmeZo.Tests
         }
 
         [Fact]
-        public void J73_FlameBootsImpactNoLongerDashesOnItsOwn()
-        {
-            Character player = Game.NewPlayer();
-            Move impact = Set(Child<Move>(Node(null, "FlameBoots_Impact"), "Dash"), "_distance", 3f);
-            impact.Run(player);
-            Assert.Equal(0f, player.transform.position.x);
-            Set(Child<Move>(null, "Dash"), "_distance", 3f).Run(player);
-            Assert.Equal(3f, player.transform.position.x);
-        }
-
-        [Fact]
         public void J74_BerserkerUpAttackPaysHalfItsHealthForHalfDamageTaken()
         {
             Character player = Game.NewPlayer("Berserker");
