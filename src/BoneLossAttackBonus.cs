@@ -129,7 +129,7 @@ namespace ZalmeZo
             try
             {
                 var p = Patch_ManeOfBeastKing._player;
-                if (!UpgradeBoneShieldMod.Holds(p))
+                if (!UpgradeAgingTime.Holds(p, "BoneShield"))
                 {
                     if (_armed)
                     {

@@ -104,7 +104,7 @@ namespace ZalmeZo
                 if (!_holds || _stacks <= 0) return;
                 if (gaveDamage.motionType != Damage.MotionType.Basic) return;
                 Character victim = target?.character;
-                if (victim == null || victim.type == Character.Type.Player || ReferenceEquals(victim, _sub)) return;
+                if (victim == null || victim.type == Character.Type.Player) return;
                 float mult = 1f - SlowPerStack * _stacks;
                 victim.chronometer.animation.AttachTimeScale(_timeKey, mult, SlowSeconds);
                 if (GearMod.Diag != null && GearMod.Diag.Value)

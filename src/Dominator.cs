@@ -108,8 +108,7 @@ namespace ZalmeZo
             {
                 Character p = FindPlayer();
                 LastPlayer = p;
-                Weapon w = CurrentWeapon(p);
-                LastPlayerWasDom = w != null && w.name.StartsWith(WeaponName, StringComparison.Ordinal);
+                LastPlayerWasDom = IsDominator(p);
                 if (p == null) return;
                 Load();
                 if (!ReferenceEquals(_reviveOwner, p) || _reviveBuffStacks != _reviveStacks) ApplyRevive(p);

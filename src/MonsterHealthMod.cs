@@ -37,7 +37,7 @@ namespace ZalmeZo
         {
             try
             {
-                if (Scale != null) { Scale.Value = Mathf.Clamp(index + 1, 1, 3); Scale.ConfigFile.Save(); }
+                if (Scale != null) { Scale.Value = index + 1; Scale.ConfigFile.Save(); }
                 D.Line("[HPX] 怪物血量 → " + (Current() == 1 ? "原版" : "×" + Current()) + "（立即生效）");
                 _nextScan = 0f;
                 FrameUpdate();
@@ -85,13 +85,13 @@ namespace ZalmeZo
 
         private static int Current()
         {
-            int v = Scale != null ? Scale.Value : 1;
-            return Mathf.Clamp(v, 1, 3);
+            // AcceptableValueRange keeps the value within 1..3.
+            return Scale != null ? Scale.Value : 1;
         }
 
         // Same filter as the Imp essence: no player, player minions, traps or summons; also no
         // training dummies.
-        private static bool IsMonster(Character ch)
+        internal static bool IsMonster(Character ch)
         {
             Character.Type t = ch.type;
             return t != Character.Type.Player && t != Character.Type.PlayerMinion && t != Character.Type.Trap

@@ -39,7 +39,7 @@ namespace ZalmeZo
             try
             {
                 Character p = Patch_ManeOfBeastKing._player;
-                if (!Holds(p))
+                if (!Holds(p, "Aging"))
                 {
                     if (Owner != null || _slowed.Count > 0) Release();
                     return;
@@ -61,7 +61,7 @@ namespace ZalmeZo
                 for (int i = 0; i < all.Length; i++)
                 {
                     Character ch = all[i];
-                    if (ch == null || !IsEnemy(ch) || ch.health == null || ch.health.dead) continue;
+                    if (ch == null || !MonsterHealthMod.IsMonster(ch) || ch.health == null || ch.health.dead) continue;
                     Slow(ch, s);
                 }
             }
@@ -102,14 +102,8 @@ namespace ZalmeZo
             _nextScan = 0f;
         }
 
-        private static bool IsEnemy(Character ch)
-        {
-            Character.Type t = ch.type;
-            return t != Character.Type.Player && t != Character.Type.PlayerMinion && t != Character.Type.Trap
-                && t != Character.Type.Summoned && t != Character.Type.Dummy;
-        }
-
-        private static bool Holds(Character c)
+        /// <summary>玩家身上有名字含 name 的改造（骨盾也用它）。</summary>
+        internal static bool Holds(Character c, string name)
         {
             if (c == null || c.playerComponents == null || c.playerComponents.inventory == null) return false;
             UpgradeInventory inv = c.playerComponents.inventory.upgrade;
@@ -117,7 +111,7 @@ namespace ZalmeZo
             for (int i = 0; i < inv.upgrades.Count; i++)
             {
                 UpgradeObject u = inv.upgrades[i];
-                if (u != null && !string.IsNullOrEmpty(u.name) && u.name.IndexOf("Aging", StringComparison.Ordinal) >= 0) return true;
+                if (u != null && !string.IsNullOrEmpty(u.name) && u.name.IndexOf(name, StringComparison.Ordinal) >= 0) return true;
             }
             return false;
         }

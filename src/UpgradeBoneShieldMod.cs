@@ -3,7 +3,6 @@ using System.Reflection;
 using Characters;
 using Characters.Abilities;
 using Characters.Gear.Upgrades;
-using Characters.Player;
 using Data;
 using HarmonyLib;
 
@@ -77,7 +76,7 @@ namespace ZalmeZo
             {
                 if (__instance == null || damage.@null || damage.amount <= 0) return true;
                 Character p = __instance.owner;
-                if (p == null || p.type != Character.Type.Player || !Holds(p)) return true;
+                if (p == null || p.type != Character.Type.Player || !UpgradeAgingTime.Holds(p, "BoneShield")) return true;
                 if (!GameData.Currency.bone.Consume(BonesPerHit)) return true;
                 damage.@null = true;
                 __result = false;
@@ -91,19 +90,6 @@ namespace ZalmeZo
                 if (_err++ < 3) D.Err("[BSHIELD] HitPrefix 异常：" + e.Message);
                 return true;
             }
-        }
-
-        internal static bool Holds(Character c)
-        {
-            if (c == null || c.playerComponents == null || c.playerComponents.inventory == null) return false;
-            UpgradeInventory inv = c.playerComponents.inventory.upgrade;
-            if (inv == null) return false;
-            for (int i = 0; i < inv.upgrades.Count; i++)
-            {
-                UpgradeObject u = inv.upgrades[i];
-                if (u != null && !string.IsNullOrEmpty(u.name) && u.name.IndexOf("BoneShield", StringComparison.Ordinal) >= 0) return true;
-            }
-            return false;
         }
     }
 }

@@ -69,7 +69,7 @@ namespace ZalmeZo
                 if (gaveDamage.motionType != Damage.MotionType.Basic) return;
                 if (_sub.health == null || _sub.health.shield <= 0) return;
                 Character victim = target?.character;
-                if (victim == null || victim.type == Character.Type.Player || ReferenceEquals(victim, _sub)) return;
+                if (victim == null || victim.type == Character.Type.Player) return;
 
                 // Holding the armour with no ledger entry still counts as one piece.
                 int n = GearBuffLedger.CountOf(Prefab);
