@@ -217,8 +217,6 @@ namespace Characters.Actions
         protected override void Awake()
         {
             base.Awake();
-            // The just-guard window is a share of the guard's length.
-            _justGuardProportion = Mathf.Clamp01(_justGuardProportion);
         }
 
         // Handed the hit while the guard is up; true means the hit is blocked.

@@ -48,7 +48,7 @@ namespace Characters.Cooldowns
     [Serializable]
     public partial class CooldownSerializer
     {
-        public enum Type { None, Time, Gauge, Custom, Simple }
+        public enum Type { None, Time, Gauge, Simple }
 
         private Type _type = Type.Time;
 

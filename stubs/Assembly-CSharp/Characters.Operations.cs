@@ -15,10 +15,6 @@ namespace Characters.Operations
         {
         }
 
-        public virtual void Stop()
-        {
-        }
-
         // A list of operations kept under one object.
         [Serializable]
         public partial class Subcomponents

@@ -6,10 +6,6 @@ using UnityEngine;
 
 namespace Characters.Projectiles.Operations
 {
-    public partial class ProjectileOperationPlaceholder
-    {
-    }
-
     // Hits at once every character in _range (all when it has no range), with the motion and
     // attribute types of _hitInfo, and runs _operationInfo on each.
     public partial class InstantAttack : MonoBehaviour

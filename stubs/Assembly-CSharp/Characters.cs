@@ -36,11 +36,11 @@ namespace Characters
 
     public partial struct Damage
     {
-        public enum AttackType { None, Melee, Ranged, Projectile, Additional }
+        public enum AttackType { None, Melee, Projectile, Additional }
 
         public enum Attribute { Physical, Magic, Fixed }
 
-        public enum MotionType { Basic, Skill, Dash, Swap, Item, Quintessence, Status, DarkAbility }
+        public enum MotionType { Basic, Skill, Dash, Swap, Item, Quintessence, Status }
 
         public Attacker attacker;
 
@@ -278,10 +278,11 @@ namespace Characters
             }
         }
 
-        // A damage of the owner with the given base, scaled by the owner's AttackDamage.
+        // A damage of the owner with the given base times the hit's multiplier, of the hit's attribute,
+        // attack and motion types, scaled by the owner's AttackDamage.
         public Damage GetDamage(float baseDamage, Vector2 hitPoint, HitInfo hitInfo)
         {
-            var damage = new Damage(owner, baseDamage, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic);
+            var damage = new Damage(owner, baseDamage * hitInfo.damageMultiplier, hitInfo.attribute, hitInfo.attackType, hitInfo.motionType);
             damage.multiplier = GetFinal(Kind.AttackDamage);
             return damage;
         }
@@ -552,7 +553,7 @@ namespace Characters
 
     public partial class CharacterStatus : MonoBehaviour
     {
-        public enum Kind { Stun, Freeze, Burn, Wound, Poison, Bleed }
+        public enum Kind { Stun, Freeze, Burn, Wound, Bleed }
 
         private readonly HashSet<Kind> _applying = new HashSet<Kind>();
 
@@ -600,7 +601,7 @@ namespace Characters
 
     public partial class Character : MonoBehaviour
     {
-        public enum Type { TrashMob, Named, Adventurer, Boss, Summoned, Trap, Player, PlayerMinion, Dummy, Barrel }
+        public enum Type { TrashMob, Boss, Summoned, Trap, Player, PlayerMinion, Dummy, Barrel }
 
         public enum LookingDirection { Right, Left }
 

@@ -148,11 +148,6 @@ namespace GameResources
                 if (icon != null && icon.name == name) return icon;
             return null;
         }
-
-        private void Awake()
-        {
-            instance = this;
-        }
     }
 
     // Releases an Addressables handle when its GameObject is destroyed.

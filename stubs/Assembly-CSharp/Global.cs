@@ -14,12 +14,6 @@ public static partial class MMMaths
     }
 
     // True with the given chance out of 1.
-    public static bool Chance(float chance)
-    {
-        return random.NextDouble() < chance;
-    }
-
-    // True with the given chance out of 1.
     public static bool Chance(double chance)
     {
         return random.NextDouble() < chance;
