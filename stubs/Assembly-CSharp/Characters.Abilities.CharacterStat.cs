@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Characters.Abilities.CharacterStat
 {
-    // Stat bonus per stack, a stack per kill; permanent stacks do not expire.
+    // Stat bonus per stack, a stack per kill, up to _maxStack.
     public partial class StatBonusByKill : Ability
     {
         private Stat.Values _statPerStack = new Stat.Values();

@@ -157,7 +157,7 @@ namespace Characters.Abilities.Customs
         }
     }
 
-    // The champion's passive: fills _gauge, and its rage buff has a cooldown (remainTime).
+    // The champion's passive: its _gauge, and the cooldown of its rage buff (remainTime).
     public partial class FighterPassive
     {
         private Gauge _gauge;

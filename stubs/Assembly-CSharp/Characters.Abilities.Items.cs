@@ -6,7 +6,6 @@ using UnityEngine;
 
 namespace Characters.Abilities.Items
 {
-    // A pillar that hits a target.
     // The beacon's pillar: Attack hits a target for its owner.
     public partial class VictorBeacon : Ability
     {

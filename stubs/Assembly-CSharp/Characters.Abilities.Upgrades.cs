@@ -23,7 +23,8 @@ namespace Characters.Abilities.Upgrades
         }
     }
 
-    // A number of free dashes; past them a dash costs _loseHealthAmount health.
+    // A number of free dashes (the icon stacks); past them a dash costs _loseHealthAmount health
+    // (dashing is not simulated).
     public partial class MightGuy : Ability
     {
         [SerializeField] private int _freeDashCountDefault;

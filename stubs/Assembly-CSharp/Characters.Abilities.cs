@@ -238,7 +238,7 @@ namespace Characters.Abilities
     {
     }
 
-    // Attaches the ability of its component to the owner.
+    // Holds the ability component a gear gives its owner; attaching it is left to subclasses.
     public partial class AbilityAttacher : MonoBehaviour
     {
         [SerializeField] protected AbilityComponent _abilityComponent;

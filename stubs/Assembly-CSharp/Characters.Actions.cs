@@ -244,7 +244,7 @@ namespace Characters.Actions
         }
     }
 
-    // Plays its motions one after another.
+    // A chain of motions; TryStart starts the first.
     public partial class ChainAction : Action
     {
         public override bool TryStart()
@@ -253,7 +253,8 @@ namespace Characters.Actions
         }
     }
 
-    // Held to charge: released early it plays _earlyFinish, fully charged _finish.
+    // Held to charge; its motions are _charged, _earlyFinish (released early) and _finish (fully
+    // charged). Charging itself is not simulated.
     public partial class ChargeAction : Action
     {
         private Motion _earlyFinish;

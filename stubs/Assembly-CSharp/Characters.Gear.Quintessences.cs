@@ -6,14 +6,12 @@ using UnityEngine;
 
 namespace Characters.Gear.Quintessences
 {
-    // An essence: Use runs its effect when the cooldown allows.
+    // An essence: Use takes its cooldown when the cooldown allows (the effect is not simulated).
     public partial class Quintessence : Characters.Gear.Gear
     {
         private CooldownSerializer _cooldown = new CooldownSerializer();
 
         public override Type type => Type.Quintessence;
-
-        public event System.Action onUse;
 
         public CooldownSerializer cooldown => _cooldown;
 
@@ -25,7 +23,6 @@ namespace Characters.Gear.Quintessences
         {
             if (!_cooldown.canUse) return;
             _cooldown.Consume();
-            onUse?.Invoke();
         }
     }
 }

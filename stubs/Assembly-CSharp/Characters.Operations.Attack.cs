@@ -7,7 +7,6 @@ using UnityEngine;
 
 namespace Characters.Operations.Attack
 {
-    // Sweeps its range once and hits each target in it.
     // Sweeps its collider once per Run: each character the detector finds is hit once, with the
     // attack damage of the object above it scaled by _hitInfo, and onHit raised before the hit.
     // The members before Awake and the first lambda in Awake give the local function onTargetHit

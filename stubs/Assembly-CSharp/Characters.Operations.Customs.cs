@@ -17,7 +17,8 @@ namespace Characters.Operations.Customs
         }
     }
 
-    // With a chance of _possibility out of 100, the target drops _count piles of _amount gold.
+    // With a chance of _possibility out of 100, the target's _count piles of _amount gold go
+    // straight to the gold balance (the drop and pick-up are not simulated).
     public partial class SpawnThiefGoldAtTarget : TargetedCharacterOperation
     {
         [SerializeField] private int _amount;

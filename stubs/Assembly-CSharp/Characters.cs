@@ -175,7 +175,8 @@ namespace Characters
             SetNeedUpdate();
         }
 
-        // The values stay attached for the given seconds of the owner's time.
+        // The values stay attached for the given seconds of the owner's time. The plug-in passes null
+        // for onDetached; the stand-in's timer calls nothing back.
         public void AttachOrUpdateTimedValues(Values values, float duration, System.Action onDetached = null)
         {
             if (values == null) return;
@@ -287,7 +288,6 @@ namespace Characters
             return damage;
         }
 
-        // The plug-in passes null for the third argument; the stand-in's timer calls nothing back.
         public partial class Category
         {
             public static readonly Category Constant = new Category(0, "Constant");

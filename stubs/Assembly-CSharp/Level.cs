@@ -167,7 +167,6 @@ namespace Level
 
     public partial class Chapter
     {
-        // No member is named by these callers.
         public enum Type
         {
             RuinsShield,
