@@ -67,8 +67,6 @@ namespace Characters.Abilities.Customs
 
         public float iconFillAmount => 0f;
 
-        public bool iconFillInversed => false;
-
         public bool iconFillFlipped => false;
 
         public int iconStacks => _stacks;
