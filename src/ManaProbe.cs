@@ -10,12 +10,11 @@ using UnityEngine;
 
 namespace ZalmeZo
 {
-    // 魔法骨头：按容器名各诊断一次，输出容器与 BoneOfMana 各档操作，
+    // 魔法骨头：每个容器实例诊断一次，输出容器与 BoneOfMana 各档操作，
     // 并把 SweepAttack 的风暴伤害倍率按 StormMult 写回。
     internal static class ManaProbe
     {
-        private static readonly HashSet<string> _dumped
-            = new HashSet<string>(System.StringComparer.Ordinal);
+        private static readonly HashSet<int> _dumped = new HashSet<int>();
 
         private static readonly Dictionary<object, float>
             _baseMult = new Dictionary<object, float>();
@@ -30,7 +29,7 @@ namespace ZalmeZo
             {
                 var go = GearMod.GetContainerGO(item);
                 if (go == null) { D.Warn("[MANA] 容器 GameObject 未找到"); return; }
-                if (!_dumped.Add(((UnityEngine.Object)go).name)) return;
+                if (!_dumped.Add(((UnityEngine.Object)go).GetInstanceID())) return;
                 D.Line("[MANA] ===== 魔法骨头 " + ((UnityEngine.Object)go).name + " 诊断 =====");
                 // 道具本体的 AttackDamage
                 AttackDamage[] host = item.GetComponentsInChildren<AttackDamage>(true);

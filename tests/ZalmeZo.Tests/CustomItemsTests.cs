@@ -385,11 +385,17 @@ namespace ZalmeZo.Tests
             ItemSelectElement[] slots = Enumerable.Range(0, 9).Select(i => new GameObject("Slot" + i).AddComponent<ItemSelectElement>()).ToArray();
             foreach (ItemSelectElement slot in slots) slot.transform.SetParent(navGo.transform, false);
             Set(navGo.AddComponent<ItemSelectNavigation>(), "_items", slots);
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             navGo.SetActive(true);
             Press(KeyCode.E);
             Assert.False(slots[2].gameObject.activeSelf);
+            // The flip only moves the popup's index to the page's first slot: nothing is swapped.
+            Assert.Equal(9, navGo.GetComponent<ItemSelectNavigation>().selectedItemIndex);
+            Assert.True(popup.activeSelf);
+            Assert.Same(held[9], Items(player).items[9]);
             slots[1].onSelected();
             Assert.Same(picked, Items(player).items[10]);
+            Assert.Same(held[9], Items(player).items[9]);
             Assert.False(popup.activeSelf);
         }
 

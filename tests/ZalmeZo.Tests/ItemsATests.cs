@@ -173,14 +173,19 @@ namespace ZalmeZo.Tests
         public void J09_BoneOfManaStormDamageTimesManaStormMult()
         {
             Character player = Game.NewPlayer();
-            Item bone = NewItem("boneofmana");
-            SweepAttack storm = new GameObject("Storm").AddComponent<SweepAttack>();
-            storm.hitInfo.damageMultiplier = 0.55f;
-            BoneOfManaComponent component = Part<BoneOfManaComponent>(bone, new BoneOfMana());
-            Set(Get(component, "_operation0"), "_components", new CharacterOperation[] { storm });
+            foreach (float stock in new[] { 0.55f, 0.5f })
+            {
+                // a second bone (same container name) gets the multiplier too
+                Item bone = NewItem("boneofmana");
+                SweepAttack storm = new GameObject("Storm").AddComponent<SweepAttack>();
+                storm.hitInfo.damageMultiplier = stock;
+                BoneOfManaComponent component = Part<BoneOfManaComponent>(bone, new BoneOfMana());
+                Set(Get(component, "_operation0"), "_components", new CharacterOperation[] { storm });
 
-            Equip(player, bone);
-            Assert.Equal(0.55f * (float)ManaProbe.StormMult.Value, storm.hitInfo.damageMultiplier, 4);
+                Equip(player, bone);
+                Assert.Equal(stock * (float)ManaProbe.StormMult.Value, storm.hitInfo.damageMultiplier, 4);
+                Drop(player, bone);
+            }
         }
 
         [Fact]

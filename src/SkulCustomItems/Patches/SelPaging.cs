@@ -138,6 +138,7 @@ namespace SkulCustomItems.Patches
             // For example, page 1 gives base 9, so slot 0 shows item 9 and slot 8 shows item 17.
             int baseIdx = page * PageSize;
             ItemSelectElement first = null;
+            int firstIdx = -1;
             for (int i = 0; i < els.Length; i++)
             {
                 ItemSelectElement el = els[i]; if (el == null) continue;
@@ -161,15 +162,15 @@ namespace SkulCustomItems.Patches
                     }
                     catch (Exception e) { D.Err("选第 " + (captured + 1) + " 格失败：" + e); }
                 };
-                if (first == null) first = el;
+                if (first == null) { first = el; firstIdx = idx; }
             }
             // 默认选中这一页第一个有道具的格。
             if (first != null && EventSystem.current != null)
             {
                 EventSystem.current.SetSelectedGameObject(first.gameObject);
-                // Running the callback makes the popup's index follow the highlighted slot at
-                // once, not the one from the previous page.
-                if (first.onSelected != null) first.onSelected();
+                // The popup's index follows the highlighted slot at once, not the one from the
+                // previous page; the commit is left to the player's choice.
+                SelectIndex(nav, firstIdx);
             }
         }
 
