@@ -7,8 +7,9 @@ using UnityEngine;
 
 namespace Characters.Operations.Attack
 {
-    // Sweeps its collider once per Run: each character the detector finds is hit once, with the
-    // attack damage of the object above it scaled by _hitInfo, and onHit raised before the hit.
+    // Sweeps its collider once per Run, on the next frame: each character the detector finds is hit
+    // once, with the attack damage of the object above it scaled by _hitInfo, and onHit raised before
+    // the hit.
     // The members before Awake and the first lambda in Awake give the local function onTargetHit
     // the compiler name the plug-in patches: "<Awake>g__onTargetHit|31_1" (a Target is its 6th argument).
     public partial class SweepAttack : CharacterOperation
@@ -48,9 +49,19 @@ namespace Characters.Operations.Attack
             }
         }
 
+        // Run only arms the sweep: it finds and hits its targets on the next frame, after Run returns.
         public override void Run(Character owner)
         {
             this.owner = owner;
+            _armed = true;
+        }
+
+        private bool _armed;
+
+        private void Update()
+        {
+            if (!_armed) return;
+            _armed = false;
             _collisionDetector.Detect(owner);
         }
 

@@ -945,10 +945,11 @@ namespace Characters
 
         public PoolObject poolObject => GetComponent<PoolObject>();
 
-        // Makes a copy of this runner (the prefab) in the scene.
+        // Makes a copy of this runner (the prefab) in the scene, through its pool object when it has one.
         public OperationRunner Spawn()
         {
-            return Instantiate(this);
+            PoolObject pool = poolObject;
+            return pool != null ? pool.Spawn(true).GetComponent<OperationRunner>() : Instantiate(this);
         }
     }
 

@@ -151,19 +151,22 @@ namespace ZalmeZo.Tests
             Set(trigger, "_cooldownTime", 30f);
             Part<AbilityComponent>(bible, trigger);
             var prefab = new GameObject("Worship");
-            PoolObject pool = prefab.AddComponent<PoolObject>();
+            prefab.AddComponent<PoolObject>();
             AttackDamage damage = prefab.AddComponent<AttackDamage>();
             damage.minAttackDamage = 8;
             damage.maxAttackDamage = 12;
             new GameObject("Slow").AddComponent<AttachAbility>().transform.SetParent(prefab.transform, false);
-            Set(Part<SummonOperationRunner>(bible), "_operationRunner", prefab.AddComponent<OperationRunner>());
+            SummonOperationRunner summon = Part<SummonOperationRunner>(bible);
+            Set(summon, "_operationRunner", prefab.AddComponent<OperationRunner>());
 
             Equip(player, bible);
             Assert.Equal(20f, Get(trigger, "_cooldownTime"));
             Assert.Equal(16, damage.minAttackDamage);
             Assert.Equal(24, damage.maxAttackDamage);
 
-            pool.Spawn(true).GetComponentInChildren<AttachAbility>().Run(player, monster);
+            summon.Run(player);   // the game's runner spawns the judgement
+            OperationRunner judgement = Object.FindObjectsOfType<OperationRunner>().Single(r => r.name.EndsWith("(Clone)"));
+            judgement.GetComponentInChildren<AttachAbility>().Run(player, monster);
             Assert.Equal(0.7f, monster.chronometer.animation.timeScale, 4);
             Game.Run(5.1f);
             Assert.Equal(1f, monster.chronometer.animation.timeScale);
@@ -229,6 +232,7 @@ namespace ZalmeZo.Tests
             Assert.Equal(3, Get(burning, "_maxStack"));
             Game.Run(1.1f);
             NewSweep(new GameObject("UnbreakablePridePillar"), 5f).Run(player);
+            StandIn.Step();
             Assert.True(monster.status.IsApplying(CharacterStatus.Kind.Burn));
             Assert.False(far.status.IsApplying(CharacterStatus.Kind.Burn));
 
@@ -458,6 +462,7 @@ namespace ZalmeZo.Tests
             Assert.Equal(10, Hit(player, monster, "SpiritAttack"), 6);
             monster.status.Remove(CharacterStatus.Kind.Burn);
             NewSweep(new GameObject("UnbreakablePridePillar"), 5f).Run(player);
+            StandIn.Step();
             Assert.False(monster.status.IsApplying(CharacterStatus.Kind.Burn));
         }
     }

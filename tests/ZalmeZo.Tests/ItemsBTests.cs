@@ -178,7 +178,7 @@ namespace ZalmeZo.Tests
             slashGo.SetActive(true);
             Equip(player, shards);
             Character victim = MonsterAt(1, health: 1e9);
-            for (int i = 0; i < 400 && !Wounded(victim); i++) slash.Run(player);
+            for (int i = 0; i < 400 && !Wounded(victim); i++) { slash.Run(player); StandIn.Step(); }
             Assert.True(Wounded(victim));
         }
 

@@ -57,6 +57,7 @@ namespace ZalmeZo.Tests
             int hits = 0;
             sweep.onHit += (Target t, ref Damage d) => hits++;
             sweep.Run(player);
+            StandIn.Step();
             return hits;
         }
 

@@ -111,8 +111,7 @@ namespace ZalmeZo.Tests
 
         /// <summary>
         /// The Last Present: a kill trigger runs a summon of the bomb runner. The bomb does 10 and
-        /// sweeps a circle of radius 1 on the player and monster layers; its collider is off until
-        /// the bomb sets it off.
+        /// sweeps a circle of radius 1 on the player and monster layers.
         /// </summary>
         private static UpgradeObject LastPresent(Character player)
         {
@@ -123,7 +122,6 @@ namespace ZalmeZo.Tests
             GameObject ops = Child(bomb, "Operations");
             CircleCollider2D range = ops.AddComponent<CircleCollider2D>();
             range.radius = 1f;
-            range.enabled = false;
             SweepAttack sweep = ops.AddComponent<SweepAttack>();
             object detector = Get(sweep, "_collisionDetector");
             Set(detector, "_collider", range);
@@ -170,13 +168,16 @@ namespace ZalmeZo.Tests
             NewRun(player);
             LastPresent(player);
             Character monster = Target(1.2f);   // reached only by the bomb grown to 1.25
+            Character near = Target(0.5f);
 
             Kill(player, 5);
             Assert.Empty(Bombs());
             Press(KeyCode.Q);
             OperationRunner bomb = Assert.Single(Bombs());
             Assert.Equal(20, bomb.GetComponent<AttackDamage>().minAttackDamage);   // 10 x (1 + 0.2 x 5)
+            Game.Run(0.1f);   // the sweep detects after its Run returns: still one hit each
             Assert.Equal(20, 1000 - monster.health.currentHealth, 3);
+            Assert.Equal(20, 1000 - near.health.currentHealth, 3);
             Assert.Equal(100, player.health.currentHealth);
 
             Press(KeyCode.Q);   // the stock is spent
