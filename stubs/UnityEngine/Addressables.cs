@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (not the real engine): Addressables and AsyncOperationHandle.
-using System;
 using System.Collections.Generic;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
@@ -27,15 +26,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsDone { get { return m_op != null; } }
         public AsyncOperationStatus Status { get { return m_op != null ? m_op.status : AsyncOperationStatus.None; } }
         public TObject Result { get { return m_op != null && m_op.result is TObject ? (TObject)m_op.result : default(TObject); } }
-
-        /// <summary>The operation is already complete, so a handler added to a valid handle runs at once.</summary>
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add { if (m_op != null && value != null) value(this); }
-            remove { }
-        }
-
-        public TObject WaitForCompletion() { return Result; }
     }
 }
 

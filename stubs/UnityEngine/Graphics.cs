@@ -46,12 +46,6 @@ namespace UnityEngine
             Array.Copy(colors, m_pixels, m_pixels.Length);
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color;
-        }
-
         public Color[] GetPixels()
         {
             CheckReadable();

@@ -5,28 +5,27 @@ using UnityEngine;
 namespace InControl
 {
     /// <summary>
-    /// State is set by the caller with the stand-in-only SetPressed; a press or release edge
-    /// (WasPressed / WasReleased) lasts until the end of the next StandIn.Step.
+    /// State is set by the caller with the stand-in-only SetPressed; a press edge (WasPressed)
+    /// lasts until the end of the next StandIn.Step.
     /// </summary>
     public class PlayerAction
     {
         static readonly List<PlayerAction> s_withEdges = new List<PlayerAction>();
 
-        int m_pressedUntil = -1, m_releasedUntil = -1;
+        int m_pressedUntil = -1;
 
         public PlayerAction(string name) { Name = name; }
 
         public string Name { get; private set; }
         public bool IsPressed { get; private set; }
         public bool WasPressed { get { return m_pressedUntil >= 0; } }
-        public bool WasReleased { get { return m_releasedUntil >= 0; } }
 
         // ---- stand-in only ----
         public void SetPressed(bool pressed)
         {
             if (pressed == IsPressed) return;
             IsPressed = pressed;
-            if (pressed) m_pressedUntil = Time.frameCount + 1; else m_releasedUntil = Time.frameCount + 1;
+            if (pressed) m_pressedUntil = Time.frameCount + 1;
             if (!s_withEdges.Contains(this)) s_withEdges.Add(this);
         }
 
@@ -35,8 +34,7 @@ namespace InControl
             foreach (PlayerAction a in s_withEdges.ToArray())
             {
                 if (clearAll || a.m_pressedUntil <= Time.frameCount) a.m_pressedUntil = -1;
-                if (clearAll || a.m_releasedUntil <= Time.frameCount) a.m_releasedUntil = -1;
-                if (a.m_pressedUntil < 0 && a.m_releasedUntil < 0) s_withEdges.Remove(a);
+                if (a.m_pressedUntil < 0) s_withEdges.Remove(a);
             }
         }
     }

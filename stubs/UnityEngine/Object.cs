@@ -318,8 +318,6 @@ namespace UnityEngine
             if (v == null) return null;
             object mapped;
             if (v is Object) return map.TryGetValue(v, out mapped) ? mapped : v;
-            Events.UnityEventBase ev = v as Events.UnityEventBase;
-            if (ev != null) return ev.FreshCopy();
             Array arr = v as Array;
             if (arr != null)
             {

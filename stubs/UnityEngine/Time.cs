@@ -35,30 +35,19 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// State is set by the caller with the stand-in-only SetKey / SetAxis / SetScroll.
-    /// A key edge (down or up) and a scroll delta last until the end of the next StandIn.Step.
+    /// State is set by the caller with the stand-in-only SetKey / SetScroll.
+    /// A key-down edge and a scroll delta last until the end of the next StandIn.Step.
     /// </summary>
     public static class Input
     {
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         // edge -> frameCount at whose Step end it expires
         static readonly Dictionary<KeyCode, int> s_down = new Dictionary<KeyCode, int>();
-        static readonly Dictionary<KeyCode, int> s_up = new Dictionary<KeyCode, int>();
-        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
         static Vector2 s_scroll;
         static int s_scrollUntil;
 
         public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_down.ContainsKey(key); }
-        public static bool GetKeyUp(KeyCode key) { return s_up.ContainsKey(key); }
-
-        public static float GetAxis(string axisName)
-        {
-            float v;
-            return s_axes.TryGetValue(axisName, out v) ? v : 0f;
-        }
-
-        public static float GetAxisRaw(string axisName) { return GetAxis(axisName); }
 
         public static Vector2 mouseScrollDelta { get { return s_scroll; } }
 
@@ -67,10 +56,8 @@ namespace UnityEngine
         {
             if (down == s_held.Contains(key)) return;
             if (down) { s_held.Add(key); s_down[key] = Time.frameCount + 1; }
-            else { s_held.Remove(key); s_up[key] = Time.frameCount + 1; }
+            else s_held.Remove(key);
         }
-
-        public static void SetAxis(string name, float value) { s_axes[name] = value; }
 
         public static void SetScroll(Vector2 delta)
         {
@@ -81,7 +68,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             Expire(s_down);
-            Expire(s_up);
             if (s_scrollUntil <= Time.frameCount) s_scroll = Vector2.zero;
         }
 
@@ -93,7 +79,7 @@ namespace UnityEngine
 
         internal static void ResetAll()
         {
-            s_held.Clear(); s_down.Clear(); s_up.Clear(); s_axes.Clear();
+            s_held.Clear(); s_down.Clear();
             s_scroll = Vector2.zero;
         }
     }
@@ -153,15 +139,6 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) { s_values[key] = value; }
 
-        public static float GetFloat(string key, float defaultValue = 0f)
-        {
-            object v;
-            return s_values.TryGetValue(key, out v) && v is float ? (float)v : defaultValue;
-        }
-
-        public static void SetFloat(string key, float value) { s_values[key] = value; }
-        public static bool HasKey(string key) { return s_values.ContainsKey(key); }
-        public static void DeleteKey(string key) { s_values.Remove(key); }
         public static void DeleteAll() { s_values.Clear(); }
         public static void Save() { }
     }

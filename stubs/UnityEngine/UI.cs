@@ -1,36 +1,6 @@
-// Stand-in for the Unity engine (not the real engine): UnityEngine.Events, UnityEngine.EventSystems, UnityEngine.UI.
+// Stand-in for the Unity engine (not the real engine): UnityEngine.EventSystems, UnityEngine.UI.
 using System;
-using System.Collections.Generic;
 using UnityEngine.EventSystems;
-using UnityEngine.Events;
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction();
-
-    public abstract class UnityEventBase
-    {
-        /// <summary>A clone made by Instantiate gets an empty event of the same type (listeners added at run time are not copied, as in Unity).</summary>
-        internal UnityEventBase FreshCopy()
-        {
-            return (UnityEventBase)GetType().GetConstructor(Type.EmptyTypes).Invoke(null);
-        }
-    }
-
-    public class UnityEvent : UnityEventBase
-    {
-        readonly List<UnityAction> m_listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) { m_listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { m_listeners.Remove(call); }
-        public void RemoveAllListeners() { m_listeners.Clear(); }
-
-        public void Invoke()
-        {
-            foreach (UnityAction a in m_listeners.ToArray()) a();
-        }
-    }
-}
 
 namespace UnityEngine.EventSystems
 {
@@ -42,8 +12,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
 
         GameObject m_selected;
-
-        public GameObject currentSelectedGameObject { get { return m_selected; } }
 
         public void SetSelectedGameObject(GameObject selected) { m_selected = selected; }
 
@@ -90,8 +58,5 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
-
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 }
