@@ -10,6 +10,7 @@ namespace ZalmeZo
     /// 怪物血量倍率（cfg「难度 / MonsterHealthScale」，暂停菜单 → 设置 →「怪物血量」）：
     /// 怪物的生命上限 ×1 / ×2 / ×3，当前血量按比例跟着变；玩家、召唤物、训练假人、陷阱不动。
     /// 场上已有的怪物也立即改（调高调低都行），每只怪只按自己的原始上限换算一次。
+    /// 总开关关着时只存设置；关掉总开关时换算过的怪物回到各自的原始上限。
     /// </summary>
     internal static class MonsterHealthMod
     {
@@ -32,13 +33,14 @@ namespace ZalmeZo
         /// <summary>当前档位 0..2（= 倍率 - 1）。</summary>
         internal static int GearIndex { get { return Current() - 1; } }
 
-        /// <summary>设置行回调：写入配置并保存，然后立刻换算场上的怪物。</summary>
+        /// <summary>设置行回调：写入配置并保存，总开关开着时立刻换算场上的怪物。</summary>
         internal static void SetGearIndex(int index)
         {
             try
             {
                 if (Scale != null) { Scale.Value = index + 1; Scale.ConfigFile.Save(); }
-                D.Line("[HPX] 怪物血量 → " + (Current() == 1 ? "原版" : "×" + Current()) + "（立即生效）");
+                D.Line("[HPX] 怪物血量 → " + (Current() == 1 ? "原版" : "×" + Current()) + (ModToggle.On ? "（立即生效）" : "（总开关打开后生效）"));
+                if (!ModToggle.On) return;
                 _nextScan = 0f;
                 FrameUpdate();
             }
@@ -70,17 +72,36 @@ namespace ZalmeZo
                         _seen[ch.GetInstanceID()] = e;
                     }
                     if (e.Applied == scale) continue;
-                    double oldMax = hp.maximumHealth;
-                    double newMax = e.BaseMax * scale;
-                    // The current health keeps its share: 50 of 100 becomes 100 of 200.
-                    double cur = oldMax > 0 ? hp.currentHealth * newMax / oldMax : newMax;
-                    hp.SetMaximumHealth(newMax);
-                    hp.SetCurrentHealth(cur);
+                    SetMax(hp, e.BaseMax * scale);
                     e.Applied = scale;
                 }
                 if (_seen.Count > 256) Cleanup();
             }
             catch (Exception e) { if (_log++ < 3) D.Err("[HPX] 扫描异常：" + e.Message); }
+        }
+
+        /// <summary>总开关关：换算过的活着的怪物回到原始上限；再打开时重新按倍率换算。</summary>
+        internal static void ForceDetach()
+        {
+            try
+            {
+                foreach (Entry e in _seen.Values)
+                {
+                    CharacterHealth hp = e.Monster != null ? e.Monster.health : null;
+                    if (hp != null && !hp.dead && e.Applied != 1) SetMax(hp, e.BaseMax);
+                }
+                _seen.Clear();
+            }
+            catch (Exception e) { if (_log++ < 3) D.Err("[HPX] 还原异常：" + e.Message); }
+        }
+
+        private static void SetMax(CharacterHealth hp, double newMax)
+        {
+            double oldMax = hp.maximumHealth;
+            // The current health keeps its share: 50 of 100 becomes 100 of 200.
+            double cur = oldMax > 0 ? hp.currentHealth * newMax / oldMax : newMax;
+            hp.SetMaximumHealth(newMax);
+            hp.SetCurrentHealth(cur);
         }
 
         private static int Current()

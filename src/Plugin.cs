@@ -324,6 +324,7 @@ namespace ZalmeZo
                     Patch_Minotaurus_RampageBuff.ForceDetach();
                     Patch_HighWarlock_Overdrive.ForceDetach();
                     ArchitectBreastplateMod.ForceDetach();
+                    MonsterHealthMod.ForceDetach();
                 }
             }
             catch (Exception ex)

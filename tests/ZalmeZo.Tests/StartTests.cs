@@ -90,7 +90,9 @@ namespace ZalmeZo.Tests
             Character player = Game.NewPlayer();
             Character monster = Game.NewMonster(health: 100);
             Character summon = Game.NewMonster("Summon", 100, Character.Type.Summoned);
-            Selection hp = NewSettingsPanel().transform.Find("ModHpRow").GetComponent<Selection>();
+            Transform panel = NewSettingsPanel().transform;
+            Selection hp = panel.Find("ModHpRow").GetComponent<Selection>();
+            Selection toggle = panel.Find("ModToggleRow").GetComponent<Selection>();
             try
             {
                 hp.value = 1;
@@ -99,9 +101,21 @@ namespace ZalmeZo.Tests
                 Assert.Equal(100, player.health.maximumHealth);
                 Assert.Equal(100, summon.health.maximumHealth);
                 Assert.Contains("MonsterHealthScale = 2", File.ReadAllText(Host.ConfigPath));
+
+                // Switched off: the scaled monster is back to its own maximum, the row only saves.
+                toggle.value = 0;
+                Assert.Equal(100, monster.health.maximumHealth);
+                hp.value = 2;
+                Game.Run(0.6f);
+                Assert.Equal(100, monster.health.maximumHealth);
+                Assert.Contains("MonsterHealthScale = 3", File.ReadAllText(Host.ConfigPath));
+                toggle.value = 1;
+                Game.Run(0.6f);
+                Assert.Equal(300, monster.health.maximumHealth);
             }
             finally
             {
+                toggle.value = 1;
                 hp.value = 0;
             }
             Assert.Equal(100, monster.health.maximumHealth);
