@@ -45,15 +45,23 @@ namespace ZalmeZo.Tests
             player.ability.Remove(polymorph);
             Assert.Equal(1.0, player.stat.GetFinal(Stat.Kind.CriticalChance), 6);
 
-            // A skill hit wounds and bleeds at once; the same cast does not wound that victim again.
+            // A skill hit wounds and bleeds at once; the same cast does not wound that victim
+            // again, the next cast does.
             Motion skill = NewMotion(player, Action.Type.Skill);
             player.DoMotion(skill, 1f);
             Damage d = Hit(player, Damage.MotionType.Skill);
             Assert.True(player.TryAttackCharacter(Game.TargetOf(monster), ref d));
             Assert.True(monster.status.IsApplying(CharacterStatus.Kind.Bleed));
+            monster.status.Remove(CharacterStatus.Kind.Bleed);
             d = Hit(player, Damage.MotionType.Skill);
             player.TryAttackCharacter(Game.TargetOf(monster), ref d);
             Assert.False(monster.status.IsApplying(CharacterStatus.Kind.Wound));
+            Assert.False(monster.status.IsApplying(CharacterStatus.Kind.Bleed));
+            skill.EndBehaviour();
+            player.DoMotion(skill, 1f);
+            d = Hit(player, Damage.MotionType.Skill);
+            player.TryAttackCharacter(Game.TargetOf(monster), ref d);
+            Assert.True(monster.status.IsApplying(CharacterStatus.Kind.Bleed));
 
             // A basic hit never wounds.
             skill.EndBehaviour();
