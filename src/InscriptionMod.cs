@@ -24,8 +24,8 @@ namespace ZalmeZo
         private sealed class St
         {
             /// <summary>
-            /// Total bonusCount levels this mod has added to the key, so Unregister can take back
-            /// exactly these.
+            /// Total bonusCount levels this mod has added to the key, one per registered item, so
+            /// Unregister can take back one of these per unequipped item.
             /// </summary>
             internal int Granted;
             internal Stat.Values Buff;
@@ -98,13 +98,12 @@ namespace ZalmeZo
                         St st;
                         // 只退回本 MOD 添加的层数，不影响技能原有等级（UpdateSynergy 会刷新技能等级）
                         Dictionary<Inscription.Key, St> mapDict;
-                        // Every level recorded as granted is removed at once, clamped at zero.
+                        // One level recorded as granted is taken back per unequip, clamped at zero.
                         // Without a record, a single level is taken back, and only if one exists.
                         if (_map.TryGetValue(owner, out mapDict) && mapDict.TryGetValue(rule.InscriptionKey, out st) && st.Granted > 0)
                         {
-                            ins.bonusCount -= st.Granted;
-                            if (ins.bonusCount < 0) ins.bonusCount = 0;
-                            st.Granted = 0;
+                            if (ins.bonusCount > 0) ins.bonusCount--;
+                            st.Granted--;
                         }
                         else if (ins.bonusCount > 0) ins.bonusCount--;
                         try { inv.UpdateSynergy(); } catch { }
@@ -114,7 +113,12 @@ namespace ZalmeZo
                 if (_map.TryGetValue(owner, out dict))
                 {
                     St st;
-                    if (dict.TryGetValue(rule.InscriptionKey, out st))
+                    if (dict.TryGetValue(rule.InscriptionKey, out st) && st.Granted > 0)
+                    {
+                        st.LastCount = -1;
+                        Sync(owner, rule.InscriptionKey, st);
+                    }
+                    else if (st != null)
                     {
                         if (st.Buff != null)
                         {

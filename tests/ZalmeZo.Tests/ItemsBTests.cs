@@ -124,6 +124,16 @@ namespace ZalmeZo.Tests
             Assert.Equal(2, InscriptionOf(player, Inscription.Key.MagicTool).count);
             Assert.Equal(1.4, player.stat.GetFinal(Stat.Kind.MagicAttackDamage), 6);
 
+            // A second copy: dropping one leaves the other's level and buff in place.
+            Item copy = NewItem("DawnOfTheFrostMoon");
+            copy.keyword1 = Inscription.Key.MagicTool;
+            Equip(player, copy);
+            Assert.Equal(4, InscriptionOf(player, Inscription.Key.MagicTool).count);
+            player.playerComponents.inventory.item.Drop(1);
+            copy.OnDropped();
+            Assert.Equal(2, InscriptionOf(player, Inscription.Key.MagicTool).count);
+            Assert.Equal(1.4, player.stat.GetFinal(Stat.Kind.MagicAttackDamage), 6);
+
             player.playerComponents.inventory.item.Drop(0);
             dawn.OnDropped();
             Assert.Equal(0, InscriptionOf(player, Inscription.Key.MagicTool).count);
