@@ -301,7 +301,7 @@ namespace ZalmeZo
 
                 Weapon w = null;
                 try { w = owner.playerComponents.inventory.weapon.current; } catch { return; }
-                if (w == null) return;
+                if (w == null || string.IsNullOrEmpty(w.name) || w.name.IndexOf("GlacialSkull", StringComparison.OrdinalIgnoreCase) < 0) return;
 
                 int chance;
                 if (w.rarity == Rarity.Legendary) chance = LegendaryChance;

@@ -585,10 +585,11 @@ namespace ZalmeZo.Tests
             Assert.Equal(2.0, p.stat.GetFinal(Stat.Kind.CriticalChance), 6);
             Assert.Equal(1.0, p.stat.GetFinal(Stat.Kind.CriticalDamage), 6);
 
-            foreach (var (rarity, chance) in new[] { (Rarity.Unique, 6), (Rarity.Rare, 3) })
+            // Another legendary skull's freeze-on-hit keeps its chance.
+            foreach (var (skull, rarity, chance) in new[] { ("GlacialSkull", Rarity.Unique, 6), ("GlacialSkull", Rarity.Rare, 3), ("Hunter", Rarity.Legendary, 3) })
             {
                 Game.Clear();
-                Character g = Game.NewPlayer("GlacialSkull");
+                Character g = Game.NewPlayer(skull);
                 W(g).rarity = rarity;
                 var freeze = new ApplyStatusOnGaveDamage();
                 Set(freeze, "_chance", 3);
