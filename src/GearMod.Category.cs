@@ -12,7 +12,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using FrostbiteAction = Characters.Actions.Action;
+using Action = Characters.Actions.Action;
 
 namespace ZalmeZo
 {
@@ -520,7 +520,7 @@ namespace ZalmeZo
             try
             {
                 if (!__result || __instance == null) return;
-                if (__instance.type != FrostbiteAction.Type.Guard) return;     // 只动防卫动作
+                if (__instance.type != Action.Type.Guard) return;     // 只动防卫动作
                 var owner = __instance.owner;
                 if (owner == null || !owner.liveAndActive) return;
 
