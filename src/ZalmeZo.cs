@@ -232,9 +232,8 @@ namespace ZalmeZo
                 Item it = kv.Key;
                 if (it == null)
                 {
-                    List<Item> l = dead;
-                    if (l == null) { l = new List<Item>(); dead = l; }
-                    l.Add(it);
+                    if (dead == null) dead = new List<Item>();
+                    dead.Add(it);
                 }
             }
             if (dead == null) return;
