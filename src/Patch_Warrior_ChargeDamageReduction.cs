@@ -50,7 +50,7 @@ namespace ZalmeZo {
 			try
 			{
 				Character character = Player();
-				if ((UnityEngine.Object)character == (UnityEngine.Object)null)
+				if (character == null)
 				{
 					// With no player, the weapon is forgotten too, so the next player is evaluated
 					// from scratch.
@@ -105,14 +105,14 @@ namespace ZalmeZo {
 			{
 				if (_buff == null)
 				{
-					_buff = new Values(new Value[] { new Value(Category.Percent, Kind.TakingDamage, 0.5) });
+					_buff = new Values(new Value[] { new Value(Category.Percent, Kind.TakingDamage, Factor) });
 				}
 				p.stat.AttachValues(_buff);
 				p.stat.UpdateIfNecessary();
 				_attached = true;
 				if (_log++ < 6)
 				{
-					D.Line("[WDR] 蓄力中 → 受到伤害 x0.5（" + ((UnityEngine.Object)p).name + " / " + WeaponName() + "）");
+					D.Line("[WDR] 蓄力中 → 受到伤害 x0.5（" + p.name + " / " + WeaponName() + "）");
 				}
 			}
 		}
@@ -121,7 +121,7 @@ namespace ZalmeZo {
 		{
 			// Detach errors are swallowed and _attached is cleared regardless. Each recorded base
 			// speed is put back before _base is cleared, so the next charge reads the base again.
-			if (_attached && (UnityEngine.Object)_owner != (UnityEngine.Object)null)
+			if (_attached && _owner != null)
 			{
 				try
 				{
@@ -137,7 +137,7 @@ namespace ZalmeZo {
 				_attached = false;
 			}
 			_owner = null;
-			foreach (KeyValuePair<Motion, float> kv in _base) if ((UnityEngine.Object)kv.Key != (UnityEngine.Object)null) SetRunSpeed(kv.Key, kv.Value);
+			foreach (KeyValuePair<Motion, float> kv in _base) if (kv.Key != null) SetRunSpeed(kv.Key, kv.Value);
 			_base.Clear();
 		}
 
@@ -145,7 +145,7 @@ namespace ZalmeZo {
 		{
 			try
 			{
-				return ((UnityEngine.Object)_w != (UnityEngine.Object)null && (UnityEngine.Object)((Component)_w).gameObject != (UnityEngine.Object)null) ? ((UnityEngine.Object)((Component)_w).gameObject).name : "?";
+				return (_w != null && _w.gameObject != null) ? _w.gameObject.name : "?";
 			}
 			catch
 			{
@@ -155,22 +155,22 @@ namespace ZalmeZo {
 
 		private static bool IsWarrior(Weapon w)
 		{
-			if ((UnityEngine.Object)w == (UnityEngine.Object)null || (UnityEngine.Object)((Component)w).gameObject == (UnityEngine.Object)null)
+			if (w == null || w.gameObject == null)
 			{
 				return false;
 			}
-			string text = ((UnityEngine.Object)((Component)w).gameObject).name;
-			if (string.IsNullOrEmpty(text))
+			string name = w.gameObject.name;
+			if (string.IsNullOrEmpty(name))
 			{
 				return false;
 			}
 			// Strips Unity's "(Clone)" suffix; only these three exact names count.
-			int num = text.IndexOf("(Clone)", StringComparison.Ordinal);
-			if (num >= 0)
+			int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+			if (clone >= 0)
 			{
-				text = text.Substring(0, num).Trim();
+				name = name.Substring(0, clone).Trim();
 			}
-			return text == "Warrior" || text == "Warrior_2" || text == "Warrior_3";
+			return name == "Warrior" || name == "Warrior_2" || name == "Warrior_3";
 		}
 
 		private static bool IsCharging(Character p)
@@ -178,19 +178,19 @@ namespace ZalmeZo {
 			try
 			{
 				Motion motion = p.motion;
-				if ((UnityEngine.Object)motion == (UnityEngine.Object)null)
+				if (motion == null)
 				{
 					return false;
 				}
-				GameObject gameObject = ((Component)motion).gameObject;
-				string text = ((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? ((UnityEngine.Object)gameObject).name : null;
-				if (string.IsNullOrEmpty(text))
+				GameObject gameObject = motion.gameObject;
+				string name = (gameObject != null) ? gameObject.name : null;
+				if (string.IsNullOrEmpty(name))
 				{
 					return false;
 				}
 				// Damage reduction covers Anticipation, Charging and Charged motions. The speed
 				// boost applies only to Charging (see IsChargingMotion).
-				return text.StartsWith("Anticipation", StringComparison.Ordinal) || text.StartsWith("Charging", StringComparison.Ordinal) || text.StartsWith("Charged", StringComparison.Ordinal);
+				return name.StartsWith("Anticipation", StringComparison.Ordinal) || name.StartsWith("Charging", StringComparison.Ordinal) || name.StartsWith("Charged", StringComparison.Ordinal);
 			}
 			catch
 			{
@@ -200,13 +200,13 @@ namespace ZalmeZo {
 
 		private static bool IsChargingMotion(Motion m)
 		{
-			if ((UnityEngine.Object)m == (UnityEngine.Object)null)
+			if (m == null)
 			{
 				return false;
 			}
-			GameObject gameObject = ((Component)m).gameObject;
-			string text = ((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? ((UnityEngine.Object)gameObject).name : null;
-			return !string.IsNullOrEmpty(text) && text.StartsWith("Charging", StringComparison.Ordinal);
+			GameObject gameObject = m.gameObject;
+			string name = (gameObject != null) ? gameObject.name : null;
+			return !string.IsNullOrEmpty(name) && name.StartsWith("Charging", StringComparison.Ordinal);
 		}
 
 		private static float GetRunSpeed(Motion m)
@@ -246,22 +246,22 @@ namespace ZalmeZo {
 				}
 				_base[motion] = value;
 			}
-			float num = value * 4f;
+			float target = value * SpeedMultiplier;
 			// Already within 1% of the target, so the animation isn't replayed every frame. For
 			// example, base 2 gives target 8, and 7.92 or more skips.
-			if (GetRunSpeed(motion) >= num * 0.99f)
+			if (GetRunSpeed(motion) >= target * 0.99f)
 			{
 				return;
 			}
-			SetRunSpeed(motion, num);
+			SetRunSpeed(motion, target);
 			try
 			{
 				CharacterAnimationController animationController = p.animationController;
-				if ((UnityEngine.Object)animationController != (UnityEngine.Object)null && !motion.stay && motion.length > 0f)
+				if (animationController != null && !motion.stay && motion.length > 0f)
 				{
 					// Replays the animation scaled to the new speed. For example, length 1.2 with
-					// num 8 passes 0.15.
-					animationController.Play(motion.animationInfo, motion.length / num, num);
+					// target 8 passes 0.15.
+					animationController.Play(motion.animationInfo, motion.length / target, target);
 				}
 			}
 			catch
@@ -269,7 +269,7 @@ namespace ZalmeZo {
 			}
 			if (_speedLog++ < 6)
 			{
-				D.Dbg("[WCS] 蓄力段 ×" + 4f.ToString("0.#") + "（+300%）（" + value.ToString("0.##") + " → " + num.ToString("0.##") + "，motion " + ((UnityEngine.Object)((Component)motion).gameObject).name + "）");
+				D.Dbg("[WCS] 蓄力段 ×" + SpeedMultiplier.ToString("0.#") + "（+300%）（" + value.ToString("0.##") + " → " + target.ToString("0.##") + "，motion " + motion.gameObject.name + "）");
 			}
 		}
 
@@ -277,9 +277,9 @@ namespace ZalmeZo {
 		{
 			try
 			{
-				Service instance = Singleton<Service>.Instance;
-				LevelManager obj = (((UnityEngine.Object)instance != (UnityEngine.Object)null) ? instance.levelManager : null);
-				return (((UnityEngine.Object)obj != (UnityEngine.Object)null) ? obj.player : null);
+				Service service = Singleton<Service>.Instance;
+				LevelManager level = (service != null) ? service.levelManager : null;
+				return (level != null) ? level.player : null;
 			}
 			catch
 			{
