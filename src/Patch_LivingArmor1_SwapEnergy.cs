@@ -41,13 +41,13 @@ namespace ZalmeZo
 					{
 						_gaugeRef = AccessTools.FieldRefAccess<AddGaugeValue, ValueGauge>("_gaugeWithValue");
 					}
-					ValueGauge val = _gaugeRef(__instance);
-					if (!((Object)(object)val == (Object)null || (Object)(object)((Component)val).gameObject == (Object)null) && IsLivingArmor1(((Object)((Component)val).gameObject).name) && UnderSwitch(((Component)__instance).transform))
+					ValueGauge gauge = _gaugeRef(__instance);
+					if (!((Object)(object)gauge == (Object)null || (Object)(object)((Component)gauge).gameObject == (Object)null) && IsLivingArmor1(((Object)((Component)gauge).gameObject).name) && UnderSwitch(((Component)__instance).transform))
 					{
 						_amountRef(__instance) = 50f;
 						if (_log++ < 6)
 						{
-							D.Dbg("[LA1S] 替换回能 +30 → +" + 50f.ToString("0") + "（当前能量 " + val.currentValue.ToString("0") + " / " + val.maxValue.ToString("0") + "）");
+							D.Dbg("[LA1S] 替换回能 +30 → +" + 50f.ToString("0") + "（当前能量 " + gauge.currentValue.ToString("0") + " / " + gauge.maxValue.ToString("0") + "）");
 						}
 					}
 				}
@@ -67,10 +67,10 @@ namespace ZalmeZo
 			{
 				return false;
 			}
-			int num = n.IndexOf("(Clone)", StringComparison.Ordinal);
-			if (num >= 0)
+			int idx = n.IndexOf("(Clone)", StringComparison.Ordinal);
+			if (idx >= 0)
 			{
-				n = n.Substring(0, num).Trim();
+				n = n.Substring(0, idx).Trim();
 			}
 			return n == "LivingArmor";
 		}
@@ -91,14 +91,14 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo methodInfo = AccessTools.Method(typeof(AddGaugeValue), "Run", Type.EmptyTypes, (Type[])null);
-				MethodInfo method = typeof(Patch_LivingArmor1_SwapEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-				if (methodInfo == (MethodInfo)null || method == (MethodInfo)null)
+				MethodInfo run = AccessTools.Method(typeof(AddGaugeValue), "Run", Type.EmptyTypes, (Type[])null);
+				MethodInfo pre = typeof(Patch_LivingArmor1_SwapEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
+				if (run == (MethodInfo)null || pre == (MethodInfo)null)
 				{
-					D.Err("[LA1S] 缺件 —— 替换回能 +50 未安装（run=" + (methodInfo != (MethodInfo)null) + ", pre=" + (method != (MethodInfo)null) + "）");
+					D.Err("[LA1S] 缺件 —— 替换回能 +50 未安装（run=" + (run != (MethodInfo)null) + ", pre=" + (pre != (MethodInfo)null) + "）");
 					return;
 				}
-				h.Patch((MethodBase)methodInfo, new HarmonyMethod(method), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch((MethodBase)run, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
 				D.Line("[PATCHED] AddGaugeValue::Run —— 灵魂武装替换回能 +30 → +50");
 			}
 			catch (Exception ex)
