@@ -41,8 +41,8 @@ namespace ZalmeZo
 				{
 					_toRepeatRef = AccessTools.FieldRefAccess<Repeater, CharacterOperation>("_toRepeat");
 				}
-				AddGaugeValue val = _toRepeatRef(__instance) as AddGaugeValue;
-				if ((Object)(object)val == (Object)null)
+				AddGaugeValue add = _toRepeatRef(__instance) as AddGaugeValue;
+				if ((Object)(object)add == (Object)null)
 				{
 					return true;
 				}
@@ -50,12 +50,12 @@ namespace ZalmeZo
 				{
 					_gaugeOfAddRef = AccessTools.FieldRefAccess<AddGaugeValue, ValueGauge>("_gaugeWithValue");
 				}
-				ValueGauge val2 = _gaugeOfAddRef(val);
-				if ((Object)(object)val2 == (Object)null || (Object)(object)((Component)val2).gameObject == (Object)null)
+				ValueGauge gauge = _gaugeOfAddRef(add);
+				if ((Object)(object)gauge == (Object)null || (Object)(object)((Component)gauge).gameObject == (Object)null)
 				{
 					return true;
 				}
-				if (!IsLivingArmor2(((Object)((Component)val2).gameObject).name))
+				if (!IsLivingArmor2(((Object)((Component)gauge).gameObject).name))
 				{
 					return true;
 				}
@@ -64,29 +64,29 @@ namespace ZalmeZo
 					_timesRef = AccessTools.FieldRefAccess<Repeater, int>("_times");
 				}
 				Patch_LivingArmor2_StableFreeSkill.NotifySwap();
-				float currentValue = val2.currentValue;
-				bool flag = Patch_LivingArmor2_StableFreeSkill.ConsumeStableAtSwap() || Patch_LivingArmor2_StableFreeSkill.LastFull;
-				float num = (flag ? val2.maxValue : Mathf.Min(val2.maxValue, currentValue + 100f));
-				val2.Set(num);
+				float currentValue = gauge.currentValue;
+				bool stable = Patch_LivingArmor2_StableFreeSkill.ConsumeStableAtSwap() || Patch_LivingArmor2_StableFreeSkill.LastFull;
+				float target = (stable ? gauge.maxValue : Mathf.Min(gauge.maxValue, currentValue + 100f));
+				gauge.Set(target);
 				try
 				{
-					Weapon componentInParent = ((Component)val2).GetComponentInParent<Weapon>();
-					if ((Object)(object)componentInParent != (Object)null)
+					Weapon weapon = ((Component)gauge).GetComponentInParent<Weapon>();
+					if ((Object)(object)weapon != (Object)null)
 					{
-						Patch_LivingArmor2_StableFreeSkill.ForceStableCheck(componentInParent, val2);
+						Patch_LivingArmor2_StableFreeSkill.ForceStableCheck(weapon, gauge);
 					}
 				}
 				catch
 				{
 				}
-				if (num >= val2.maxValue)
+				if (target >= gauge.maxValue)
 				{
 					Patch_LivingArmor2_StableFreeSkill.ArmFromSwap();
 				}
 				_timesRef(__instance) = 0;
 				if (_log++ < 12)
 				{
-					D.Dbg("[LA2S] 替换回能" + (flag ? "（替换前为稳定态 → 保持满）" : "一次性 +" + 100f.ToString("0")) + "（" + currentValue.ToString("0.#") + " → " + num.ToString("0.#") + " / " + val2.maxValue.ToString("0") + "）" + ((num >= val2.maxValue) ? "，已补满第二格" : ""));
+					D.Dbg("[LA2S] 替换回能" + (stable ? "（替换前为稳定态 → 保持满）" : "一次性 +" + 100f.ToString("0")) + "（" + currentValue.ToString("0.#") + " → " + target.ToString("0.#") + " / " + gauge.maxValue.ToString("0") + "）" + ((target >= gauge.maxValue) ? "，已补满第二格" : ""));
 				}
 				return true;
 			}
@@ -106,10 +106,10 @@ namespace ZalmeZo
 			{
 				return false;
 			}
-			int num = n.IndexOf("(Clone)", StringComparison.Ordinal);
-			if (num >= 0)
+			int idx = n.IndexOf("(Clone)", StringComparison.Ordinal);
+			if (idx >= 0)
 			{
-				n = n.Substring(0, num).Trim();
+				n = n.Substring(0, idx).Trim();
 			}
 			return n == "LivingArmor_2";
 		}
@@ -130,14 +130,14 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo methodInfo = AccessTools.Method(typeof(Repeater), "Run", new Type[1] { typeof(Characters.Character) }, (Type[])null);
-				MethodInfo method = typeof(Patch_LivingArmor2_SwapInstantEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-				if (methodInfo == (MethodInfo)null || method == (MethodInfo)null)
+				MethodInfo run = AccessTools.Method(typeof(Repeater), "Run", new Type[1] { typeof(Characters.Character) }, (Type[])null);
+				MethodInfo pre = typeof(Patch_LivingArmor2_SwapInstantEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
+				if (run == (MethodInfo)null || pre == (MethodInfo)null)
 				{
-					D.Err("[LA2S] 缺件 —— 替换立即回能未安装（run=" + (methodInfo != (MethodInfo)null) + ", pre=" + (method != (MethodInfo)null) + "）");
+					D.Err("[LA2S] 缺件 —— 替换立即回能未安装（run=" + (run != (MethodInfo)null) + ", pre=" + (pre != (MethodInfo)null) + "）");
 					return;
 				}
-				h.Patch((MethodBase)methodInfo, new HarmonyMethod(method), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch((MethodBase)run, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
 				D.Line("[PATCHED] Decorator.Repeater::Run —— 灵魂骑士替换回能改为一次性 +100");
 			}
 			catch (Exception ex)
