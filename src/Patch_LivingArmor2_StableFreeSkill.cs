@@ -94,20 +94,20 @@ namespace ZalmeZo
 		{
 			try
 			{
-				Character val = Player();
-				if (val == null)
+				Character player = Player();
+				if (player == null)
 				{
 					Clear();
 					return;
 				}
-				EnsureHooked(val);
-				Weapon val2 = Dominator.CurrentWeapon(val);
-				if ((object)val2 != (object)_w)
+				EnsureHooked(player);
+				Weapon weapon = Dominator.CurrentWeapon(player);
+				if ((object)weapon != (object)_w)
 				{
-					Weapon w = _w;
+					Weapon oldWeapon = _w;
 					_g = null;
-					_w = val2;
-					if ((Object)(object)val2 == (Object)null || !IsLivingArmor2(val2))
+					_w = weapon;
+					if ((Object)(object)weapon == (Object)null || !IsLivingArmor2(weapon))
 					{
 						_prev = 0f;
 						if (Time.unscaledTime - _swapAt > 2.5f)
@@ -120,7 +120,7 @@ namespace ZalmeZo
 					{
 						try
 						{
-							_g = ((Component)val2).GetComponentInChildren<ValueGauge>(true);
+							_g = ((Component)weapon).GetComponentInChildren<ValueGauge>(true);
 						}
 						catch
 						{
@@ -129,10 +129,10 @@ namespace ZalmeZo
 						Subscribe(_g);
 						if ((Object)(object)_g != (Object)null)
 						{
-							_prev = ((Object)(object)w == (Object)null) ? _g.currentValue : 0f;
+							_prev = ((Object)(object)oldWeapon == (Object)null) ? _g.currentValue : 0f;
 							if (_logW++ < 12)
 							{
-								D.Dbg("[LA2W] 武器变化（" + (((Object)(object)w == (Object)null) ? "进场" : "换形态") + "）→ 能量 " + _g.currentValue.ToString("0") + " / " + _g.maxValue.ToString("0") + "，_prev 设为 " + _prev.ToString("0") + "，armed=" + _armed.ToString());
+								D.Dbg("[LA2W] 武器变化（" + (((Object)(object)oldWeapon == (Object)null) ? "进场" : "换形态") + "）→ 能量 " + _g.currentValue.ToString("0") + " / " + _g.maxValue.ToString("0") + "，_prev 设为 " + _prev.ToString("0") + "，armed=" + _armed.ToString());
 							}
 						}
 					}
@@ -141,34 +141,34 @@ namespace ZalmeZo
 				{
 					if (_hb++ % 300 == 0)
 					{
-						D.Dbg("[LA2D] 心跳：g=" + (((Object)(object)_g != (Object)null) ? "有" : "空") + " secondBar=" + (((Object)(object)_g != (Object)null) ? ((Gauge)_g).secondBar.ToString() : "-") + " w=" + (((Object)(object)val2 != (Object)null) ? ((Object)val2).name : "null"));
+						D.Dbg("[LA2D] 心跳：g=" + (((Object)(object)_g != (Object)null) ? "有" : "空") + " secondBar=" + (((Object)(object)_g != (Object)null) ? ((Gauge)_g).secondBar.ToString() : "-") + " w=" + (((Object)(object)weapon != (Object)null) ? ((Object)weapon).name : "null"));
 					}
 					return;
 				}
-				float num = _g.currentValue;
+				float energy = _g.currentValue;
 				float maxValue = _g.maxValue;
-				if ((double)Time.unscaledTime - (double)_swapAt < 3.0 && (double)num > 0.5 && (double)Time.unscaledTime - (double)_stableCheckAt > 0.2)
+				if ((double)Time.unscaledTime - (double)_swapAt < 3.0 && (double)energy > 0.5 && (double)Time.unscaledTime - (double)_stableCheckAt > 0.2)
 				{
 					_stableCheckAt = Time.unscaledTime;
-					ForceStableCheck(val2, _g);
+					ForceStableCheck(weapon, _g);
 				}
-				if ((double)num >= (double)maxValue - 0.01 && num < maxValue)
+				if ((double)energy >= (double)maxValue - 0.01 && energy < maxValue)
 				{
 					if (_logFix++ < 8)
 					{
-						D.Dbg("[LA2F] 能量浮点尾巴补正：" + num.ToString("0.###") + " → " + maxValue.ToString("0") + "（否则 isMax/attacher 都不认满）");
+						D.Dbg("[LA2F] 能量浮点尾巴补正：" + energy.ToString("0.###") + " → " + maxValue.ToString("0") + "（否则 isMax/attacher 都不认满）");
 					}
 					_g.Set(maxValue);
-					num = maxValue;
+					energy = maxValue;
 				}
-				if (num < maxValue - 0.001f)
+				if (energy < maxValue - 0.001f)
 				{
 					_armed = false;
 					if (_prev >= maxValue - 0.001f)
 					{
 						_cycle++;
 					}
-					_prev = num;
+					_prev = energy;
 				}
 				else
 				{
@@ -180,10 +180,10 @@ namespace ZalmeZo
 						_fullAt = Time.unscaledTime;
 						if (_logFull++ < 8)
 						{
-							D.Dbg("[LA2] 灵魂之火叠满第二格 → 本次稳定态首个技能不消耗能量（" + num.ToString("0") + " / " + maxValue.ToString("0") + "）");
+							D.Dbg("[LA2] 灵魂之火叠满第二格 → 本次稳定态首个技能不消耗能量（" + energy.ToString("0") + " / " + maxValue.ToString("0") + "）");
 						}
 					}
-					_prev = num;
+					_prev = energy;
 				}
 			}
 			catch (Exception ex)
@@ -207,37 +207,37 @@ namespace ZalmeZo
 				{
 					_gaugeRef = AccessTools.FieldRefAccess<LivingArmorPassive, ValueGauge>("_gauge");
 				}
-				ValueGauge val = _gaugeRef(__instance);
-				if ((Object)(object)val == (Object)null || !((Gauge)val).secondBar)
+				ValueGauge gauge = _gaugeRef(__instance);
+				if ((Object)(object)gauge == (Object)null || !((Gauge)gauge).secondBar)
 				{
 					return true;
 				}
-				float currentValue = val.currentValue;
-				float maxValue = val.maxValue;
-				bool flag = (double)currentValue >= (double)maxValue - 0.001;
-				if ((object)val != (object)_expireG)
+				float currentValue = gauge.currentValue;
+				float maxValue = gauge.maxValue;
+				bool full = (double)currentValue >= (double)maxValue - 0.001;
+				if ((object)gauge != (object)_expireG)
 				{
-					_expireG = val;
+					_expireG = gauge;
 					_freeCycle = -1;
-					Subscribe(val);
-					if (flag)
+					Subscribe(gauge);
+					if (full)
 					{
 						_fullAt = Time.unscaledTime;
 					}
 				}
-				bool flag2 = (double)Time.unscaledTime - (double)_fullAt < 0.4000000059604645;
+				bool justFull = (double)Time.unscaledTime - (double)_fullAt < 0.4000000059604645;
 				if (_logE++ < 60)
 				{
-					D.Dbg("[LA2E] Expire：能量 " + currentValue.ToString("0.#") + " / " + maxValue.ToString("0") + "，armed=" + _armed.ToString() + "，周期 " + _cycle.ToString() + "/免费于 " + _freeCycle.ToString() + "，刚叠满=" + flag2.ToString() + "，距替换 " + (Time.unscaledTime - _swapAt).ToString("0.00") + "s");
+					D.Dbg("[LA2E] Expire：能量 " + currentValue.ToString("0.#") + " / " + maxValue.ToString("0") + "，armed=" + _armed.ToString() + "，周期 " + _cycle.ToString() + "/免费于 " + _freeCycle.ToString() + "，刚叠满=" + justFull.ToString() + "，距替换 " + (Time.unscaledTime - _swapAt).ToString("0.00") + "s");
 				}
-				if (!flag)
+				if (!full)
 				{
 					_cycle++;
 					_armed = false;
 					_lastFull = false;
 					return true;
 				}
-				if (flag2)
+				if (justFull)
 				{
 					if (_logGrace++ < 12)
 					{
@@ -284,20 +284,20 @@ namespace ZalmeZo
 		{
 			try
 			{
-				Action val = null;
+				Action skill = null;
 				if ((Object)(object)_lastSkill != (Object)null && (double)Time.unscaledTime - (double)_lastSkillAt < 0.6)
 				{
-					val = _lastSkill;
+					skill = _lastSkill;
 				}
-				if ((Object)(object)val == (Object)null)
+				if ((Object)(object)skill == (Object)null)
 				{
-					val = FirstCoolingSkill(inst);
+					skill = FirstCoolingSkill(inst);
 				}
-				if ((Object)(object)val == (Object)null)
+				if ((Object)(object)skill == (Object)null)
 				{
 					return;
 				}
-				CooldownSerializer cooldown = val.cooldown;
+				CooldownSerializer cooldown = skill.cooldown;
 				if (cooldown == null || cooldown.time == null)
 				{
 					return;
@@ -306,7 +306,7 @@ namespace ZalmeZo
 				cooldown.time.remainTime = 0f;
 				if (_logCd++ < 12)
 				{
-					D.Dbg("[LA2R] 稳定态首个技能 → 刷新冷却（" + ((Object)val).name + "：" + remainTime.ToString("0.00") + "s → 0，可用次数 " + cooldown.time.stacks + "/" + cooldown.time.maxStack + "）");
+					D.Dbg("[LA2R] 稳定态首个技能 → 刷新冷却（" + ((Object)skill).name + "：" + remainTime.ToString("0.00") + "s → 0，可用次数 " + cooldown.time.stacks + "/" + cooldown.time.maxStack + "）");
 				}
 			}
 			catch (Exception ex)
@@ -330,22 +330,22 @@ namespace ZalmeZo
 				{
 					_skillsRef = AccessTools.FieldRefAccess<LivingArmorPassive, SkillInfo[]>("_enhancedSkills");
 				}
-				SkillInfo[] array = _skillsRef(inst);
-				if (array == null)
+				SkillInfo[] skills = _skillsRef(inst);
+				if (skills == null)
 				{
 					return null;
 				}
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < skills.Length; i++)
 				{
-					SkillInfo val = array[i];
-					if ((Object)(object)val == (Object)null || (Object)(object)val.action == (Object)null)
+					SkillInfo info = skills[i];
+					if ((Object)(object)info == (Object)null || (Object)(object)info.action == (Object)null)
 					{
 						continue;
 					}
-					CooldownSerializer cooldown = val.action.cooldown;
+					CooldownSerializer cooldown = info.action.cooldown;
 					if (cooldown != null && cooldown.time != null && cooldown.time.stacks < cooldown.time.maxStack)
 					{
-						return val.action;
+						return info.action;
 					}
 				}
 			}
@@ -402,14 +402,14 @@ namespace ZalmeZo
 					return;
 				}
 				float maxValue = subG.maxValue;
-				bool flag = (double)newValue >= (double)maxValue - 0.001;
-				bool flag2 = (double)oldValue >= (double)maxValue - 0.001;
-				if (flag && !flag2)
+				bool nowFull = (double)newValue >= (double)maxValue - 0.001;
+				bool wasFull = (double)oldValue >= (double)maxValue - 0.001;
+				if (nowFull && !wasFull)
 				{
 					_cycle++;
 					_fullAt = Time.unscaledTime;
 				}
-				else if (!flag && flag2)
+				else if (!nowFull && wasFull)
 				{
 					_cycle++;
 				}
@@ -476,23 +476,23 @@ namespace ZalmeZo
 				}
 				_swapAt = Time.unscaledTime;
 				_swapStartAt = _swapAt;
-				ValueGauge val = _g;
-				Weapon val2 = Dominator.CurrentWeapon(Player());
-				if ((Object)(object)val == (Object)null && (Object)(object)val2 != (Object)null)
+				ValueGauge gauge = _g;
+				Weapon weapon = Dominator.CurrentWeapon(Player());
+				if ((Object)(object)gauge == (Object)null && (Object)(object)weapon != (Object)null)
 				{
 					try
 					{
-						val = ((Component)val2).GetComponentInChildren<ValueGauge>(true);
+						gauge = ((Component)weapon).GetComponentInChildren<ValueGauge>(true);
 					}
 					catch
 					{
-						val = null;
+						gauge = null;
 					}
 				}
-				_stableAtSwap = (Object)(object)val != (Object)null && ((Gauge)val).secondBar && (double)val.currentValue >= (double)val.maxValue - 0.001;
+				_stableAtSwap = (Object)(object)gauge != (Object)null && ((Gauge)gauge).secondBar && (double)gauge.currentValue >= (double)gauge.maxValue - 0.001;
 				if (_logStart++ < 12)
 				{
-					D.Dbg("[LA2T] 替换动作开始：能量 " + (((Object)(object)val != (Object)null) ? (val.currentValue.ToString("0.#") + " / " + val.maxValue.ToString("0")) : "?") + "，稳定态=" + _stableAtSwap);
+					D.Dbg("[LA2T] 替换动作开始：能量 " + (((Object)(object)gauge != (Object)null) ? (gauge.currentValue.ToString("0.#") + " / " + gauge.maxValue.ToString("0")) : "?") + "，稳定态=" + _stableAtSwap);
 				}
 			}
 			catch (Exception ex)
@@ -541,16 +541,16 @@ namespace ZalmeZo
 				{
 					return;
 				}
-				LivingArmor2PassiveAttacher componentInChildren;
+				LivingArmor2PassiveAttacher attacher;
 				try
 				{
-					componentInChildren = ((Component)w).GetComponentInChildren<LivingArmor2PassiveAttacher>(true);
+					attacher = ((Component)w).GetComponentInChildren<LivingArmor2PassiveAttacher>(true);
 				}
 				catch
 				{
-					componentInChildren = null;
+					attacher = null;
 				}
-				if (!((Object)(object)componentInChildren == (Object)null))
+				if (!((Object)(object)attacher == (Object)null))
 				{
 					if (_onGaugeChanged == (MethodInfo)null)
 					{
@@ -562,7 +562,7 @@ namespace ZalmeZo
 					}
 					if (!(_onGaugeChanged == (MethodInfo)null))
 					{
-						_onGaugeChanged.Invoke(componentInChildren, new object[2] { 0f, g.currentValue });
+						_onGaugeChanged.Invoke(attacher, new object[2] { 0f, g.currentValue });
 						if (_logForce++ < 12)
 						{
 							D.Dbg("[LA2C] 主动让 attacher 判定稳定态：能量 " + g.currentValue.ToString("0.#") + " / " + g.maxValue.ToString("0"));
@@ -608,10 +608,10 @@ namespace ZalmeZo
 				{
 					return false;
 				}
-				int num = name.IndexOf("(Clone)", StringComparison.Ordinal);
-				if (num >= 0)
+				int idx = name.IndexOf("(Clone)", StringComparison.Ordinal);
+				if (idx >= 0)
 				{
-					name = name.Substring(0, num).Trim();
+					name = name.Substring(0, idx).Trim();
 				}
 				return name == "LivingArmor_2";
 			}
@@ -625,14 +625,14 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo methodInfo = AccessTools.Method(typeof(LivingArmorPassive), "Expire", Type.EmptyTypes, (Type[])null);
-				MethodInfo method = typeof(Patch_LivingArmor2_StableFreeSkill).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-				if (methodInfo == (MethodInfo)null || method == (MethodInfo)null)
+				MethodInfo expire = AccessTools.Method(typeof(LivingArmorPassive), "Expire", Type.EmptyTypes, (Type[])null);
+				MethodInfo pre = typeof(Patch_LivingArmor2_StableFreeSkill).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
+				if (expire == (MethodInfo)null || pre == (MethodInfo)null)
 				{
-					D.Err("[LA2] 缺件 —— 稳定态首技能免能量未安装（expire=" + (methodInfo != (MethodInfo)null) + ", pre=" + (method != (MethodInfo)null) + "）");
+					D.Err("[LA2] 缺件 —— 稳定态首技能免能量未安装（expire=" + (expire != (MethodInfo)null) + ", pre=" + (pre != (MethodInfo)null) + "）");
 					return;
 				}
-				h.Patch((MethodBase)methodInfo, new HarmonyMethod(method), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch((MethodBase)expire, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
 				D.Line("[PATCHED] LivingArmorPassive::Expire —— 灵魂骑士稳定态首个技能不消耗能量");
 			}
 			catch (Exception ex)
@@ -645,9 +645,9 @@ namespace ZalmeZo
 		{
 			try
 			{
-				Service instance = Singleton<Service>.Instance;
-				LevelManager val = (((Object)(object)instance != (Object)null) ? instance.levelManager : null);
-				return ((Object)(object)val != (Object)null) ? val.player : null;
+				Service service = Singleton<Service>.Instance;
+				LevelManager level = (((Object)(object)service != (Object)null) ? service.levelManager : null);
+				return ((Object)(object)level != (Object)null) ? level.player : null;
 			}
 			catch
 			{
