@@ -35,7 +35,7 @@ namespace ZalmeZo
 				{
 					_amountRef = AccessTools.FieldRefAccess<AddGaugeValue, float>("_amount");
 				}
-				if (!(Mathf.Abs(_amountRef(__instance) - 30f) > 0.01f))
+				if (!(Mathf.Abs(_amountRef(__instance) - Origin) > 0.01f))
 				{
 					if (_gaugeRef == null)
 					{
@@ -44,10 +44,10 @@ namespace ZalmeZo
 					ValueGauge gauge = _gaugeRef(__instance);
 					if (!((Object)(object)gauge == (Object)null || (Object)(object)((Component)gauge).gameObject == (Object)null) && IsLivingArmor1(((Object)((Component)gauge).gameObject).name) && UnderSwitch(((Component)__instance).transform))
 					{
-						_amountRef(__instance) = 50f;
+						_amountRef(__instance) = Gain;
 						if (_log++ < 6)
 						{
-							D.Dbg("[LA1S] 替换回能 +30 → +" + 50f.ToString("0") + "（当前能量 " + gauge.currentValue.ToString("0") + " / " + gauge.maxValue.ToString("0") + "）");
+							D.Dbg("[LA1S] 替换回能 +30 → +" + Gain.ToString("0") + "（当前能量 " + gauge.currentValue.ToString("0") + " / " + gauge.maxValue.ToString("0") + "）");
 						}
 					}
 				}

@@ -110,7 +110,7 @@ namespace ZalmeZo
 					if ((Object)(object)weapon == (Object)null || !IsLivingArmor2(weapon))
 					{
 						_prev = 0f;
-						if (Time.unscaledTime - _swapAt > 2.5f)
+						if (Time.unscaledTime - _swapAt > SwapGrace)
 						{
 							_armed = false;
 							_lastFull = false;

@@ -66,7 +66,7 @@ namespace ZalmeZo
 				Patch_LivingArmor2_StableFreeSkill.NotifySwap();
 				float currentValue = gauge.currentValue;
 				bool stable = Patch_LivingArmor2_StableFreeSkill.ConsumeStableAtSwap() || Patch_LivingArmor2_StableFreeSkill.LastFull;
-				float target = (stable ? gauge.maxValue : Mathf.Min(gauge.maxValue, currentValue + 100f));
+				float target = (stable ? gauge.maxValue : Mathf.Min(gauge.maxValue, currentValue + Gain));
 				gauge.Set(target);
 				try
 				{
@@ -86,7 +86,7 @@ namespace ZalmeZo
 				_timesRef(__instance) = 0;
 				if (_log++ < 12)
 				{
-					D.Dbg("[LA2S] 替换回能" + (stable ? "（替换前为稳定态 → 保持满）" : "一次性 +" + 100f.ToString("0")) + "（" + currentValue.ToString("0.#") + " → " + target.ToString("0.#") + " / " + gauge.maxValue.ToString("0") + "）" + ((target >= gauge.maxValue) ? "，已补满第二格" : ""));
+					D.Dbg("[LA2S] 替换回能" + (stable ? "（替换前为稳定态 → 保持满）" : "一次性 +" + Gain.ToString("0")) + "（" + currentValue.ToString("0.#") + " → " + target.ToString("0.#") + " / " + gauge.maxValue.ToString("0") + "）" + ((target >= gauge.maxValue) ? "，已补满第二格" : ""));
 				}
 				return true;
 			}
