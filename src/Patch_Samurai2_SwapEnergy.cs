@@ -33,30 +33,30 @@ namespace ZalmeZo {
 		{
 			try
 			{
-				Type typeFromHandle = typeof(AddGaugeValue);
-				_fAmount = AccessTools.Field(typeFromHandle, "_amount");
-				_fGaugeWithValue = AccessTools.Field(typeFromHandle, "_gaugeWithValue");
+				Type addGauge = typeof(AddGaugeValue);
+				_fAmount = AccessTools.Field(addGauge, "_amount");
+				_fGaugeWithValue = AccessTools.Field(addGauge, "_gaugeWithValue");
 				if (_fAmount == null || _fGaugeWithValue == null)
 				{
 					D.Err("[S2EN] 取不到 AddGaugeValue._amount/_gaugeWithValue —— 未安装");
 					return;
 				}
-				MethodInfo methodInfo = AccessTools.Method(typeof(Characters.Actions.Action), "DoAction", new Type[1] { typeof(Motion) }, (Type[])null);
-				MethodInfo methodInfo2 = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "DoActionPrefix", (Type[])null, (Type[])null);
-				if (methodInfo == null || methodInfo2 == null)
+				MethodInfo doAction = AccessTools.Method(typeof(Characters.Actions.Action), "DoAction", new Type[1] { typeof(Motion) }, (Type[])null);
+				MethodInfo pre = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "DoActionPrefix", (Type[])null, (Type[])null);
+				if (doAction == null || pre == null)
 				{
 					D.Err("[S2EN] 找不到 Action::DoAction(Motion) —— 替换给能量未安装");
 					return;
 				}
-				h.Patch((MethodBase)methodInfo, new HarmonyMethod(methodInfo2), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-				MethodInfo methodInfo3 = AccessTools.Method(typeFromHandle, "Run", new Type[0], (Type[])null);
-				MethodInfo methodInfo4 = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "AddGaugePostfix", (Type[])null, (Type[])null);
-				if (methodInfo3 == null || methodInfo4 == null)
+				h.Patch((MethodBase)doAction, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				MethodInfo run = AccessTools.Method(addGauge, "Run", new Type[0], (Type[])null);
+				MethodInfo post = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "AddGaugePostfix", (Type[])null, (Type[])null);
+				if (run == null || post == null)
 				{
 					D.Err("[S2EN] 找不到 AddGaugeValue::Run() —— 能量翻倍未安装");
 					return;
 				}
-				h.Patch((MethodBase)methodInfo3, (HarmonyMethod)null, new HarmonyMethod(methodInfo4), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch((MethodBase)run, (HarmonyMethod)null, new HarmonyMethod(post), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
 				D.Line("[S2EN][PATCHED] Action::DoAction + AddGaugeValue::Run（真·武士替换 +" + 200f + " 能量 / 下次技能能量 ×2）");
 			}
 			catch (Exception ex)
@@ -107,7 +107,7 @@ namespace ZalmeZo {
 		{
 			try
 			{
-				// Runs after Run, so the original already added _amount; adding num again doubles
+				// Runs after Run, so the original already added _amount; adding amount again doubles
 				// it. For example, a skill gain of 30 becomes 60.
 				if (!_pending || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
 				{
@@ -126,8 +126,8 @@ namespace ZalmeZo {
 				{
 					return;
 				}
-				float num = (float)_fAmount.GetValue(__instance);
-				if (num <= 0f)
+				float amount = (float)_fAmount.GetValue(__instance);
+				if (amount <= 0f)
 				{
 					return;
 				}
@@ -137,10 +137,10 @@ namespace ZalmeZo {
 				}
 				// Cleared before adding, so exactly one gain is doubled.
 				_pending = false;
-				valueGauge.Add(num);
+				valueGauge.Add(amount);
 				if (_log++ < 8)
 				{
-					D.Dbg("[S2EN] 技能能量翻倍：+" + num.ToString("0.#") + " → +" + (num * 2f).ToString("0.#") + "（能量 " + (int)valueGauge.currentValue + " / " + (int)valueGauge.maxValue + "）");
+					D.Dbg("[S2EN] 技能能量翻倍：+" + amount.ToString("0.#") + " → +" + (amount * 2f).ToString("0.#") + "（能量 " + (int)valueGauge.currentValue + " / " + (int)valueGauge.maxValue + "）");
 				}
 			}
 			catch (Exception ex)
@@ -161,10 +161,10 @@ namespace ZalmeZo {
 			Weapon weapon = c.GetComponentInParent<Weapon>();
 			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null)
 			{
-				Character componentInParent = c.GetComponentInParent<Character>();
-				if ((UnityEngine.Object)componentInParent != (UnityEngine.Object)null && componentInParent.playerComponents != null)
+				Character owner = c.GetComponentInParent<Character>();
+				if ((UnityEngine.Object)owner != (UnityEngine.Object)null && owner.playerComponents != null)
 				{
-					weapon = componentInParent.playerComponents.inventory.weapon.current;
+					weapon = owner.playerComponents.inventory.weapon.current;
 				}
 			}
 			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null || (UnityEngine.Object)((Component)weapon).gameObject == (UnityEngine.Object)null)
