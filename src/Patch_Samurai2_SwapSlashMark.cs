@@ -31,13 +31,13 @@ namespace ZalmeZo {
 					D.Err("[S2MARK] 取不到 AddMarkStack._count —— 替换斩击印记未安装");
 					return;
 				}
-				MethodInfo methodInfo = AccessTools.Method(typeof(AddMarkStack), "Run", new Type[1] { typeof(Character) }, (Type[])null);
-				if (methodInfo == null)
+				MethodInfo run = AccessTools.Method(typeof(AddMarkStack), "Run", new Type[1] { typeof(Character) }, (Type[])null);
+				if (run == null)
 				{
 					D.Err("[S2MARK] 找不到 AddMarkStack::Run(Character) —— 未安装");
 					return;
 				}
-				h.Patch((MethodBase)methodInfo, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai2_SwapSlashMark), "Prefix", (Type[])null, (Type[])null)), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch((MethodBase)run, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai2_SwapSlashMark), "Prefix", (Type[])null, (Type[])null)), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
 				D.Line("[S2MARK][PATCHED] Operations.AddMarkStack::Run（真·武士替换斩击每刀 → 印记 0.5 抬到 1 层）");
 			}
 			catch (Exception ex)
@@ -89,26 +89,26 @@ namespace ZalmeZo {
 		/// </summary>
 		private static OperationRunner FindSwapRunner(AddMarkStack op)
 		{
-			OperationRunner componentInParent = ((Component)op).GetComponentInParent<OperationRunner>();
-			if ((UnityEngine.Object)componentInParent == (UnityEngine.Object)null)
+			OperationRunner runner = ((Component)op).GetComponentInParent<OperationRunner>();
+			if ((UnityEngine.Object)runner == (UnityEngine.Object)null)
 			{
 				return null;
 			}
-			SweepAttack componentInParent2 = ((Component)op).GetComponentInParent<SweepAttack>();
-			if ((UnityEngine.Object)componentInParent2 != (UnityEngine.Object)null)
+			SweepAttack sweep = ((Component)op).GetComponentInParent<SweepAttack>();
+			if ((UnityEngine.Object)sweep != (UnityEngine.Object)null)
 			{
-				if (!IsSwap(componentInParent2))
+				if (!IsSwap(sweep))
 				{
 					return null;
 				}
-				return componentInParent;
+				return runner;
 			}
-			SweepAttack[] componentsInChildren = ((Component)componentInParent).GetComponentsInChildren<SweepAttack>(true);
-			foreach (SweepAttack sweepAttack in componentsInChildren)
+			SweepAttack[] sweeps = ((Component)runner).GetComponentsInChildren<SweepAttack>(true);
+			foreach (SweepAttack sweepAttack in sweeps)
 			{
 				if (IsSwap(sweepAttack))
 				{
-					return componentInParent;
+					return runner;
 				}
 			}
 			return null;
