@@ -52,18 +52,18 @@ namespace ZalmeZo {
 		{
 			try
 			{
-				Type type = AccessTools.Inner(typeof(ModifyDamageByMarkCount), "Instance");
-				if (type == null)
+				Type instanceType = AccessTools.Inner(typeof(ModifyDamageByMarkCount), "Instance");
+				if (instanceType == null)
 				{
 					D.Err("[ILCD] 找不到 ModifyDamageByMarkCount+Instance —— 一闪冷却重置未安装");
 					return;
 				}
-				MethodInfo methodInfo = AccessTools.Method(type, "OnGiveDamage", new Type[2]
+				MethodInfo onGiveDamage = AccessTools.Method(instanceType, "OnGiveDamage", new Type[2]
 				{
 				typeof(Characters.ITarget),
 				typeof(Damage).MakeByRefType()
 				}, (Type[])null);
-				if (methodInfo == null)
+				if (onGiveDamage == null)
 				{
 					D.Err("[ILCD] 找不到 Instance::OnGiveDamage(ITarget, ref Damage) —— 未安装");
 					return;
@@ -76,7 +76,7 @@ namespace ZalmeZo {
 					D.Err("[ILCD] 反射取不到 _mark / _key —— 未安装");
 					return;
 				}
-				h.Patch((MethodBase)methodInfo, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Prefix", (Type[])null, (Type[])null)), new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Postfix", (Type[])null, (Type[])null)), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch((MethodBase)onGiveDamage, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Prefix", (Type[])null, (Type[])null)), new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Postfix", (Type[])null, (Type[])null)), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
 				D.Line("[ILCD][PATCHED] ModifyDamageByMarkCount+Instance::OnGiveDamage（普通武士一闪命中满印记敌人 → 重置一闪冷却）");
 			}
 			catch (Exception ex)
@@ -108,8 +108,8 @@ namespace ZalmeZo {
 				{
 					return;
 				}
-				string text = _fKey.GetValue(modifyDamageByMarkCount) as string;
-				if (text == null || text != "ilseom")
+				string key = _fKey.GetValue(modifyDamageByMarkCount) as string;
+				if (key == null || key != "ilseom")
 				{
 					return;
 				}
@@ -126,13 +126,13 @@ namespace ZalmeZo {
 				// Damage multiplier the table gives at a full stack. It stays 1 when the table is
 				// missing or has no entry at index maxStack; for example, maxStack 3 needs at
 				// least four entries.
-				float num = 1f;
+				float mul = 1f;
 				if (_fPercents != null)
 				{
-					float[] array = _fPercents.GetValue(modifyDamageByMarkCount) as float[];
-					if (array != null && array.Length > markInfo.maxStack)
+					float[] percents = _fPercents.GetValue(modifyDamageByMarkCount) as float[];
+					if (percents != null && percents.Length > markInfo.maxStack)
 					{
-						num = array[markInfo.maxStack];
+						mul = percents[markInfo.maxStack];
 					}
 				}
 				// The stack is read here, before the original can consume the marks.
@@ -144,7 +144,7 @@ namespace ZalmeZo {
 					before = stack,
 					full = (stack >= (float)markInfo.maxStack),
 					pctBefore = damage.percentMultiplier,
-					expectedMul = num
+					expectedMul = mul
 				};
 			}
 			catch (Exception ex)
@@ -174,14 +174,14 @@ namespace ZalmeZo {
 				float stack = __state.target.mark.GetStack(__state.mark);
 				// Ratio of the multiplier after the hit to the one before, with a fallback of 1
 				// when pctBefore is zero. For example, 1.0 becoming 1.5 gives 1.5.
-				double num = (__state.pctBefore > 0.0) ? (damage.percentMultiplier / __state.pctBefore) : 1.0;
-				bool flag = stack < __state.before;
+				double ratio = (__state.pctBefore > 0.0) ? (damage.percentMultiplier / __state.pctBefore) : 1.0;
+				bool removed = stack < __state.before;
 				// Either sign counts as the full-stack bonus having applied: the hit removed
 				// marks, or the multiplier grew to at least 98% of the table value. The second
 				// test is off when the table value is 1.01 or lower. For example, expectedMul 2
 				// needs a ratio of at least 1.96.
-				bool flag2 = __state.expectedMul > 1.01f && num >= (double)__state.expectedMul * 0.98;
-				if (flag || flag2)
+				bool grew = __state.expectedMul > 1.01f && ratio >= (double)__state.expectedMul * 0.98;
+				if (removed || grew)
 				{
 					ResetIlseomCooldown(__state.owner, __state.mark.maxStack);
 				}
@@ -210,14 +210,14 @@ namespace ZalmeZo {
 			{
 				return;
 			}
-			Weapon current = playerComponents.inventory.weapon.current;
-			if ((UnityEngine.Object)current == (UnityEngine.Object)null || current.currentSkills == null)
+			Weapon weapon = playerComponents.inventory.weapon.current;
+			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null || weapon.currentSkills == null)
 			{
 				return;
 			}
-			for (int i = 0; i < current.currentSkills.Count; i++)
+			for (int i = 0; i < weapon.currentSkills.Count; i++)
 			{
-				SkillInfo skillInfo = current.currentSkills[i];
+				SkillInfo skillInfo = weapon.currentSkills[i];
 				if (!((UnityEngine.Object)skillInfo == (UnityEngine.Object)null) && !(skillInfo.key != "IlSeom"))
 				{
 					Characters.Actions.Action action = skillInfo.action;
