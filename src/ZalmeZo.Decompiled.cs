@@ -36,55 +36,55 @@ namespace ZalmeZo
 		{
 			try
 			{
-				Type typeFromHandle = typeof(GamblerPassive.Instance);
+				Type instType = typeof(GamblerPassive.Instance);
 				GamblerChips.Init();
-				MethodInfo methodInfo = AccessTools.Method(typeFromHandle, "OnAttach", Type.EmptyTypes);
-				MethodInfo method = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "Prefix", new Type[2]
+				MethodInfo onAttach = AccessTools.Method(instType, "OnAttach", Type.EmptyTypes);
+				MethodInfo pre = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "Prefix", new Type[2]
 				{
 					typeof(AbilityInstance),
 					typeof(float).MakeByRefType()
 				});
-				MethodInfo method2 = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "Postfix", new Type[2]
+				MethodInfo post = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "Postfix", new Type[2]
 				{
 					typeof(AbilityInstance),
 					typeof(float)
 				});
 				// If any OnAttach piece is missing, the method returns here, and none of the later
 				// patches are installed either.
-				if (methodInfo == null || method == null || method2 == null || !GamblerChips.Init())
+				if (onAttach == null || pre == null || post == null || !GamblerChips.Init())
 				{
-					D.Err($"[CHIP] OnAttach 快照补丁缺件 —— 筹码保留未安装（onAttach={methodInfo != null}, pre={method != null}, post={method2 != null}, gauge={GamblerChips.Init()}）");
+					D.Err($"[CHIP] OnAttach 快照补丁缺件 —— 筹码保留未安装（onAttach={onAttach != null}, pre={pre != null}, post={post != null}, gauge={GamblerChips.Init()}）");
 					return;
 				}
-				h.Patch(methodInfo, new HarmonyMethod(method), new HarmonyMethod(method2));
-				MethodInfo methodInfo2 = AccessTools.Method(typeof(CharacterAbilityManager), "Remove", new Type[1] { typeof(IAbility) });
-				MethodInfo method3 = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "KeepPrefix", new Type[2]
+				h.Patch(onAttach, new HarmonyMethod(pre), new HarmonyMethod(post));
+				MethodInfo remove = AccessTools.Method(typeof(CharacterAbilityManager), "Remove", new Type[1] { typeof(IAbility) });
+				MethodInfo keepPre = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "KeepPrefix", new Type[2]
 				{
 					typeof(CharacterAbilityManager),
 					typeof(IAbility)
 				});
-				if (methodInfo2 != null && method3 != null)
+				if (remove != null && keepPre != null)
 				{
-					h.Patch(methodInfo2, new HarmonyMethod(method3), null);
+					h.Patch(remove, new HarmonyMethod(keepPre), null);
 				}
 				else
 				{
 					D.Err("[CHIP] 找不到 CharacterAbilityManager::Remove(IAbility) 或 KeepPrefix —— 换槽保留未安装");
 				}
-				MethodInfo methodInfo3 = AccessTools.Method(typeof(AbilityInstance), "Refresh", Type.EmptyTypes);
-				MethodInfo method4 = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "RefreshPostfix", new Type[1] { typeof(AbilityInstance) });
-				if (methodInfo3 != null && method4 != null)
+				MethodInfo refresh = AccessTools.Method(typeof(AbilityInstance), "Refresh", Type.EmptyTypes);
+				MethodInfo refreshPost = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "RefreshPostfix", new Type[1] { typeof(AbilityInstance) });
+				if (refresh != null && refreshPost != null)
 				{
-					h.Patch(methodInfo3, null, new HarmonyMethod(method4));
+					h.Patch(refresh, null, new HarmonyMethod(refreshPost));
 				}
 				else
 				{
 					D.Err("[CHIP] 找不到 AbilityInstance::Refresh —— 换回快照未安装");
 				}
-				_fRemainHold = AccessTools.Field(typeFromHandle, "_remainHoldTime");
-				_fRemainReduce = AccessTools.Field(typeFromHandle, "_remainReduceInterval");
-				MethodInfo methodInfo4 = AccessTools.Method(typeFromHandle, "HandleOnChanged", new Type[2] { typeof(float), typeof(float) });
-				MethodInfo method5 = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "OnChangedPostfix", new Type[2]
+				_fRemainHold = AccessTools.Field(instType, "_remainHoldTime");
+				_fRemainReduce = AccessTools.Field(instType, "_remainReduceInterval");
+				MethodInfo onChanged = AccessTools.Method(instType, "HandleOnChanged", new Type[2] { typeof(float), typeof(float) });
+				MethodInfo changedPost = AccessTools.Method(typeof(Patch_Gambler_KeepChips), "OnChangedPostfix", new Type[2]
 				{
 					typeof(AbilityInstance),
 					typeof(float)
@@ -92,13 +92,13 @@ namespace ZalmeZo
 				// The postfix writes both fields, so it is installed only when both were found.
 				// RefreshPostfix is installed regardless, which is why it checks them for null
 				// itself.
-				if (methodInfo4 != null && method5 != null && _fRemainHold != null && _fRemainReduce != null)
+				if (onChanged != null && changedPost != null && _fRemainHold != null && _fRemainReduce != null)
 				{
-					h.Patch(methodInfo4, null, new HarmonyMethod(method5));
+					h.Patch(onChanged, null, new HarmonyMethod(changedPost));
 				}
 				else
 				{
-					D.Err($"[CHIP] HandleOnChanged 补丁缺件 —— 换回来仍会刷新计时（changed={methodInfo4 != null}, post={method5 != null}, hold={_fRemainHold != null}, reduce={_fRemainReduce != null}）");
+					D.Err($"[CHIP] HandleOnChanged 补丁缺件 —— 换回来仍会刷新计时（changed={onChanged != null}, post={changedPost != null}, hold={_fRemainHold != null}, reduce={_fRemainReduce != null}）");
 				}
 				D.Line("[CHIP][PATCHED] 赌徒筹码：OnAttach 不清空 + 换槽保留图标与加成 + 换回续计时（+1 不续满）");
 			}
@@ -122,13 +122,13 @@ namespace ZalmeZo
 				{
 					return true;
 				}
-				ValueGauge valueGauge = GamblerChips.FromPassive(passive);
-				if (valueGauge == null)
+				ValueGauge gauge = GamblerChips.FromPassive(passive);
+				if (gauge == null)
 				{
 					return true;
 				}
-				Weapon val2 = valueGauge.GetComponent<Weapon>();
-				if (val2 == null || val2.gameObject.activeSelf)
+				Weapon weapon = gauge.GetComponent<Weapon>();
+				if (weapon == null || weapon.gameObject.activeSelf)
 				{
 					return true;
 				}
@@ -137,7 +137,7 @@ namespace ZalmeZo
 					return true;
 				}
 				Remember(__instance, ability);
-				GamblerChips.Log(ref _logKeep, 8, $"[CHIP] 换走赌徒：筹码 {(int)valueGauge.currentValue} 枚 + 图标 + 加成保留");
+				GamblerChips.Log(ref _logKeep, 8, $"[CHIP] 换走赌徒：筹码 {(int)gauge.currentValue} 枚 + 图标 + 加成保留");
 				return false;
 			}
 			catch (Exception ex)
@@ -161,8 +161,8 @@ namespace ZalmeZo
 				_snapHold = (float)_fRemainHold.GetValue(__instance);
 				_snapReduce = (float)_fRemainReduce.GetValue(__instance);
 				_snapFrame = Time.frameCount;
-				ValueGauge valueGauge = GamblerChips.FromPassive(__instance.ability);
-				GamblerChips.Log(ref _refreshLog, 8, $"[CHIP] 换回赌徒：筹码 {((valueGauge == null) ? 0 : ((int)valueGauge.currentValue))} 枚，保留计时延续（剩余 {_snapHold:0.0}s）");
+				ValueGauge gauge = GamblerChips.FromPassive(__instance.ability);
+				GamblerChips.Log(ref _refreshLog, 8, $"[CHIP] 换回赌徒：筹码 {((gauge == null) ? 0 : ((int)gauge.currentValue))} 枚，保留计时延续（剩余 {_snapHold:0.0}s）");
 			}
 			catch (Exception ex)
 			{
@@ -217,10 +217,10 @@ namespace ZalmeZo
 			__state = 0f;
 			try
 			{
-				ValueGauge valueGauge = GaugeOf(__instance);
-				if (valueGauge != null)
+				ValueGauge gauge = GaugeOf(__instance);
+				if (gauge != null)
 				{
-					__state = valueGauge.currentValue;
+					__state = gauge.currentValue;
 				}
 			}
 			catch (Exception ex)
@@ -241,10 +241,10 @@ namespace ZalmeZo
 			{
 				if (!(__state <= 0f))
 				{
-					ValueGauge valueGauge = GaugeOf(__instance);
-					if (!(valueGauge == null || valueGauge.currentValue >= __state))
+					ValueGauge gauge = GaugeOf(__instance);
+					if (!(gauge == null || gauge.currentValue >= __state))
 					{
-						valueGauge.Set(__state);
+						gauge.Set(__state);
 						GamblerChips.Log(ref _logRestore, 8, $"[CHIP] 重新装备赌徒：筹码 {(int)__state} 枚已恢复（属性加成同步）");
 					}
 				}
@@ -274,28 +274,28 @@ namespace ZalmeZo
 			if (!(_tickAcc < 1f))
 			{
 				_tickAcc = 0f;
-				for (int num = _kept.Count - 1; num >= 0; num--)
+				for (int i = _kept.Count - 1; i >= 0; i--)
 				{
-					KeyValuePair<CharacterAbilityManager, IAbility> keep = _kept[num];
+					KeyValuePair<CharacterAbilityManager, IAbility> keep = _kept[i];
 					try
 					{
-						IAbilityInstance val = (keep.Key == null) ? null : keep.Key.GetInstance(keep.Value);
-						if (val == null || !val.attached)
+						IAbilityInstance inst = (keep.Key == null) ? null : keep.Key.GetInstance(keep.Value);
+						if (inst == null || !inst.attached)
 						{
-							_kept.RemoveAt(num);
+							_kept.RemoveAt(i);
 							continue;
 						}
-						Weapon obj2 = WeaponOf(keep.Value);
-						if (obj2 != null && obj2.state == Gear.State.Equipped)
+						Weapon weapon = WeaponOf(keep.Value);
+						if (weapon != null && weapon.state == Gear.State.Equipped)
 						{
 							continue;
 						}
-						AbilityInstance instance = val as AbilityInstance;
+						AbilityInstance instance = inst as AbilityInstance;
 						if (instance != null)
 						{
 							keep.Key.Remove(instance);
 						}
-						_kept.RemoveAt(num);
+						_kept.RemoveAt(i);
 						if (_dropLog < 8)
 						{
 							_dropLog++;
@@ -304,7 +304,7 @@ namespace ZalmeZo
 					}
 					catch (Exception ex)
 					{
-						_kept.RemoveAt(num);
+						_kept.RemoveAt(i);
 						if (D.Once("chip_tick"))
 						{
 							D.Err("[CHIP] Tick 异常: " + ex);
@@ -334,8 +334,8 @@ namespace ZalmeZo
 		}
 		private static Weapon WeaponOf(IAbility ability)
 		{
-			ValueGauge valueGauge = GamblerChips.FromPassive(ability);
-			return (valueGauge == null) ? null : valueGauge.GetComponent<Weapon>();
+			ValueGauge gauge = GamblerChips.FromPassive(ability);
+			return (gauge == null) ? null : gauge.GetComponent<Weapon>();
 		}
 		private static ValueGauge GaugeOf(AbilityInstance inst)
 		{
@@ -353,40 +353,40 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo methodInfo = AccessTools.Method(typeof(Patch_Coin_SkillStart), "Postfix");
-				if (methodInfo == null)
+				MethodInfo post = AccessTools.Method(typeof(Patch_Coin_SkillStart), "Postfix");
+				if (post == null)
 				{
 					D.Err("[COIN] Postfix 方法未找到 —— A/B 起手驱动未安装");
 					return;
 				}
-				int num = 0;
-				MethodInfo methodInfo2 = AccessTools.Method(typeof(Action), "ConsumeCooldownIfNeeded");
-				if (methodInfo2 != null)
+				int count = 0;
+				MethodInfo consume = AccessTools.Method(typeof(Action), "ConsumeCooldownIfNeeded");
+				if (consume != null)
 				{
-					h.Patch(methodInfo2, null, new HarmonyMethod(methodInfo), null);
-					num++;
+					h.Patch(consume, null, new HarmonyMethod(post), null);
+					count++;
 				}
 				else
 				{
 					D.Warn("[COIN] Action::ConsumeCooldownIfNeeded 未找到");
 				}
-				MethodInfo methodInfo3 = AccessTools.Method(typeof(Action), "TriggerStartManually");
-				if (methodInfo3 != null)
+				MethodInfo triggerStart = AccessTools.Method(typeof(Action), "TriggerStartManually");
+				if (triggerStart != null)
 				{
-					h.Patch(methodInfo3, null, new HarmonyMethod(methodInfo), null);
-					num++;
+					h.Patch(triggerStart, null, new HarmonyMethod(post), null);
+					count++;
 				}
 				else
 				{
 					D.Warn("[COIN] Action::TriggerStartManually 未找到");
 				}
-				if (num == 0)
+				if (count == 0)
 				{
 					D.Err("[COIN] 两个技能起手挂点都未找到 —— A/B 交替未安装");
 				}
 				else
 				{
-					D.Line($"[COIN][PATCHED] 技能起手挂点 {num}/2（驱动 A/B 翻转；B 态减伤由 _statOnB 自身提供）");
+					D.Line($"[COIN][PATCHED] 技能起手挂点 {count}/2（驱动 A/B 翻转；B 态减伤由 _statOnB 自身提供）");
 				}
 			}
 			catch (Exception ex)
@@ -440,14 +440,14 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo methodInfo = AccessTools.Method(typeof(OmenManaCycle.Instance), "Refresh");
-				MethodInfo method = AccessTools.Method(typeof(Patch_Coin_Refresh), "Prefix");
-				if (methodInfo == null || method == null)
+				MethodInfo refresh = AccessTools.Method(typeof(OmenManaCycle.Instance), "Refresh");
+				MethodInfo pre = AccessTools.Method(typeof(Patch_Coin_Refresh), "Prefix");
+				if (refresh == null || pre == null)
 				{
 					D.Err("[COIN] OmenManaCycle+Instance::Refresh 未找到 —— 切换时机无法接管");
 					return;
 				}
-				h.Patch(methodInfo, new HarmonyMethod(method), null);
+				h.Patch(refresh, new HarmonyMethod(pre), null);
 				D.Line("[COIN][PATCHED] OmenManaCycle+Instance::Refresh（原版翻转改由起手驱动）");
 			}
 			catch (Exception ex)
@@ -499,8 +499,8 @@ namespace ZalmeZo
 					_byGeometry = false;
 					_geoTicks = 0;
 				}
-				int num = GearBuffLedger.CountOf("DecadenceSword");
-				if (!InZone(player, num > 0))
+				int owned = GearBuffLedger.CountOf("DecadenceSword");
+				if (!InZone(player, owned > 0))
 				{
 					_byGeometry = false;
 					if (_buff == null)
@@ -509,13 +509,13 @@ namespace ZalmeZo
 					}
 					else
 					{
-						Stat stat2 = player.stat;
-						double final2 = stat2.GetFinal(Stat.Kind.CriticalDamage);
+						Stat stat = player.stat;
+						double before = stat.GetFinal(Stat.Kind.CriticalDamage);
 						DetachBuff();
-						stat2.UpdateIfNecessary();
+						stat.UpdateIfNecessary();
 						_inZone = false;
 						_lastPP = double.MinValue;
-						LogTransition("离开腐化区域", 0, final2, stat2.GetFinal(Stat.Kind.CriticalDamage));
+						LogTransition("离开腐化区域", 0, before, stat.GetFinal(Stat.Kind.CriticalDamage));
 						_count = 0;
 					}
 				}
@@ -523,30 +523,30 @@ namespace ZalmeZo
 				{
 					// The zone can be detected without any item counted in the ledger, so at least
 					// one item's bonus is applied.
-					int num2 = ((num < 1) ? 1 : num);
+					int count = ((owned < 1) ? 1 : owned);
 					Stat stat = player.stat;
 					double percent = stat.GetPercent(Stat.Kind.CriticalDamage);
 					// The bonus is the per-item 0.3 divided by the current critical-damage percent
 					// value. For example, a percent of 1.5 with 2 items gives 0.3 × 2 / 1.5 = 0.4.
 					// At 0.001 or below the division is skipped and 0.3 × count is used as is.
-					double num3 = ((percent > 0.001) ? (0.3 * (double)num2 / percent) : (0.3 * (double)num2));
+					double bonus = ((percent > 0.001) ? (0.3 * (double)count / percent) : (0.3 * (double)count));
 					// The buff is rebuilt only when the item count changes or the computed value
 					// moves by 0.0001 or more. This avoids detaching and reattaching every tick.
-					if (!(_buff != null && _inZone && _count == num2 && Math.Abs(num3 - _lastPP) < 0.0001))
+					if (!(_buff != null && _inZone && _count == count && Math.Abs(bonus - _lastPP) < 0.0001))
 					{
 						// The old buff is detached and the stat updated first, so `final` is read
 						// without it for the log.
 						DetachBuff();
 						stat.UpdateIfNecessary();
 						double final = stat.GetFinal(Stat.Kind.CriticalDamage);
-						_buff = new Stat.Values(new Stat.Value[] { new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.CriticalDamage, (float)num3) });
+						_buff = new Stat.Values(new Stat.Value[] { new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.CriticalDamage, (float)bonus) });
 						stat.AttachValues(_buff);
 						stat.UpdateIfNecessary();
-						double final3 = stat.GetFinal(Stat.Kind.CriticalDamage);
-						_lastPP = num3;
-						_count = num2;
+						double after = stat.GetFinal(Stat.Kind.CriticalDamage);
+						_lastPP = bonus;
+						_count = count;
 						_inZone = true;
-						LogTransition((num2 > 1) ? ("进入腐化区域（" + num2 + " 件叠加）") : "进入腐化区域", num2, final, final3);
+						LogTransition((count > 1) ? ("进入腐化区域（" + count + " 件叠加）") : "进入腐化区域", count, final, after);
 					}
 				}
 			}
@@ -637,65 +637,65 @@ namespace ZalmeZo
 				{
 					return false;
 				}
-				Vector2 vector = transform.position;
-				UnityEngine.Object[] array = UnityEngine.Object.FindObjectsOfType(typeof(EffectZone));
-				if (array == null)
+				Vector2 pos = transform.position;
+				UnityEngine.Object[] zones = UnityEngine.Object.FindObjectsOfType(typeof(EffectZone));
+				if (zones == null)
 				{
 					return false;
 				}
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < zones.Length; i++)
 				{
-					EffectZone effectZone = array[i] as EffectZone;
-					if (effectZone == null || effectZone.gameObject == null)
+					EffectZone zone = zones[i] as EffectZone;
+					if (zone == null || zone.gameObject == null)
 					{
 						continue;
 					}
-					string name = effectZone.gameObject.name;
+					string name = zone.gameObject.name;
 					if (name == null || name.IndexOf("Decadence", StringComparison.OrdinalIgnoreCase) < 0)
 					{
 						continue;
 					}
 					Bounds bounds = default(Bounds);
-					bool flag = false;
-					SpriteRenderer[] componentsInChildren = effectZone.GetComponentsInChildren<SpriteRenderer>(true);
-					for (int j = 0; j < componentsInChildren.Length; j++)
+					bool hasBounds = false;
+					SpriteRenderer[] sprites = zone.GetComponentsInChildren<SpriteRenderer>(true);
+					for (int j = 0; j < sprites.Length; j++)
 					{
-						if (!(componentsInChildren[j] == null) && !(componentsInChildren[j].sprite == null))
+						if (!(sprites[j] == null) && !(sprites[j].sprite == null))
 						{
-							if (!flag)
+							if (!hasBounds)
 							{
-								bounds = componentsInChildren[j].bounds;
-								flag = true;
+								bounds = sprites[j].bounds;
+								hasBounds = true;
 							}
 							else
 							{
-								bounds.Encapsulate(componentsInChildren[j].bounds);
+								bounds.Encapsulate(sprites[j].bounds);
 							}
 						}
 					}
 					// Collider bounds are used only when no child sprite gave bounds.
-					if (!flag)
+					if (!hasBounds)
 					{
-						Collider2D[] componentsInChildren2 = effectZone.GetComponentsInChildren<Collider2D>(true);
-						for (int j = 0; j < componentsInChildren2.Length; j++)
+						Collider2D[] colliders = zone.GetComponentsInChildren<Collider2D>(true);
+						for (int j = 0; j < colliders.Length; j++)
 						{
-							if (!(componentsInChildren2[j] == null))
+							if (!(colliders[j] == null))
 							{
-								if (!flag)
+								if (!hasBounds)
 								{
-									bounds = componentsInChildren2[j].bounds;
-									flag = true;
+									bounds = colliders[j].bounds;
+									hasBounds = true;
 								}
 								else
 								{
-									bounds.Encapsulate(componentsInChildren2[j].bounds);
+									bounds.Encapsulate(colliders[j].bounds);
 								}
 							}
 						}
 					}
 					// The margins are 0.2 on each side horizontally, 1 below and 1.5 above the
 					// combined bounds.
-					if (flag && vector.x >= bounds.min.x - 0.2f && vector.x <= bounds.max.x + 0.2f && vector.y >= bounds.min.y - 1f && vector.y <= bounds.max.y + 1.5f)
+					if (hasBounds && pos.x >= bounds.min.x - 0.2f && pos.x <= bounds.max.x + 0.2f && pos.y >= bounds.min.y - 1f && pos.y <= bounds.max.y + 1.5f)
 					{
 						return true;
 					}
