@@ -104,7 +104,7 @@ namespace ZalmeZo
                         if (arr[i] != null) { arr[i].value = PerStack; }
                     }
                 }
-                _fMaxStack.SetValue(__instance, (int)MaxStack);
+                _fMaxStack.SetValue(__instance, MaxStack);
                 _cur = __instance;
                 // 跨退出重进保留层数：按本局 seed 读存档，内存层数低于存档值时补回
                 int seed = Dominator.GetRunSeed();
