@@ -54,11 +54,11 @@ namespace ZalmeZo
                     }
                     if (f == null) continue;
                     float old = (float)f.GetValue(ab);
-                    float val = (float)cd;
-                    if (System.Math.Abs(old - val) > 0.001f)
+                    float newCd = (float)cd;
+                    if (System.Math.Abs(old - newCd) > 0.001f)
                     {
-                        f.SetValue(ab, val);
-                        D.Line("[BIBLE] 天罚冷却 " + old.ToString("0") + " -> " + val.ToString("0") + " 秒");
+                        f.SetValue(ab, newCd);
+                        D.Line("[BIBLE] 天罚冷却 " + old.ToString("0") + " -> " + newCd.ToString("0") + " 秒");
                     }
                     found = true;
                 }
