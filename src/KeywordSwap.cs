@@ -68,9 +68,9 @@ namespace ZalmeZo
                 if (f == null) continue;
                 try
                 {
-                    object val = f.GetValue(target);
-                    if (val == null) continue;
-                    int v = Convert.ToInt32(val);
+                    object raw = f.GetValue(target);
+                    if (raw == null) continue;
+                    int v = Convert.ToInt32(raw);
                     if (v != from) continue;
                     // Enum.ToObject gives the value the field's own enum type before writing.
                     // Convert.ToInt32 above reads its underlying integer.
