@@ -18,7 +18,7 @@ using UnityEngine;
 namespace ZalmeZo
 {
     // ==========================================================
-    // patch20 —— 灵魂掠夺 强化
+    // 灵魂掠夺 强化
     // 1) 每层 1% 魔法攻击力、上限 50 层（改 _statPerStack / _maxStack）
     // 2) 受伤掉 1 层：OnTookDamage 前记层数，之后若层数掉了就改成原层数 - 1 并调用私有 UpdateStack()
     // 3) 层数按本局 seed 存入 PlayerPrefs，退出重进后补回
@@ -104,7 +104,7 @@ namespace ZalmeZo
                         if (arr[i] != null) { arr[i].value = PerStack; }
                     }
                 }
-                _fMaxStack.SetValue(__instance, (int)MaxStack);
+                _fMaxStack.SetValue(__instance, MaxStack);
                 _cur = __instance;
                 // 跨退出重进保留层数：按本局 seed 读存档，内存层数低于存档值时补回
                 int seed = Dominator.GetRunSeed();
@@ -245,7 +245,7 @@ namespace ZalmeZo
     }
 
     // ==========================================================
-    // patch20 —— 毒杀挂毒半径 ×2
+    // 毒杀挂毒半径 ×2
     // 持有「即将到来的死亡」时，把名字含 "Poisoning" 的节点下 InstantAttack 的圆形判定半径放大，
     // Run 结束后还原。
     // ==========================================================
@@ -384,7 +384,7 @@ namespace ZalmeZo
     }
 
     // ==========================================================
-    // patch20 —— 毒雾特效 ×2
+    // 毒雾特效 ×2
     // 持有「即将到来的死亡」时，"Poisoning" 节点下的 SpawnEffect 运行期间，
     // 把 EffectInfo.Spawn 的第 4 个参数（缩放）放大。
     // ==========================================================
@@ -468,7 +468,7 @@ namespace ZalmeZo
     }
 
     // ==========================================================
-    // patch20 —— 处决线 +5%（每枚毒杀刻印叠，上限 +20%）
+    // 处决线 +5%（每枚毒杀刻印叠，上限 +20%）
     // ==========================================================
     internal static class Patch_ChimerasFang_ExecutionLine
     {
