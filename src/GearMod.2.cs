@@ -104,8 +104,8 @@ namespace ZalmeZo
                 ModDesc = "[MOD] 魔导工具刻印 +1；每持有 1 个魔导工具刻印道具，魔法攻击力 +20%（最多 +120%）；冷却 50s 改为 30s",
                 DescFunc = () => string.Format(
                     "[MOD] 魔导工具刻印 +1；每持有 1 个魔导工具刻印道具，魔法攻击力 +{0:0}%（最多 +{1:0}%）；冷却 50s 改为 30s",
-                    (InscriptionMod.PerStack != null ? (double)InscriptionMod.PerStack.Value : 0.2) * 100.0,
-                    (InscriptionMod.PerStack != null ? (double)InscriptionMod.PerStack.Value : 0.2) * 100.0 * (InscriptionMod.MaxStacks != null ? InscriptionMod.MaxStacks.Value : 6)),
+                    (InscriptionMod.PerStack != null ? InscriptionMod.PerStack.Value : 0.2) * 100.0,
+                    (InscriptionMod.PerStack != null ? InscriptionMod.PerStack.Value : 0.2) * 100.0 * (InscriptionMod.MaxStacks != null ? InscriptionMod.MaxStacks.Value : 6)),
                 AbilityFieldOverrides = new Dictionary<string, object> { { "*._cooldownTime", 30f } },
                 InscriptionMod = true,
                 InscriptionKey = Characters.Gear.Synergy.Inscriptions.Inscription.Key.MagicTool,
@@ -119,8 +119,8 @@ namespace ZalmeZo
                 ModDesc = "[MOD] 武具刻印 +1；每持有 1 个武具刻印道具，物理攻击力 +20%（最多 +120%）；冷却 50s 改为 30s",
                 DescFunc = () => string.Format(
                     "[MOD] 武具刻印 +1；每持有 1 个武具刻印道具，物理攻击力 +{0:0}%（最多 +{1:0}%）；冷却 50s 改为 30s",
-                    (InscriptionMod.PerStack != null ? (double)InscriptionMod.PerStack.Value : 0.2) * 100.0,
-                    (InscriptionMod.PerStack != null ? (double)InscriptionMod.PerStack.Value : 0.2) * 100.0 * (InscriptionMod.MaxStacks != null ? InscriptionMod.MaxStacks.Value : 6)),
+                    (InscriptionMod.PerStack != null ? InscriptionMod.PerStack.Value : 0.2) * 100.0,
+                    (InscriptionMod.PerStack != null ? InscriptionMod.PerStack.Value : 0.2) * 100.0 * (InscriptionMod.MaxStacks != null ? InscriptionMod.MaxStacks.Value : 6)),
                 AbilityFieldOverrides = new Dictionary<string, object> { { "*._cooldownTime", 30f } },
                 InscriptionMod = true,
                 InscriptionKey = Characters.Gear.Synergy.Inscriptions.Inscription.Key.WeaponCore,
