@@ -909,7 +909,6 @@ namespace ZalmeZo
                             // Values：整体替换
                             Values _newObj = _sF();
                             if (_newObj == null) continue;   // null：不改写字段
-                            object _oldObjValues = _oldObj;
                             // The comparison is element by element and order-sensitive.
                             // Re-applying an empty Values to a field already emptied counts as a
                             // hit with no write and no log line.
@@ -920,7 +919,7 @@ namespace ZalmeZo
                             }
                             finalFi.SetValue(obj, _newObj);
                             hit++;
-                            D.Line("[GEAR] " + rule.Names[0] + " 能力字段 " + abName + "." + fieldPath + ": " + statValuesToString(_oldObjValues as Values) + " -> " + statValuesToString(_newObj));
+                            D.Line("[GEAR] " + rule.Names[0] + " 能力字段 " + abName + "." + fieldPath + ": " + statValuesToString(_oldObj as Values) + " -> " + statValuesToString(_newObj));
                             continue;
                         }
                         // Enum fields take the value through Int64. Other fields go through
