@@ -858,13 +858,13 @@ namespace ZalmeZo
 
                     // 按字段路径逐段下钻到目标字段（支持任意层级）
                     string[] path = fieldPath.Split('.');
-                    object obj = ab;
+                    object cur = ab;
                     System.Type curType = abType;
                     FieldInfo finalFi = null;
                     bool containerNull = false;
                     for (int pi = 0; pi < path.Length; pi++)
                     {
-                        if (obj == null) { containerNull = true; break; }
+                        if (cur == null) { containerNull = true; break; }
                         FieldInfo fi = null;
                         // 沿继承链往上找（基类私有字段对派生类型的 GetField 不可见）
                         for (System.Type fiType = curType; fiType != null && fiType != typeof(object); fiType = fiType.BaseType)
@@ -882,7 +882,7 @@ namespace ZalmeZo
                             // must be a reference-type field for the write to reach the ability. A
                             // GetValue that throws counts the same as a null container: the key is
                             // skipped.
-                            try { obj = fi.GetValue(obj); } catch { containerNull = true; break; }
+                            try { cur = fi.GetValue(cur); } catch { containerNull = true; break; }
                             curType = fi.FieldType;
                         }
                         else finalFi = fi;
@@ -891,49 +891,49 @@ namespace ZalmeZo
 
                     try
                     {
-                        var _oldObj = finalFi.GetValue(obj);
+                        var oldVal = finalFi.GetValue(cur);
                         if (onlyNonZero)
                         {
-                            double _oldNum;
+                            double oldNum;
                             // Under "#nz", an old value that cannot be converted to double counts
                             // as 0, so that field is left alone.
-                            try { _oldNum = Convert.ToDouble(_oldObj); } catch { _oldNum = 0.0; }
-                            if (Math.Abs(_oldNum) < 1e-9) continue;
+                            try { oldNum = Convert.ToDouble(oldVal); } catch { oldNum = 0.0; }
+                            if (Math.Abs(oldNum) < 1e-9) continue;
                         }
                         // A Func<Values> is only honoured when the target field is of type Values.
                         // Against any other field type it falls through to Convert.ChangeType,
                         // which throws on a delegate, and the key is logged as a failed write.
-                        Func<Values> _sF = kv.Value as Func<Values>;
-                        if (_sF != null && finalFi.FieldType == typeof(Values))
+                        Func<Values> makeValues = kv.Value as Func<Values>;
+                        if (makeValues != null && finalFi.FieldType == typeof(Values))
                         {
                             // Values：整体替换
-                            Values _newObj = _sF();
-                            if (_newObj == null) continue;   // null：不改写字段
+                            Values newValues = makeValues();
+                            if (newValues == null) continue;   // null：不改写字段
                             // The comparison is element by element and order-sensitive.
                             // Re-applying an empty Values to a field already emptied counts as a
                             // hit with no write and no log line.
-                            if (sameStatValues(_oldObj as Values, _newObj))
+                            if (sameStatValues(oldVal as Values, newValues))
                             {
                                 hit++;   // 内容已相等：不重复写
                                 continue;
                             }
-                            finalFi.SetValue(obj, _newObj);
+                            finalFi.SetValue(cur, newValues);
                             hit++;
-                            D.Line("[GEAR] " + rule.Names[0] + " 能力字段 " + abName + "." + fieldPath + ": " + statValuesToString(_oldObj as Values) + " -> " + statValuesToString(_newObj));
+                            D.Line("[GEAR] " + rule.Names[0] + " 能力字段 " + abName + "." + fieldPath + ": " + statValuesToString(oldVal as Values) + " -> " + statValuesToString(newValues));
                             continue;
                         }
                         // Enum fields take the value through Int64. Other fields go through
                         // Convert.ChangeType, so an int rule value fills a float field, while a
                         // value that overflows the field type throws and is logged as a failed
                         // write.
-                        object _newObjEnum = finalFi.FieldType.IsEnum ? Enum.ToObject(finalFi.FieldType, Convert.ToInt64(kv.Value)) : Convert.ChangeType(kv.Value, finalFi.FieldType);
+                        object newVal = finalFi.FieldType.IsEnum ? Enum.ToObject(finalFi.FieldType, Convert.ToInt64(kv.Value)) : Convert.ChangeType(kv.Value, finalFi.FieldType);
                         // Values that are already equal still count as hits. The "not hit" warning
                         // below therefore fires only when no path resolved on any ability, not
                         // when everything was already applied.
-                        if (object.Equals(_oldObj, _newObjEnum)) { hit++; continue; }   // 已与目标值相等——不重复写、不重复打印
-                        finalFi.SetValue(obj, _newObjEnum);
+                        if (object.Equals(oldVal, newVal)) { hit++; continue; }   // 已与目标值相等——不重复写、不重复打印
+                        finalFi.SetValue(cur, newVal);
                         hit++;
-                        D.Line("[GEAR] " + rule.Names[0] + " 能力字段 " + abName + "." + fieldPath + ": " + _oldObj?.ToString() + " -> " + _newObjEnum?.ToString());
+                        D.Line("[GEAR] " + rule.Names[0] + " 能力字段 " + abName + "." + fieldPath + ": " + oldVal?.ToString() + " -> " + newVal?.ToString());
                     }
                     catch (Exception e) { D.Warn("[GEAR] " + rule.Names[0] + " 写 " + abName + "." + fieldPath + " 失败: " + e.Message); }
                 }
@@ -1015,13 +1015,13 @@ namespace ZalmeZo
 
                     string fieldPath = key.Substring(dot + 1);
                     string[] path = fieldPath.Split('.');
-                    object obj = o;
+                    object cur = o;
                     System.Type curType = opType;
                     FieldInfo finalFi = null;
                     bool containerNull = false;
                     for (int pi = 0; pi < path.Length; pi++)
                     {
-                        if (obj == null) { containerNull = true; break; }
+                        if (cur == null) { containerNull = true; break; }
                         // 逐段沿继承链找(同 ApplyAbilityOverrides)
                         FieldInfo fi = null;
                         for (System.Type fiType = curType; fiType != null && fiType != typeof(object); fiType = fiType.BaseType)
@@ -1035,7 +1035,7 @@ namespace ZalmeZo
                         {
                             // The same rule applies here: path segments before the last must be
                             // reference-type fields, or the write lands on a boxed copy.
-                            try { obj = fi.GetValue(obj); } catch { containerNull = true; break; }
+                            try { cur = fi.GetValue(cur); } catch { containerNull = true; break; }
                             curType = fi.FieldType;
                         }
                         else finalFi = fi;
@@ -1044,12 +1044,12 @@ namespace ZalmeZo
 
                     try
                     {
-                        var _oldObj = finalFi.GetValue(obj);
-                        object _newObj = finalFi.FieldType.IsEnum ? Enum.ToObject(finalFi.FieldType, Convert.ToInt64(kv.Value)) : Convert.ChangeType(kv.Value, finalFi.FieldType);
-                        if (object.Equals(_oldObj, _newObj)) { hit++; continue; }   // 已与目标值相等——不重复写、不重复打印（同 ApplyAbilityOverrides）
-                        finalFi.SetValue(obj, _newObj);
+                        var oldVal = finalFi.GetValue(cur);
+                        object newVal = finalFi.FieldType.IsEnum ? Enum.ToObject(finalFi.FieldType, Convert.ToInt64(kv.Value)) : Convert.ChangeType(kv.Value, finalFi.FieldType);
+                        if (object.Equals(oldVal, newVal)) { hit++; continue; }   // 已与目标值相等——不重复写、不重复打印（同 ApplyAbilityOverrides）
+                        finalFi.SetValue(cur, newVal);
                         hit++;
-                        D.Line("[GEAR] " + rule.Names[0] + " 操作字段 " + opName + "." + fieldPath + ": " + _oldObj?.ToString() + " -> " + _newObj?.ToString());
+                        D.Line("[GEAR] " + rule.Names[0] + " 操作字段 " + opName + "." + fieldPath + ": " + oldVal?.ToString() + " -> " + newVal?.ToString());
                     }
                     catch (Exception e) { D.Warn("[GEAR] " + rule.Names[0] + " 写 " + opName + "." + fieldPath + " 失败: " + e.Message); }
                 }
@@ -1111,13 +1111,13 @@ namespace ZalmeZo
 
                     string fieldPath = key.Substring(dot + 1);
                     string[] path = fieldPath.Split('.');
-                    object obj = trigObj;
+                    object cur = trigObj;
                     System.Type curType = trigType;
                     FieldInfo finalFi = null;
                     bool containerNull = false;
                     for (int pi = 0; pi < path.Length; pi++)
                     {
-                        if (obj == null) { containerNull = true; break; }
+                        if (cur == null) { containerNull = true; break; }
                         FieldInfo fi = null;
                         for (System.Type fiType = curType; fiType != null && fiType != typeof(object); fiType = fiType.BaseType)
                         {
@@ -1130,7 +1130,7 @@ namespace ZalmeZo
                         {
                             // The same rule applies here: intermediate segments must be
                             // reference-type fields for the write to persist.
-                            try { obj = fi.GetValue(obj); } catch { containerNull = true; break; }
+                            try { cur = fi.GetValue(cur); } catch { containerNull = true; break; }
                             curType = fi.FieldType;
                         }
                         else finalFi = fi;
@@ -1139,12 +1139,12 @@ namespace ZalmeZo
 
                     try
                     {
-                        var _oldObj = finalFi.GetValue(obj);
-                        object _newObj = finalFi.FieldType.IsEnum ? Enum.ToObject(finalFi.FieldType, Convert.ToInt64(kv.Value)) : Convert.ChangeType(kv.Value, finalFi.FieldType);
-                        if (object.Equals(_oldObj, _newObj)) { hit++; continue; }   // 已与目标值相等——不重复写、不重复打印（同 ApplyAbilityOverrides）
-                        finalFi.SetValue(obj, _newObj);
+                        var oldVal = finalFi.GetValue(cur);
+                        object newVal = finalFi.FieldType.IsEnum ? Enum.ToObject(finalFi.FieldType, Convert.ToInt64(kv.Value)) : Convert.ChangeType(kv.Value, finalFi.FieldType);
+                        if (object.Equals(oldVal, newVal)) { hit++; continue; }   // 已与目标值相等——不重复写、不重复打印（同 ApplyAbilityOverrides）
+                        finalFi.SetValue(cur, newVal);
                         hit++;
-                        D.Line("[GEAR] " + rule.Names[0] + " 触发器字段 " + trigName + "." + fieldPath + ": " + _oldObj?.ToString() + " -> " + _newObj?.ToString());
+                        D.Line("[GEAR] " + rule.Names[0] + " 触发器字段 " + trigName + "." + fieldPath + ": " + oldVal?.ToString() + " -> " + newVal?.ToString());
                     }
                     catch (Exception e) { D.Warn("[GEAR] " + rule.Names[0] + " 写 " + trigName + "." + fieldPath + " 失败: " + e.Message); }
                 }
@@ -1321,8 +1321,8 @@ namespace ZalmeZo
                 fSc = fSc ?? _attacherComponents;
                 object arr = fSc == null ? null : fSc.GetValue(obj);
                 if (diag) D.Line("[WALK]   Subcomponents._components = " + (arr == null ? "null" : (ArrLen(arr) + " 项")));
-                var enum2 = arr as System.Collections.IEnumerable;
-                if (enum2 != null) { foreach (var child in enum2) Walk(child, rule, depth + 1); }
+                var children = arr as System.Collections.IEnumerable;
+                if (children != null) { foreach (var child in children) Walk(child, rule, depth + 1); }
                 return;
             }
 
