@@ -54,28 +54,28 @@ namespace ZalmeZo
         {
             try
             {
-                MethodInfo? a = AccessTools.Method(typeof(UpgradeObject), "Attach", new Type[] { typeof(Character) });
-                MethodInfo? b = typeof(UpgradeHeadsOrTailsMod).GetMethod("Prefix", BindingFlags.NonPublic | BindingFlags.Static);
-                if (a == null || b == null)
+                MethodInfo? attach = AccessTools.Method(typeof(UpgradeObject), "Attach", new Type[] { typeof(Character) });
+                MethodInfo? pre = typeof(UpgradeHeadsOrTailsMod).GetMethod("Prefix", BindingFlags.NonPublic | BindingFlags.Static);
+                if (attach == null || pre == null)
                 {
-                    D.Err("[HOT] 缺件 —— 正面还是反面改造未安装（m=" + (a != null) + ", pre=" + (b != null) + "）");
+                    D.Err("[HOT] 缺件 —— 正面还是反面改造未安装（m=" + (attach != null) + ", pre=" + (pre != null) + "）");
                     return;
                 }
                 // The prefix returns void, so the original Attach still runs afterwards, with the
                 // stat values already emptied.
-                h.Patch(a, prefix: new HarmonyMethod(b));
+                h.Patch(attach, prefix: new HarmonyMethod(pre));
                 D.Line("[PATCHED] UpgradeObject::Attach —— 正面还是反面：取消原效果（改为清理地图掷硬币）");
                 // 掷币由 FrameUpdate 轮询，这里只挂自建大宝箱的开箱（BossChest.InteractWith 前置）。
-                MethodInfo? cA = AccessTools.Method(typeof(BossChest), "InteractWith", new Type[] { typeof(Character) });
-                MethodInfo? cB = typeof(UpgradeHeadsOrTailsMod).GetMethod("ChestInteractPrefix", BindingFlags.NonPublic | BindingFlags.Static);
-                if (cA != null && cB != null)
+                MethodInfo? chestInteract = AccessTools.Method(typeof(BossChest), "InteractWith", new Type[] { typeof(Character) });
+                MethodInfo? chestPre = typeof(UpgradeHeadsOrTailsMod).GetMethod("ChestInteractPrefix", BindingFlags.NonPublic | BindingFlags.Static);
+                if (chestInteract != null && chestPre != null)
                 {
-                    h.Patch(cA, prefix: new HarmonyMethod(cB));
+                    h.Patch(chestInteract, prefix: new HarmonyMethod(chestPre));
                     D.Line("[PATCHED] BossChest::InteractWith —— 正面还是反面：自建大宝箱开箱（掉 1 件随机装备）");
                 }
                 else
                 {
-                    D.Err("[HOT] 缺件 —— BossChest::InteractWith 未挂上（chest=" + (cA != null) + ", pre=" + (cB != null) + "）→ 大宝箱会走原版三件掉落");
+                    D.Err("[HOT] 缺件 —— BossChest::InteractWith 未挂上（chest=" + (chestInteract != null) + ", pre=" + (chestPre != null) + "）→ 大宝箱会走原版三件掉落");
                 }
             }
             catch (Exception ex)
