@@ -539,12 +539,12 @@ namespace ZalmeZo
             if (gm == null) return false;
             try
             {
-                GearReference? game = TakeOfType(gm, rnd, type, expectedRarity);
+                GearReference? gearRef = TakeOfType(gm, rnd, type, expectedRarity);
                 // Retrying at Common costs further draws from rnd, which shifts every later pick
                 // in this group.
-                if (game == null && expectedRarity != Rarity.Common) game = TakeOfType(gm, rnd, type, Rarity.Common);
-                if (game == null) return false;
-                reference = game;
+                if (gearRef == null && expectedRarity != Rarity.Common) gearRef = TakeOfType(gm, rnd, type, Rarity.Common);
+                if (gearRef == null) return false;
+                reference = gearRef;
                 rarity = expectedRarity;
                 return true;
             }
@@ -641,18 +641,18 @@ namespace ZalmeZo
             {
                 try
                 {
-                    GearReference? game;
+                    GearReference? gearRef;
                     Rarity rarity;
                     // A failed pick still consumes random draws, so later types come out as they
                     // would with it present.
-                    if (!TryPickOne(types[i], rnd, out game, out rarity))
+                    if (!TryPickOne(types[i], rnd, out gearRef, out rarity))
                     {
                         D.Line("[HOT] 三选一：当前没有可抽的 " + types[i] + "，本次少出一件");
                         continue;
                     }
-                    labels.Add(types[i].ToString() + "/" + rarity + "/" + (game != null ? game.name : "?"));
-                    // TryPickOne returned true, so game is non-null here.
-                    requests.Add(game!.LoadAsync());
+                    labels.Add(types[i].ToString() + "/" + rarity + "/" + (gearRef != null ? gearRef.name : "?"));
+                    // TryPickOne returned true, so gearRef is non-null here.
+                    requests.Add(gearRef!.LoadAsync());
                 }
                 catch (Exception e) { D.Err("[HOT] 抽取 " + types[i] + " 失败：" + e.Message); }
             }
