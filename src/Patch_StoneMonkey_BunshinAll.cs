@@ -90,7 +90,7 @@ namespace ZalmeZo
                     return;
                 }
 
-                float _before = g.currentValue;
+                float before = g.currentValue;
                 // The effect plays once per press, whatever the number of groups.
                 if (_fx != null) { try { _fx.Run(p); } catch { } }
                 int fired = 0;
@@ -133,7 +133,7 @@ namespace ZalmeZo
                 if (_log < LogLimit)
                 {
                     _log++;
-                    D.Line("[MONKEY-ALL] ↑+攻击：能量 " + _before.ToString("F0") + " → 召唤 " + n + " 组（" + fired + " 个分身）"
+                    D.Line("[MONKEY-ALL] ↑+攻击：能量 " + before.ToString("F0") + " → 召唤 " + n + " 组（" + fired + " 个分身）"
                         + "，剩余 " + g.currentValue.ToString("F0"));
                 }
             }
