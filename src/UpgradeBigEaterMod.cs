@@ -152,11 +152,11 @@ namespace ZalmeZo
 
                 // 食粮：走 AbilityBuff::Loot，不会触发 Level.Potion::InteractWith → 用 Postfix 补层
                 var loot = AccessTools.Method(typeof(AbilityBuff), "Loot", new[] { typeof(Character) });
-                var fLoot = typeof(UpgradeBigEaterMod).GetMethod("FoodLootPostfix",
+                var lootPostfix = typeof(UpgradeBigEaterMod).GetMethod("FoodLootPostfix",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                if (loot != null && fLoot != null)
+                if (loot != null && lootPostfix != null)
                 {
-                    h.Patch(loot, postfix: new HarmonyMethod(fLoot));
+                    h.Patch(loot, postfix: new HarmonyMethod(lootPostfix));
                     D.Line("[PATCHED] AbilityBuff::Loot —— 吃食粮：大胃王层数 +" + FoodStacks);
                 }
                 else
@@ -166,11 +166,11 @@ namespace ZalmeZo
 
                 // 层数持久化 + 读档回退
                 var save = AccessTools.Method(typeof(LevelManager), "Save", Type.EmptyTypes);
-                var fSaved = typeof(UpgradeBigEaterMod).GetMethod("OnGameSaved",
+                var savePostfix = typeof(UpgradeBigEaterMod).GetMethod("OnGameSaved",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                if (save != null && fSaved != null)
+                if (save != null && savePostfix != null)
                 {
-                    h.Patch(save, postfix: new HarmonyMethod(fSaved));
+                    h.Patch(save, postfix: new HarmonyMethod(savePostfix));
                     D.Line("[PATCHED] Level.LevelManager::Save —— 大胃王层数随存档检查点推进");
                 }
                 else
@@ -179,11 +179,11 @@ namespace ZalmeZo
                 }
 
                 var load = AccessTools.Method(typeof(LevelManager), "LoadFromSave", Type.EmptyTypes);
-                var fLoaded = typeof(UpgradeBigEaterMod).GetMethod("OnGameLoaded",
+                var loadPostfix = typeof(UpgradeBigEaterMod).GetMethod("OnGameLoaded",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                if (load != null && fLoaded != null)
+                if (load != null && loadPostfix != null)
                 {
-                    h.Patch(load, postfix: new HarmonyMethod(fLoaded));
+                    h.Patch(load, postfix: new HarmonyMethod(loadPostfix));
                     D.Line("[PATCHED] Level.LevelManager::LoadFromSave —— 大胃王层数回退到检查点");
                 }
                 else
