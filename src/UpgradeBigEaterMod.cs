@@ -205,7 +205,7 @@ namespace ZalmeZo
                 // This prefix runs for every upgrade attach, before the original Attach. Anything
                 // whose object name does not contain BigEater is left alone.
                 if (string.IsNullOrEmpty(n) || n.IndexOf("BigEater", StringComparison.Ordinal) < 0) return;
-                int c = 0, s = 0;
+                int gluttons = 0, cleared = 0;
                 foreach (AbilityComponent ac in __instance.GetComponentsInChildren<AbilityComponent>(true))
                 {
                     if (ac == null) continue;
@@ -216,7 +216,7 @@ namespace ZalmeZo
                     {
                         _fShieldRatio.SetValue(g, 0);
                         if (_fMaxShield != null) _fMaxShield.SetValue(g, 0);
-                        c++;
+                        gluttons++;
                         continue;
                     }
                     // 其它能力：清空名为 _stat / _statValues 的 Stat.Values（治疗量 -35% 作废）
@@ -227,16 +227,16 @@ namespace ZalmeZo
                         if (f.FieldType != typeof(Stat.Values)) continue;
                         if (f.Name != "_stat" && f.Name != "_statValues") continue;
                         f.SetValue(a, new Stat.Values());
-                        s++;
+                        cleared++;
                     }
                 }
                 // The summary is logged once per process, for the first BigEater attach only.
                 if (!_logged)
                 {
                     _logged = true;
-                    if (c > 0 || s > 0)
+                    if (gluttons > 0 || cleared > 0)
                     {
-                        D.Line("[BE] 大胃王已改造：Glutton " + c + " 个（溢出护盾上限归 0）、清空 " + s + " 个 Stat.Values（治疗量 -35% 作废）→"
+                        D.Line("[BE] 大胃王已改造：Glutton " + gluttons + " 个（溢出护盾上限归 0）、清空 " + cleared + " 个 Stat.Values（治疗量 -35% 作废）→"
                             + " 改为拾取宝珠 +" + MaxHpText + " 生命上限");
                     }
                     else
