@@ -152,11 +152,11 @@ namespace ZalmeZo
 
                 // 食粮：走 AbilityBuff::Loot，不会触发 Level.Potion::InteractWith → 用 Postfix 补层
                 var loot = AccessTools.Method(typeof(AbilityBuff), "Loot", new[] { typeof(Character) });
-                var fLoot = typeof(UpgradeBigEaterMod).GetMethod("FoodLootPostfix",
+                var lootPostfix = typeof(UpgradeBigEaterMod).GetMethod("FoodLootPostfix",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                if (loot != null && fLoot != null)
+                if (loot != null && lootPostfix != null)
                 {
-                    h.Patch(loot, postfix: new HarmonyMethod(fLoot));
+                    h.Patch(loot, postfix: new HarmonyMethod(lootPostfix));
                     D.Line("[PATCHED] AbilityBuff::Loot —— 吃食粮：大胃王层数 +" + FoodStacks);
                 }
                 else
@@ -166,11 +166,11 @@ namespace ZalmeZo
 
                 // 层数持久化 + 读档回退
                 var save = AccessTools.Method(typeof(LevelManager), "Save", Type.EmptyTypes);
-                var fSaved = typeof(UpgradeBigEaterMod).GetMethod("OnGameSaved",
+                var savePostfix = typeof(UpgradeBigEaterMod).GetMethod("OnGameSaved",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                if (save != null && fSaved != null)
+                if (save != null && savePostfix != null)
                 {
-                    h.Patch(save, postfix: new HarmonyMethod(fSaved));
+                    h.Patch(save, postfix: new HarmonyMethod(savePostfix));
                     D.Line("[PATCHED] Level.LevelManager::Save —— 大胃王层数随存档检查点推进");
                 }
                 else
@@ -179,11 +179,11 @@ namespace ZalmeZo
                 }
 
                 var load = AccessTools.Method(typeof(LevelManager), "LoadFromSave", Type.EmptyTypes);
-                var fLoaded = typeof(UpgradeBigEaterMod).GetMethod("OnGameLoaded",
+                var loadPostfix = typeof(UpgradeBigEaterMod).GetMethod("OnGameLoaded",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                if (load != null && fLoaded != null)
+                if (load != null && loadPostfix != null)
                 {
-                    h.Patch(load, postfix: new HarmonyMethod(fLoaded));
+                    h.Patch(load, postfix: new HarmonyMethod(loadPostfix));
                     D.Line("[PATCHED] Level.LevelManager::LoadFromSave —— 大胃王层数回退到检查点");
                 }
                 else
@@ -205,7 +205,7 @@ namespace ZalmeZo
                 // This prefix runs for every upgrade attach, before the original Attach. Anything
                 // whose object name does not contain BigEater is left alone.
                 if (string.IsNullOrEmpty(n) || n.IndexOf("BigEater", StringComparison.Ordinal) < 0) return;
-                int c = 0, s = 0;
+                int gluttons = 0, cleared = 0;
                 foreach (AbilityComponent ac in __instance.GetComponentsInChildren<AbilityComponent>(true))
                 {
                     if (ac == null) continue;
@@ -216,7 +216,7 @@ namespace ZalmeZo
                     {
                         _fShieldRatio.SetValue(g, 0);
                         if (_fMaxShield != null) _fMaxShield.SetValue(g, 0);
-                        c++;
+                        gluttons++;
                         continue;
                     }
                     // 其它能力：清空名为 _stat / _statValues 的 Stat.Values（治疗量 -35% 作废）
@@ -227,16 +227,16 @@ namespace ZalmeZo
                         if (f.FieldType != typeof(Stat.Values)) continue;
                         if (f.Name != "_stat" && f.Name != "_statValues") continue;
                         f.SetValue(a, new Stat.Values());
-                        s++;
+                        cleared++;
                     }
                 }
                 // The summary is logged once per process, for the first BigEater attach only.
                 if (!_logged)
                 {
                     _logged = true;
-                    if (c > 0 || s > 0)
+                    if (gluttons > 0 || cleared > 0)
                     {
-                        D.Line("[BE] 大胃王已改造：Glutton " + c + " 个（溢出护盾上限归 0）、清空 " + s + " 个 Stat.Values（治疗量 -35% 作废）→"
+                        D.Line("[BE] 大胃王已改造：Glutton " + gluttons + " 个（溢出护盾上限归 0）、清空 " + cleared + " 个 Stat.Values（治疗量 -35% 作废）→"
                             + " 改为拾取宝珠 +" + MaxHpText + " 生命上限");
                     }
                     else

@@ -54,28 +54,28 @@ namespace ZalmeZo
         {
             try
             {
-                MethodInfo? a = AccessTools.Method(typeof(UpgradeObject), "Attach", new Type[] { typeof(Character) });
-                MethodInfo? b = typeof(UpgradeHeadsOrTailsMod).GetMethod("Prefix", BindingFlags.NonPublic | BindingFlags.Static);
-                if (a == null || b == null)
+                MethodInfo? attach = AccessTools.Method(typeof(UpgradeObject), "Attach", new Type[] { typeof(Character) });
+                MethodInfo? pre = typeof(UpgradeHeadsOrTailsMod).GetMethod("Prefix", BindingFlags.NonPublic | BindingFlags.Static);
+                if (attach == null || pre == null)
                 {
-                    D.Err("[HOT] 缺件 —— 正面还是反面改造未安装（m=" + (a != null) + ", pre=" + (b != null) + "）");
+                    D.Err("[HOT] 缺件 —— 正面还是反面改造未安装（m=" + (attach != null) + ", pre=" + (pre != null) + "）");
                     return;
                 }
                 // The prefix returns void, so the original Attach still runs afterwards, with the
                 // stat values already emptied.
-                h.Patch(a, prefix: new HarmonyMethod(b));
+                h.Patch(attach, prefix: new HarmonyMethod(pre));
                 D.Line("[PATCHED] UpgradeObject::Attach —— 正面还是反面：取消原效果（改为清理地图掷硬币）");
                 // 掷币由 FrameUpdate 轮询，这里只挂自建大宝箱的开箱（BossChest.InteractWith 前置）。
-                MethodInfo? cA = AccessTools.Method(typeof(BossChest), "InteractWith", new Type[] { typeof(Character) });
-                MethodInfo? cB = typeof(UpgradeHeadsOrTailsMod).GetMethod("ChestInteractPrefix", BindingFlags.NonPublic | BindingFlags.Static);
-                if (cA != null && cB != null)
+                MethodInfo? chestInteract = AccessTools.Method(typeof(BossChest), "InteractWith", new Type[] { typeof(Character) });
+                MethodInfo? chestPre = typeof(UpgradeHeadsOrTailsMod).GetMethod("ChestInteractPrefix", BindingFlags.NonPublic | BindingFlags.Static);
+                if (chestInteract != null && chestPre != null)
                 {
-                    h.Patch(cA, prefix: new HarmonyMethod(cB));
+                    h.Patch(chestInteract, prefix: new HarmonyMethod(chestPre));
                     D.Line("[PATCHED] BossChest::InteractWith —— 正面还是反面：自建大宝箱开箱（掉 1 件随机装备）");
                 }
                 else
                 {
-                    D.Err("[HOT] 缺件 —— BossChest::InteractWith 未挂上（chest=" + (cA != null) + ", pre=" + (cB != null) + "）→ 大宝箱会走原版三件掉落");
+                    D.Err("[HOT] 缺件 —— BossChest::InteractWith 未挂上（chest=" + (chestInteract != null) + ", pre=" + (chestPre != null) + "）→ 大宝箱会走原版三件掉落");
                 }
             }
             catch (Exception ex)
@@ -539,12 +539,12 @@ namespace ZalmeZo
             if (gm == null) return false;
             try
             {
-                GearReference? game = TakeOfType(gm, rnd, type, expectedRarity);
+                GearReference? gearRef = TakeOfType(gm, rnd, type, expectedRarity);
                 // Retrying at Common costs further draws from rnd, which shifts every later pick
                 // in this group.
-                if (game == null && expectedRarity != Rarity.Common) game = TakeOfType(gm, rnd, type, Rarity.Common);
-                if (game == null) return false;
-                reference = game;
+                if (gearRef == null && expectedRarity != Rarity.Common) gearRef = TakeOfType(gm, rnd, type, Rarity.Common);
+                if (gearRef == null) return false;
+                reference = gearRef;
                 rarity = expectedRarity;
                 return true;
             }
@@ -641,18 +641,18 @@ namespace ZalmeZo
             {
                 try
                 {
-                    GearReference? game;
+                    GearReference? gearRef;
                     Rarity rarity;
                     // A failed pick still consumes random draws, so later types come out as they
                     // would with it present.
-                    if (!TryPickOne(types[i], rnd, out game, out rarity))
+                    if (!TryPickOne(types[i], rnd, out gearRef, out rarity))
                     {
                         D.Line("[HOT] 三选一：当前没有可抽的 " + types[i] + "，本次少出一件");
                         continue;
                     }
-                    labels.Add(types[i].ToString() + "/" + rarity + "/" + (game != null ? game.name : "?"));
-                    // TryPickOne returned true, so game is non-null here.
-                    requests.Add(game!.LoadAsync());
+                    labels.Add(types[i].ToString() + "/" + rarity + "/" + (gearRef != null ? gearRef.name : "?"));
+                    // TryPickOne returned true, so gearRef is non-null here.
+                    requests.Add(gearRef!.LoadAsync());
                 }
                 catch (Exception e) { D.Err("[HOT] 抽取 " + types[i] + " 失败：" + e.Message); }
             }
