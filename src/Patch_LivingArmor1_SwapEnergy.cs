@@ -27,7 +27,7 @@ namespace ZalmeZo
 		{
 			try
 			{
-				if ((Object)(object)__instance == (Object)null)
+				if (__instance == null)
 				{
 					return;
 				}
@@ -42,7 +42,7 @@ namespace ZalmeZo
 						_gaugeRef = AccessTools.FieldRefAccess<AddGaugeValue, ValueGauge>("_gaugeWithValue");
 					}
 					ValueGauge gauge = _gaugeRef(__instance);
-					if (!((Object)(object)gauge == (Object)null || (Object)(object)((Component)gauge).gameObject == (Object)null) && IsLivingArmor1(((Object)((Component)gauge).gameObject).name) && UnderSwitch(((Component)__instance).transform))
+					if (!(gauge == null || gauge.gameObject == null) && IsLivingArmor1(gauge.gameObject.name) && UnderSwitch(__instance.transform))
 					{
 						_amountRef(__instance) = Gain;
 						if (_log++ < 6)
@@ -77,9 +77,9 @@ namespace ZalmeZo
 
 		private static bool UnderSwitch(Transform t)
 		{
-			for (int i = 0; i < 12 && (Object)(object)t != (Object)null; i++, t = t.parent)
+			for (int i = 0; i < 12 && t != null; i++, t = t.parent)
 			{
-				if (string.Equals(((Object)t).name, "Switch", StringComparison.Ordinal))
+				if (string.Equals(t.name, "Switch", StringComparison.Ordinal))
 				{
 					return true;
 				}
@@ -93,9 +93,9 @@ namespace ZalmeZo
 			{
 				MethodInfo run = AccessTools.Method(typeof(AddGaugeValue), "Run", Type.EmptyTypes, (Type[])null);
 				MethodInfo pre = typeof(Patch_LivingArmor1_SwapEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-				if (run == (MethodInfo)null || pre == (MethodInfo)null)
+				if (run == null || pre == null)
 				{
-					D.Err("[LA1S] 缺件 —— 替换回能 +50 未安装（run=" + (run != (MethodInfo)null) + ", pre=" + (pre != (MethodInfo)null) + "）");
+					D.Err("[LA1S] 缺件 —— 替换回能 +50 未安装（run=" + (run != null) + ", pre=" + (pre != null) + "）");
 					return;
 				}
 				h.Patch((MethodBase)run, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);

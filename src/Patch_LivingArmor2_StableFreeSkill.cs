@@ -107,7 +107,7 @@ namespace ZalmeZo
 					Weapon oldWeapon = _w;
 					_g = null;
 					_w = weapon;
-					if ((Object)(object)weapon == (Object)null || !IsLivingArmor2(weapon))
+					if (weapon == null || !IsLivingArmor2(weapon))
 					{
 						_prev = 0f;
 						if (Time.unscaledTime - _swapAt > SwapGrace)
@@ -120,28 +120,28 @@ namespace ZalmeZo
 					{
 						try
 						{
-							_g = ((Component)weapon).GetComponentInChildren<ValueGauge>(true);
+							_g = weapon.GetComponentInChildren<ValueGauge>(true);
 						}
 						catch
 						{
 							_g = null;
 						}
 						Subscribe(_g);
-						if ((Object)(object)_g != (Object)null)
+						if (_g != null)
 						{
-							_prev = ((Object)(object)oldWeapon == (Object)null) ? _g.currentValue : 0f;
+							_prev = (oldWeapon == null) ? _g.currentValue : 0f;
 							if (_logW++ < 12)
 							{
-								D.Dbg("[LA2W] 武器变化（" + (((Object)(object)oldWeapon == (Object)null) ? "进场" : "换形态") + "）→ 能量 " + _g.currentValue.ToString("0") + " / " + _g.maxValue.ToString("0") + "，_prev 设为 " + _prev.ToString("0") + "，armed=" + _armed.ToString());
+								D.Dbg("[LA2W] 武器变化（" + ((oldWeapon == null) ? "进场" : "换形态") + "）→ 能量 " + _g.currentValue.ToString("0") + " / " + _g.maxValue.ToString("0") + "，_prev 设为 " + _prev.ToString("0") + "，armed=" + _armed.ToString());
 							}
 						}
 					}
 				}
-				if ((Object)(object)_g == (Object)null || !((Gauge)_g).secondBar)
+				if (_g == null || !((Gauge)_g).secondBar)
 				{
 					if (_hb++ % 300 == 0)
 					{
-						D.Dbg("[LA2D] 心跳：g=" + (((Object)(object)_g != (Object)null) ? "有" : "空") + " secondBar=" + (((Object)(object)_g != (Object)null) ? ((Gauge)_g).secondBar.ToString() : "-") + " w=" + (((Object)(object)weapon != (Object)null) ? ((Object)weapon).name : "null"));
+						D.Dbg("[LA2D] 心跳：g=" + ((_g != null) ? "有" : "空") + " secondBar=" + ((_g != null) ? ((Gauge)_g).secondBar.ToString() : "-") + " w=" + ((weapon != null) ? weapon.name : "null"));
 					}
 					return;
 				}
@@ -208,7 +208,7 @@ namespace ZalmeZo
 					_gaugeRef = AccessTools.FieldRefAccess<LivingArmorPassive, ValueGauge>("_gauge");
 				}
 				ValueGauge gauge = _gaugeRef(__instance);
-				if ((Object)(object)gauge == (Object)null || !((Gauge)gauge).secondBar)
+				if (gauge == null || !((Gauge)gauge).secondBar)
 				{
 					return true;
 				}
@@ -285,15 +285,15 @@ namespace ZalmeZo
 			try
 			{
 				Action skill = null;
-				if ((Object)(object)_lastSkill != (Object)null && (double)Time.unscaledTime - (double)_lastSkillAt < 0.6)
+				if (_lastSkill != null && (double)Time.unscaledTime - (double)_lastSkillAt < 0.6)
 				{
 					skill = _lastSkill;
 				}
-				if ((Object)(object)skill == (Object)null)
+				if (skill == null)
 				{
 					skill = FirstCoolingSkill(inst);
 				}
-				if ((Object)(object)skill == (Object)null)
+				if (skill == null)
 				{
 					return;
 				}
@@ -306,7 +306,7 @@ namespace ZalmeZo
 				cooldown.time.remainTime = 0f;
 				if (_logCd++ < 12)
 				{
-					D.Dbg("[LA2R] 稳定态首个技能 → 刷新冷却（" + ((Object)skill).name + "：" + remainTime.ToString("0.00") + "s → 0，可用次数 " + cooldown.time.stacks + "/" + cooldown.time.maxStack + "）");
+					D.Dbg("[LA2R] 稳定态首个技能 → 刷新冷却（" + skill.name + "：" + remainTime.ToString("0.00") + "s → 0，可用次数 " + cooldown.time.stacks + "/" + cooldown.time.maxStack + "）");
 				}
 			}
 			catch (Exception ex)
@@ -338,7 +338,7 @@ namespace ZalmeZo
 				for (int i = 0; i < skills.Length; i++)
 				{
 					SkillInfo info = skills[i];
-					if ((Object)(object)info == (Object)null || (Object)(object)info.action == (Object)null)
+					if (info == null || info.action == null)
 					{
 						continue;
 					}
@@ -367,12 +367,12 @@ namespace ZalmeZo
 				{
 					return;
 				}
-				if ((Object)(object)_subG != (Object)null)
+				if (_subG != null)
 				{
 					_subG.onChanged -= OnGaugeChanged;
 				}
 				_subG = g;
-				if (!((Object)(object)g == (Object)null))
+				if (!(g == null))
 				{
 					g.onChanged += OnGaugeChanged;
 					if ((double)g.currentValue >= (double)g.maxValue - 0.001)
@@ -397,7 +397,7 @@ namespace ZalmeZo
 			try
 			{
 				ValueGauge subG = _subG;
-				if ((Object)(object)subG == (Object)null)
+				if (subG == null)
 				{
 					return;
 				}
@@ -423,7 +423,7 @@ namespace ZalmeZo
 		{
 			try
 			{
-				if ((Object)(object)_hooked != (Object)null)
+				if (_hooked != null)
 				{
 					_hooked.onStartAction -= OnStartAction;
 				}
@@ -461,7 +461,7 @@ namespace ZalmeZo
 		{
 			try
 			{
-				if ((Object)(object)a == (Object)null)
+				if (a == null)
 				{
 					return;
 				}
@@ -478,21 +478,21 @@ namespace ZalmeZo
 				_swapStartAt = _swapAt;
 				ValueGauge gauge = _g;
 				Weapon weapon = Dominator.CurrentWeapon(Player());
-				if ((Object)(object)gauge == (Object)null && (Object)(object)weapon != (Object)null)
+				if (gauge == null && weapon != null)
 				{
 					try
 					{
-						gauge = ((Component)weapon).GetComponentInChildren<ValueGauge>(true);
+						gauge = weapon.GetComponentInChildren<ValueGauge>(true);
 					}
 					catch
 					{
 						gauge = null;
 					}
 				}
-				_stableAtSwap = (Object)(object)gauge != (Object)null && ((Gauge)gauge).secondBar && (double)gauge.currentValue >= (double)gauge.maxValue - 0.001;
+				_stableAtSwap = gauge != null && ((Gauge)gauge).secondBar && (double)gauge.currentValue >= (double)gauge.maxValue - 0.001;
 				if (_logStart++ < 12)
 				{
-					D.Dbg("[LA2T] 替换动作开始：能量 " + (((Object)(object)gauge != (Object)null) ? (gauge.currentValue.ToString("0.#") + " / " + gauge.maxValue.ToString("0")) : "?") + "，稳定态=" + _stableAtSwap);
+					D.Dbg("[LA2T] 替换动作开始：能量 " + ((gauge != null) ? (gauge.currentValue.ToString("0.#") + " / " + gauge.maxValue.ToString("0")) : "?") + "，稳定态=" + _stableAtSwap);
 				}
 			}
 			catch (Exception ex)
@@ -512,7 +512,7 @@ namespace ZalmeZo
 			}
 			try
 			{
-				if ((Object)(object)_hooked != (Object)null)
+				if (_hooked != null)
 				{
 					_hooked.onStartAction -= OnStartAction;
 				}
@@ -523,7 +523,7 @@ namespace ZalmeZo
 			_hooked = p;
 			try
 			{
-				if ((Object)(object)p != (Object)null)
+				if (p != null)
 				{
 					p.onStartAction += OnStartAction;
 				}
@@ -537,22 +537,22 @@ namespace ZalmeZo
 		{
 			try
 			{
-				if ((Object)(object)w == (Object)null || (Object)(object)g == (Object)null)
+				if (w == null || g == null)
 				{
 					return;
 				}
 				LivingArmor2PassiveAttacher attacher;
 				try
 				{
-					attacher = ((Component)w).GetComponentInChildren<LivingArmor2PassiveAttacher>(true);
+					attacher = w.GetComponentInChildren<LivingArmor2PassiveAttacher>(true);
 				}
 				catch
 				{
 					attacher = null;
 				}
-				if (!((Object)(object)attacher == (Object)null))
+				if (!(attacher == null))
 				{
-					if (_onGaugeChanged == (MethodInfo)null)
+					if (_onGaugeChanged == null)
 					{
 						_onGaugeChanged = AccessTools.Method(typeof(LivingArmor2PassiveAttacher), "OnGaugeValueChanged", new Type[2]
 						{
@@ -560,7 +560,7 @@ namespace ZalmeZo
 							typeof(float)
 						}, (Type[])null);
 					}
-					if (!(_onGaugeChanged == (MethodInfo)null))
+					if (!(_onGaugeChanged == null))
 					{
 						_onGaugeChanged.Invoke(attacher, new object[2] { 0f, g.currentValue });
 						if (_logForce++ < 12)
@@ -599,11 +599,11 @@ namespace ZalmeZo
 		{
 			try
 			{
-				if ((Object)(object)w == (Object)null || (Object)(object)((Component)w).gameObject == (Object)null)
+				if (w == null || w.gameObject == null)
 				{
 					return false;
 				}
-				string name = ((Object)((Component)w).gameObject).name;
+				string name = w.gameObject.name;
 				if (string.IsNullOrEmpty(name))
 				{
 					return false;
@@ -627,9 +627,9 @@ namespace ZalmeZo
 			{
 				MethodInfo expire = AccessTools.Method(typeof(LivingArmorPassive), "Expire", Type.EmptyTypes, (Type[])null);
 				MethodInfo pre = typeof(Patch_LivingArmor2_StableFreeSkill).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-				if (expire == (MethodInfo)null || pre == (MethodInfo)null)
+				if (expire == null || pre == null)
 				{
-					D.Err("[LA2] 缺件 —— 稳定态首技能免能量未安装（expire=" + (expire != (MethodInfo)null) + ", pre=" + (pre != (MethodInfo)null) + "）");
+					D.Err("[LA2] 缺件 —— 稳定态首技能免能量未安装（expire=" + (expire != null) + ", pre=" + (pre != null) + "）");
 					return;
 				}
 				h.Patch((MethodBase)expire, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
@@ -646,8 +646,8 @@ namespace ZalmeZo
 			try
 			{
 				Service service = Singleton<Service>.Instance;
-				LevelManager level = (((Object)(object)service != (Object)null) ? service.levelManager : null);
-				return ((Object)(object)level != (Object)null) ? level.player : null;
+				LevelManager level = ((service != null) ? service.levelManager : null);
+				return (level != null) ? level.player : null;
 			}
 			catch
 			{

@@ -29,11 +29,11 @@ namespace ZalmeZo
 		{
 			try
 			{
-				if ((Object)(object)__instance == (Object)null)
+				if (__instance == null)
 				{
 					return true;
 				}
-				if (!UnderSwitch(((Component)__instance).transform))
+				if (!UnderSwitch(__instance.transform))
 				{
 					return true;
 				}
@@ -42,7 +42,7 @@ namespace ZalmeZo
 					_toRepeatRef = AccessTools.FieldRefAccess<Repeater, CharacterOperation>("_toRepeat");
 				}
 				AddGaugeValue add = _toRepeatRef(__instance) as AddGaugeValue;
-				if ((Object)(object)add == (Object)null)
+				if (add == null)
 				{
 					return true;
 				}
@@ -51,11 +51,11 @@ namespace ZalmeZo
 					_gaugeOfAddRef = AccessTools.FieldRefAccess<AddGaugeValue, ValueGauge>("_gaugeWithValue");
 				}
 				ValueGauge gauge = _gaugeOfAddRef(add);
-				if ((Object)(object)gauge == (Object)null || (Object)(object)((Component)gauge).gameObject == (Object)null)
+				if (gauge == null || gauge.gameObject == null)
 				{
 					return true;
 				}
-				if (!IsLivingArmor2(((Object)((Component)gauge).gameObject).name))
+				if (!IsLivingArmor2(gauge.gameObject.name))
 				{
 					return true;
 				}
@@ -70,8 +70,8 @@ namespace ZalmeZo
 				gauge.Set(target);
 				try
 				{
-					Weapon weapon = ((Component)gauge).GetComponentInParent<Weapon>();
-					if ((Object)(object)weapon != (Object)null)
+					Weapon weapon = gauge.GetComponentInParent<Weapon>();
+					if (weapon != null)
 					{
 						Patch_LivingArmor2_StableFreeSkill.ForceStableCheck(weapon, gauge);
 					}
@@ -116,9 +116,9 @@ namespace ZalmeZo
 
 		private static bool UnderSwitch(Transform t)
 		{
-			for (int i = 0; i < 12 && (Object)(object)t != (Object)null; i++, t = t.parent)
+			for (int i = 0; i < 12 && t != null; i++, t = t.parent)
 			{
-				if (string.Equals(((Object)t).name, "Switch", StringComparison.Ordinal))
+				if (string.Equals(t.name, "Switch", StringComparison.Ordinal))
 				{
 					return true;
 				}
@@ -132,9 +132,9 @@ namespace ZalmeZo
 			{
 				MethodInfo run = AccessTools.Method(typeof(Repeater), "Run", new Type[1] { typeof(Characters.Character) }, (Type[])null);
 				MethodInfo pre = typeof(Patch_LivingArmor2_SwapInstantEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-				if (run == (MethodInfo)null || pre == (MethodInfo)null)
+				if (run == null || pre == null)
 				{
-					D.Err("[LA2S] 缺件 —— 替换立即回能未安装（run=" + (run != (MethodInfo)null) + ", pre=" + (pre != (MethodInfo)null) + "）");
+					D.Err("[LA2S] 缺件 —— 替换立即回能未安装（run=" + (run != null) + ", pre=" + (pre != null) + "）");
 					return;
 				}
 				h.Patch((MethodBase)run, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);

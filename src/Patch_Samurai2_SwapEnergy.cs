@@ -57,7 +57,7 @@ namespace ZalmeZo {
 					return;
 				}
 				h.Patch((MethodBase)run, (HarmonyMethod)null, new HarmonyMethod(post), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-				D.Line("[S2EN][PATCHED] Action::DoAction + AddGaugeValue::Run（真·武士替换 +" + 200f + " 能量 / 下次技能能量 ×2）");
+				D.Line("[S2EN][PATCHED] Action::DoAction + AddGaugeValue::Run（真·武士替换 +" + Extra + " 能量 / 下次技能能量 ×2）");
 			}
 			catch (Exception ex)
 			{
@@ -69,29 +69,29 @@ namespace ZalmeZo {
 		{
 			try
 			{
-				if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || __instance.type != Characters.Actions.Action.Type.Swap)
+				if (__instance == null || __instance.type != Characters.Actions.Action.Type.Swap)
 				{
 					return;
 				}
 				Weapon weapon = SamuraiWeaponOf(__instance);
-				if ((UnityEngine.Object)weapon == (UnityEngine.Object)null)
+				if (weapon == null)
 				{
 					return;
 				}
 				ValueGauge valueGauge = weapon.gauge as ValueGauge;
-				if ((UnityEngine.Object)valueGauge == (UnityEngine.Object)null)
+				if (valueGauge == null)
 				{
 					return;
 				}
 				float currentValue = valueGauge.currentValue;
-				valueGauge.Add(200f);
+				valueGauge.Add(Extra);
 				// The armed gauge is a single static slot. A second swap before any skill gain
 				// re-arms it, and the doublings never stack.
 				_gauge = valueGauge;
 				_pending = true;
 				if (_log++ < 8)
 				{
-					D.Dbg("[S2EN] 替换（" + ((UnityEngine.Object)((Component)__instance).gameObject).name + "）→ 能量 +" + 200f + "（" + (int)currentValue + " → " + (int)valueGauge.currentValue + " / " + (int)valueGauge.maxValue + "），下一次技能获得的能量 ×2");
+					D.Dbg("[S2EN] 替换（" + __instance.gameObject.name + "）→ 能量 +" + Extra + "（" + (int)currentValue + " → " + (int)valueGauge.currentValue + " / " + (int)valueGauge.maxValue + "），下一次技能获得的能量 ×2");
 				}
 			}
 			catch (Exception ex)
@@ -109,11 +109,11 @@ namespace ZalmeZo {
 			{
 				// Runs after Run, so the original already added _amount; adding amount again doubles
 				// it. For example, a skill gain of 30 becomes 60.
-				if (!_pending || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+				if (!_pending || __instance == null)
 				{
 					return;
 				}
-				if ((UnityEngine.Object)_gauge == (UnityEngine.Object)null)
+				if (_gauge == null)
 				{
 					// The armed gauge was destroyed, so the pending doubling is dropped.
 					_pending = false;
@@ -122,7 +122,7 @@ namespace ZalmeZo {
 				ValueGauge valueGauge = _fGaugeWithValue.GetValue(__instance) as ValueGauge;
 				// Gains into another gauge, zero or negative amounts, and sources outside "Skills"
 				// leave _pending set. The doubling then waits for the next matching gain.
-				if ((UnityEngine.Object)valueGauge == (UnityEngine.Object)null || (object)valueGauge != (object)_gauge)
+				if (valueGauge == null || (object)valueGauge != (object)_gauge)
 				{
 					return;
 				}
@@ -131,7 +131,7 @@ namespace ZalmeZo {
 				{
 					return;
 				}
-				if (!UnderSkills(((Component)__instance).transform))
+				if (!UnderSkills(__instance.transform))
 				{
 					return;
 				}
@@ -159,19 +159,19 @@ namespace ZalmeZo {
 		private static Weapon SamuraiWeaponOf(Component c)
 		{
 			Weapon weapon = c.GetComponentInParent<Weapon>();
-			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null)
+			if (weapon == null)
 			{
 				Character owner = c.GetComponentInParent<Character>();
-				if ((UnityEngine.Object)owner != (UnityEngine.Object)null && owner.playerComponents != null)
+				if (owner != null && owner.playerComponents != null)
 				{
 					weapon = owner.playerComponents.inventory.weapon.current;
 				}
 			}
-			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null || (UnityEngine.Object)((Component)weapon).gameObject == (UnityEngine.Object)null)
+			if (weapon == null || weapon.gameObject == null)
 			{
 				return null;
 			}
-			string name = ((UnityEngine.Object)((Component)weapon).gameObject).name;
+			string name = weapon.gameObject.name;
 			if (string.IsNullOrEmpty(name) || name.IndexOf("Samurai", StringComparison.OrdinalIgnoreCase) < 0)
 			{
 				return null;
@@ -185,9 +185,9 @@ namespace ZalmeZo {
 		/// </summary>
 		private static bool UnderSkills(Transform t)
 		{
-			for (int i = 0; i < 12 && (UnityEngine.Object)t != (UnityEngine.Object)null; i++, t = t.parent)
+			for (int i = 0; i < 12 && t != null; i++, t = t.parent)
 			{
-				if (string.Equals(((UnityEngine.Object)t).name, "Skills", StringComparison.Ordinal))
+				if (string.Equals(t.name, "Skills", StringComparison.Ordinal))
 				{
 					return true;
 				}

@@ -50,18 +50,18 @@ namespace ZalmeZo {
 		{
 			try
 			{
-				if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+				if (__instance == null)
 				{
 					return;
 				}
 				// Only counts of 0.5 (±0.01) are touched. After the write below the count is 1, so
 				// later runs of the same instance return here and keep adding 1.
-				if (Math.Abs((float)_fCount.GetValue(__instance) - 0.5f) > 0.01f)
+				if (Math.Abs((float)_fCount.GetValue(__instance) - Half) > 0.01f)
 				{
 					return;
 				}
 				OperationRunner operationRunner = FindSwapRunner(__instance);
-				if ((UnityEngine.Object)operationRunner == (UnityEngine.Object)null)
+				if (operationRunner == null)
 				{
 					return;
 				}
@@ -70,7 +70,7 @@ namespace ZalmeZo {
 				_fCount.SetValue(__instance, 1f);
 				if (_log++ < 5)
 				{
-					D.Dbg("[S2MARK] 替换斩击命中（实体 " + ((UnityEngine.Object)operationRunner).name + "）→ 印记由 0.5 抬到 1 层（已写回该操作实例，之后每刀 +1）");
+					D.Dbg("[S2MARK] 替换斩击命中（实体 " + operationRunner.name + "）→ 印记由 0.5 抬到 1 层（已写回该操作实例，之后每刀 +1）");
 				}
 			}
 			catch (Exception ex)
@@ -89,13 +89,13 @@ namespace ZalmeZo {
 		/// </summary>
 		private static OperationRunner FindSwapRunner(AddMarkStack op)
 		{
-			OperationRunner runner = ((Component)op).GetComponentInParent<OperationRunner>();
-			if ((UnityEngine.Object)runner == (UnityEngine.Object)null)
+			OperationRunner runner = op.GetComponentInParent<OperationRunner>();
+			if (runner == null)
 			{
 				return null;
 			}
-			SweepAttack sweep = ((Component)op).GetComponentInParent<SweepAttack>();
-			if ((UnityEngine.Object)sweep != (UnityEngine.Object)null)
+			SweepAttack sweep = op.GetComponentInParent<SweepAttack>();
+			if (sweep != null)
 			{
 				if (!IsSwap(sweep))
 				{
@@ -103,7 +103,7 @@ namespace ZalmeZo {
 				}
 				return runner;
 			}
-			SweepAttack[] sweeps = ((Component)runner).GetComponentsInChildren<SweepAttack>(true);
+			SweepAttack[] sweeps = runner.GetComponentsInChildren<SweepAttack>(true);
 			foreach (SweepAttack sweepAttack in sweeps)
 			{
 				if (IsSwap(sweepAttack))
@@ -116,7 +116,7 @@ namespace ZalmeZo {
 
 		private static bool IsSwap(SweepAttack sweep)
 		{
-			if ((UnityEngine.Object)sweep == (UnityEngine.Object)null)
+			if (sweep == null)
 			{
 				return false;
 			}

@@ -114,12 +114,12 @@ namespace ZalmeZo {
 					return;
 				}
 				MarkInfo markInfo = _fMark.GetValue(modifyDamageByMarkCount) as MarkInfo;
-				if ((UnityEngine.Object)markInfo == (UnityEngine.Object)null || markInfo.maxStack <= 0)
+				if (markInfo == null || markInfo.maxStack <= 0)
 				{
 					return;
 				}
 				Character character = target.character;
-				if ((UnityEngine.Object)character == (UnityEngine.Object)null || (UnityEngine.Object)character.mark == (UnityEngine.Object)null)
+				if (character == null || character.mark == null)
 				{
 					return;
 				}
@@ -167,7 +167,7 @@ namespace ZalmeZo {
 			}
 			try
 			{
-				if ((UnityEngine.Object)__state.target == (UnityEngine.Object)null || (UnityEngine.Object)__state.target.mark == (UnityEngine.Object)null || (UnityEngine.Object)__state.mark == (UnityEngine.Object)null)
+				if (__state.target == null || __state.target.mark == null || __state.mark == null)
 				{
 					return;
 				}
@@ -201,38 +201,38 @@ namespace ZalmeZo {
 		/// </summary>
 		private static void ResetIlseomCooldown(Character owner, int maxStack)
 		{
-			if ((UnityEngine.Object)owner == (UnityEngine.Object)null)
+			if (owner == null)
 			{
 				return;
 			}
 			PlayerComponents playerComponents = owner.playerComponents;
-			if (playerComponents == null || playerComponents.inventory == null || (UnityEngine.Object)playerComponents.inventory.weapon == (UnityEngine.Object)null)
+			if (playerComponents == null || playerComponents.inventory == null || playerComponents.inventory.weapon == null)
 			{
 				return;
 			}
 			Weapon weapon = playerComponents.inventory.weapon.current;
-			if ((UnityEngine.Object)weapon == (UnityEngine.Object)null || weapon.currentSkills == null)
+			if (weapon == null || weapon.currentSkills == null)
 			{
 				return;
 			}
 			for (int i = 0; i < weapon.currentSkills.Count; i++)
 			{
 				SkillInfo skillInfo = weapon.currentSkills[i];
-				if (!((UnityEngine.Object)skillInfo == (UnityEngine.Object)null) && !(skillInfo.key != "IlSeom"))
+				if (!(skillInfo == null) && !(skillInfo.key != "IlSeom"))
 				{
 					Characters.Actions.Action action = skillInfo.action;
-					if ((UnityEngine.Object)action == (UnityEngine.Object)null)
+					if (action == null)
 					{
 						continue;
 					}
 					CooldownSerializer cooldown = action.cooldown;
 					if (cooldown != null && cooldown.type == CooldownSerializer.Type.Time && cooldown.time != null)
 					{
-						cooldown.time.remainTime = 0.1f;
+						cooldown.time.remainTime = RemainTime;
 						if (_log < 10)
 						{
 							_log++;
-							D.Line("[ILCD] 一闪命中印记满（" + maxStack + " 层）的敌人 → 剩余冷却重置为 " + 0.1f + "s");
+							D.Line("[ILCD] 一闪命中印记满（" + maxStack + " 层）的敌人 → 剩余冷却重置为 " + RemainTime + "s");
 						}
 						break;
 					}
