@@ -126,7 +126,7 @@ namespace ZalmeZo
 
                 // 注意: __instance 常是 prefab/池模板,
                 //   必须标记实际投射实例 __result.gameObject
-                UnityEngine.GameObject spawned = ((Component)__result).gameObject;
+                UnityEngine.GameObject spawned = __result.gameObject;
                 if (bibleArmed)
                 {
                     BibleSlow.MarkOpsFor(spawned);

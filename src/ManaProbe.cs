@@ -30,7 +30,7 @@ namespace ZalmeZo
                 var go = GearMod.GetContainerGO(item);
                 if (go == null) { D.Warn("[MANA] 容器 GameObject 未找到"); return; }
                 if (!_dumped.Add(((UnityEngine.Object)go).GetInstanceID())) return;
-                D.Line("[MANA] ===== 魔法骨头 " + ((UnityEngine.Object)go).name + " 诊断 =====");
+                D.Line("[MANA] ===== 魔法骨头 " + go.name + " 诊断 =====");
                 // 道具本体的 AttackDamage
                 AttackDamage[] host = item.GetComponentsInChildren<AttackDamage>(true);
                 for (int i = 0; i < host.Length; i++)
@@ -140,7 +140,7 @@ namespace ZalmeZo
                                     if (po != null && po.gameObject != null)
                                     {
                                         D.Line("[MANA]   >> poolObject = "
-                                            + ((UnityEngine.Object)po.gameObject).name);
+                                            + po.gameObject.name);
                                         DumpStormGO(po.gameObject, "      ");
                                         found = true;
                                     }

@@ -448,7 +448,7 @@ namespace ZalmeZo {
                 if (!string.IsNullOrEmpty(dn) && dn.EndsWith("/Imp/name", StringComparison.OrdinalIgnoreCase)) return true;
             } catch { }
             // 兜底：prefab 克隆名 "Imp" / "Imp (..)" / "Imp(..)"
-            string nm = ((UnityEngine.Object)q).name;
+            string nm = q.name;
             if (string.IsNullOrEmpty(nm)) return false;
             return nm.Equals("Imp", StringComparison.OrdinalIgnoreCase) ||
                    nm.StartsWith("Imp (", StringComparison.OrdinalIgnoreCase) ||

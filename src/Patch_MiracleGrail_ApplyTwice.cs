@@ -41,7 +41,7 @@ namespace ZalmeZo
                     _count++;
                     // Logs the first 5 repeats, then every 100th.
                     if (_count <= 5 || _count % 100 == 0)
-                        D.Line("[GRAIL] 奇迹之杯：创伤再施加一次 → '" + ((UnityEngine.Object)__instance).name + "'（累计 " + _count + " 次）");
+                        D.Line("[GRAIL] 奇迹之杯：创伤再施加一次 → '" + __instance.name + "'（累计 " + _count + " 次）");
                 }
                 finally { _reentrant = false; }
             }

@@ -60,7 +60,7 @@ namespace ZalmeZo
                     _count++;
                     // Logs the first 5 repeats, then every 100th.
                     if (_count <= 5 || _count % 100 == 0)
-                        D.Line("[SWORD4-BLEED] 创伤立即流血 → 目标 '" + ((UnityEngine.Object)__instance).name +
+                        D.Line("[SWORD4-BLEED] 创伤立即流血 → 目标 '" + __instance.name +
                                "'（累计 " + _count + " 次）");
                 }
                 finally { _reentrant = false; }

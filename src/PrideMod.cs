@@ -118,7 +118,7 @@ namespace ZalmeZo
                         D.Line("[PRIDE]   >> poolObject = null");
                     else
                     {
-                        D.Line("[PRIDE]   >> poolObject = " + ((UnityEngine.Object)po.gameObject).name);
+                        D.Line("[PRIDE]   >> poolObject = " + po.gameObject.name);
                         ManaProbe.DumpStormGO(po.gameObject, "      ");
                     }
                 }

@@ -108,7 +108,7 @@ namespace ZalmeZo
                     D.Line("[RAVEN]   >> poolObject = null");
                     return;
                 }
-                D.Line("[RAVEN]   >> 漩涡 poolObject = " + ((UnityEngine.Object)po.gameObject).name);
+                D.Line("[RAVEN]   >> 漩涡 poolObject = " + po.gameObject.name);
                 ManaProbe.DumpStormGO(po.gameObject, "      ");
             }
             catch (System.Exception e) { D.Warn("[RAVEN] ChaseRunner 异常: " + e.Message); }

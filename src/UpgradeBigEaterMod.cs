@@ -485,9 +485,8 @@ namespace ZalmeZo
                 // Without this check, a loaded save whose player has not yet equipped the upgrade
                 // would have its stacks cleared after one second.
                 if (!_armed) return;                                                 // 本局没装上过大胃王 → 不让存档里的层数被清零
-                // Casting to UnityEngine.Object uses Unity's equality, which also treats a
-                // destroyed character as null.
-                if (_stacks == 0 && (UnityEngine.Object)_owner == (UnityEngine.Object)null) return;   // 本局从未生效过 → 不做任何事
+                // Unity's equality also treats a destroyed character as null.
+                if (_stacks == 0 && _owner == null) return;   // 本局从未生效过 → 不做任何事
                 // 真正卸了：层数清零，图标、封顶旗标、读档锁与体型开关一并还原
                 if (_stacks > 0) D.Line("[BE] 已丢弃「大胃王」→ 生命上限加成清零（原有 +" + (MaxHpPerOrb * HpStacks) + "）");
                 // _applied = -1 makes the next equip run Sync, which rebuilds the Values and the

@@ -103,8 +103,8 @@ namespace SkulCustomItems.Patches
         {
             // Input is ignored while the popup is inactive or unfocused, so the stored page only
             // changes while it is visible.
-            if (!((Component)nav).gameObject.activeInHierarchy) return; // 没打开就不接管
-            ItemSelect sel = ((Component)nav).GetComponentInParent<ItemSelect>();
+            if (!nav.gameObject.activeInHierarchy) return; // 没打开就不接管
+            ItemSelect sel = nav.GetComponentInParent<ItemSelect>();
             if (sel == null || !sel.focused) return; // 弹窗没有焦点就不处理
             int dir = Paging.ReadInput();
             if (dir == 0) return;
@@ -157,7 +157,7 @@ namespace SkulCustomItems.Patches
                         // commit acts on the item from this page and not on the slot's own
                         // position.
                         SelectIndex(nav, captured);                          // ← 让原 ItemSelectNavigation 记住「点的是这个索引」
-                        ItemSelect isel = ((Component)nav).GetComponentInParent<ItemSelect>();
+                        ItemSelect isel = nav.GetComponentInParent<ItemSelect>();
                         if (isel != null && _mItemSelected != null) _mItemSelected.Invoke(isel, new object[] { captured }); // ← 走原版提交路径
                     }
                     catch (Exception e) { D.Err("选第 " + (captured + 1) + " 格失败：" + e); }
