@@ -91,14 +91,14 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo run = AccessTools.Method(typeof(AddGaugeValue), "Run", Type.EmptyTypes, (Type[])null);
+				MethodInfo run = AccessTools.Method(typeof(AddGaugeValue), "Run", Type.EmptyTypes, null);
 				MethodInfo pre = typeof(Patch_LivingArmor1_SwapEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
 				if (run == null || pre == null)
 				{
 					D.Err("[LA1S] 缺件 —— 替换回能 +50 未安装（run=" + (run != null) + ", pre=" + (pre != null) + "）");
 					return;
 				}
-				h.Patch((MethodBase)run, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch(run, new HarmonyMethod(pre), null, null, null, null);
 				D.Line("[PATCHED] AddGaugeValue::Run —— 灵魂武装替换回能 +30 → +50");
 			}
 			catch (Exception ex)

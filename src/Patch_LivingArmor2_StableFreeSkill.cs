@@ -558,7 +558,7 @@ namespace ZalmeZo
 						{
 							typeof(float),
 							typeof(float)
-						}, (Type[])null);
+						}, null);
 					}
 					if (!(_onGaugeChanged == null))
 					{
@@ -625,14 +625,14 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo expire = AccessTools.Method(typeof(LivingArmorPassive), "Expire", Type.EmptyTypes, (Type[])null);
+				MethodInfo expire = AccessTools.Method(typeof(LivingArmorPassive), "Expire", Type.EmptyTypes, null);
 				MethodInfo pre = typeof(Patch_LivingArmor2_StableFreeSkill).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
 				if (expire == null || pre == null)
 				{
 					D.Err("[LA2] 缺件 —— 稳定态首技能免能量未安装（expire=" + (expire != null) + ", pre=" + (pre != null) + "）");
 					return;
 				}
-				h.Patch((MethodBase)expire, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch(expire, new HarmonyMethod(pre), null, null, null, null);
 				D.Line("[PATCHED] LivingArmorPassive::Expire —— 灵魂骑士稳定态首个技能不消耗能量");
 			}
 			catch (Exception ex)

@@ -130,14 +130,14 @@ namespace ZalmeZo
 		{
 			try
 			{
-				MethodInfo run = AccessTools.Method(typeof(Repeater), "Run", new Type[1] { typeof(Characters.Character) }, (Type[])null);
+				MethodInfo run = AccessTools.Method(typeof(Repeater), "Run", new Type[1] { typeof(Characters.Character) }, null);
 				MethodInfo pre = typeof(Patch_LivingArmor2_SwapInstantEnergy).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
 				if (run == null || pre == null)
 				{
 					D.Err("[LA2S] 缺件 —— 替换立即回能未安装（run=" + (run != null) + ", pre=" + (pre != null) + "）");
 					return;
 				}
-				h.Patch((MethodBase)run, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch(run, new HarmonyMethod(pre), null, null, null, null);
 				D.Line("[PATCHED] Decorator.Repeater::Run —— 灵魂骑士替换回能改为一次性 +100");
 			}
 			catch (Exception ex)

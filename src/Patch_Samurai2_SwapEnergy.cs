@@ -41,22 +41,22 @@ namespace ZalmeZo {
 					D.Err("[S2EN] 取不到 AddGaugeValue._amount/_gaugeWithValue —— 未安装");
 					return;
 				}
-				MethodInfo doAction = AccessTools.Method(typeof(Characters.Actions.Action), "DoAction", new Type[1] { typeof(Motion) }, (Type[])null);
-				MethodInfo pre = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "DoActionPrefix", (Type[])null, (Type[])null);
+				MethodInfo doAction = AccessTools.Method(typeof(Characters.Actions.Action), "DoAction", new Type[1] { typeof(Motion) }, null);
+				MethodInfo pre = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "DoActionPrefix", null, null);
 				if (doAction == null || pre == null)
 				{
 					D.Err("[S2EN] 找不到 Action::DoAction(Motion) —— 替换给能量未安装");
 					return;
 				}
-				h.Patch((MethodBase)doAction, new HarmonyMethod(pre), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-				MethodInfo run = AccessTools.Method(addGauge, "Run", new Type[0], (Type[])null);
-				MethodInfo post = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "AddGaugePostfix", (Type[])null, (Type[])null);
+				h.Patch(doAction, new HarmonyMethod(pre), null, null, null, null);
+				MethodInfo run = AccessTools.Method(addGauge, "Run", new Type[0], null);
+				MethodInfo post = AccessTools.Method(typeof(Patch_Samurai2_SwapEnergy), "AddGaugePostfix", null, null);
 				if (run == null || post == null)
 				{
 					D.Err("[S2EN] 找不到 AddGaugeValue::Run() —— 能量翻倍未安装");
 					return;
 				}
-				h.Patch((MethodBase)run, (HarmonyMethod)null, new HarmonyMethod(post), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch(run, null, new HarmonyMethod(post), null, null, null);
 				D.Line("[S2EN][PATCHED] Action::DoAction + AddGaugeValue::Run（真·武士替换 +" + Extra + " 能量 / 下次技能能量 ×2）");
 			}
 			catch (Exception ex)

@@ -31,13 +31,13 @@ namespace ZalmeZo {
 					D.Err("[S2MARK] 取不到 AddMarkStack._count —— 替换斩击印记未安装");
 					return;
 				}
-				MethodInfo run = AccessTools.Method(typeof(AddMarkStack), "Run", new Type[1] { typeof(Character) }, (Type[])null);
+				MethodInfo run = AccessTools.Method(typeof(AddMarkStack), "Run", new Type[1] { typeof(Character) }, null);
 				if (run == null)
 				{
 					D.Err("[S2MARK] 找不到 AddMarkStack::Run(Character) —— 未安装");
 					return;
 				}
-				h.Patch((MethodBase)run, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai2_SwapSlashMark), "Prefix", (Type[])null, (Type[])null)), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch(run, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai2_SwapSlashMark), "Prefix", null, null)), null, null, null, null);
 				D.Line("[S2MARK][PATCHED] Operations.AddMarkStack::Run（真·武士替换斩击每刀 → 印记 0.5 抬到 1 层）");
 			}
 			catch (Exception ex)

@@ -62,7 +62,7 @@ namespace ZalmeZo {
 				{
 				typeof(Characters.ITarget),
 				typeof(Damage).MakeByRefType()
-				}, (Type[])null);
+				}, null);
 				if (onGiveDamage == null)
 				{
 					D.Err("[ILCD] 找不到 Instance::OnGiveDamage(ITarget, ref Damage) —— 未安装");
@@ -76,7 +76,7 @@ namespace ZalmeZo {
 					D.Err("[ILCD] 反射取不到 _mark / _key —— 未安装");
 					return;
 				}
-				h.Patch((MethodBase)onGiveDamage, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Prefix", (Type[])null, (Type[])null)), new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Postfix", (Type[])null, (Type[])null)), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+				h.Patch(onGiveDamage, new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Prefix", null, null)), new HarmonyMethod(AccessTools.Method(typeof(Patch_Samurai_IlseomCooldownReset), "Postfix", null, null)), null, null, null);
 				D.Line("[ILCD][PATCHED] ModifyDamageByMarkCount+Instance::OnGiveDamage（普通武士一闪命中满印记敌人 → 重置一闪冷却）");
 			}
 			catch (Exception ex)
