@@ -11,7 +11,7 @@ namespace ZalmeZo
     /// <summary>
     /// 暗鸦君主精华：每只存活的乌鸦士兵魔攻 +10%；吸收乌鸦后 12 秒内每吸收一只再 +20%；
     /// 吸收后到精华冷却结束前不再召唤新乌鸦；同时携带暗鸦君主的羽毛时，羽毛触发替换额外召唤
-    /// 1 只乌鸦士兵（存活 20 秒，两项增幅都计入）。钩子在 PATCH_TROLL.cs（26）。
+    /// 1 只乌鸦士兵（存活 20 秒，两项增幅都计入）。钩子在 PATCH_TROLL.cs。
     /// </summary>
     internal static class Patch_RavenLord_EssenceMagic
     {
