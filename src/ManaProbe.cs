@@ -80,7 +80,7 @@ namespace ZalmeZo
                         if (opsField == null) { D.Warn("[MANA] BoneOfManaComponent._operation0 未找到"); continue; }
                         for (int tier = 0; tier < 3; tier++)
                         {
-                            FieldInfo tf = comp.GetType().GetField("_operation" + tier,
+                            FieldInfo tf = opsField.DeclaringType.GetField("_operation" + tier,
                                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? opsField;
                             object ops = tf.GetValue(comp);
                             if (ops == null) { D.Line("[MANA] 档" + tier + " = null"); continue; }

@@ -189,7 +189,17 @@ namespace ZalmeZo.Tests
                 Assert.Equal(stock * (float)ManaProbe.StormMult.Value, storm.hitInfo.damageMultiplier, 4);
                 Drop(player, bone);
             }
+
+            // tier fields private in a base class of the component: tier 2's storm is found
+            Item derivedBone = NewItem("boneofmana");
+            SweepAttack tierTwoStorm = new GameObject("Storm").AddComponent<SweepAttack>();
+            tierTwoStorm.hitInfo.damageMultiplier = 0.88f;
+            Set(Get(Part<DerivedBoneOfManaComponent>(derivedBone, new BoneOfMana()), "_operation2"), "_components", new CharacterOperation[] { tierTwoStorm });
+            Equip(player, derivedBone);
+            Assert.Equal(0.88f * (float)ManaProbe.StormMult.Value, tierTwoStorm.hitInfo.damageMultiplier, 4);
         }
+
+        private class DerivedBoneOfManaComponent : BoneOfManaComponent { }
 
         [Fact]
         public void J10_VeiledMaskTurnsCritChanceOver100PercentIntoCritDamage()
